@@ -1,0 +1,22 @@
+using System.Runtime.CompilerServices;
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using Pelbezo.Core.Grabber;
+using Pelbezo.Core.Models;
+using Pelbezo.Core.Utils;
+
+namespace Pelbezo.App.Controls;
+
+/// <summary>The look a progress display takes.</summary>
+public enum ProgressVisualState
+{
+    None,
+    Queued,
+    Connecting,
+    Downloading,
+    Paused,
+    Error,
+    Processing,
+    Completed,
+}

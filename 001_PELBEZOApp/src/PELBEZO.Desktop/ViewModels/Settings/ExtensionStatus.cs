@@ -1,0 +1,5 @@
+namespace Pelbezo.App.ViewModels.Settings;
+
+using Pelbezo.App.Views.Shell;
+
+public sealed record ExtensionStatus(ExtensionConnectionState State, string? Version, DateTime? LastContactUtc);

@@ -1,0 +1,3 @@
+namespace Pelbezo.App.Services.Shell;
+
+public enum ToastKind { Completed, Failed, QueueFinished }

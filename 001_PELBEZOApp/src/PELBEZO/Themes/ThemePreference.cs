@@ -1,0 +1,3 @@
+namespace Pelbezo.App.Themes;
+
+public enum ThemePreference { System, Light, Dark }

@@ -1,0 +1,11 @@
+using Pelbezo.App.Properties;
+
+namespace Pelbezo.App.Views.Settings;
+
+public partial class GeneralPageView
+{
+    public GeneralPageView()
+    {
+        InitializeComponent();
+    }
+}
