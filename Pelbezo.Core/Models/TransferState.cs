@@ -36,7 +36,7 @@ public sealed class TransferState
     }
 
     /// <summary>A consistent copy of the segments for readers on other threads.</summary>
-    public IEnumerable<SegmentState> Snapshot()
+    public SegmentState[] Snapshot()
     {
         lock (_sync)
             return _segments.Select(s => new SegmentState { Start = s.Start, End = s.End, Downloaded = s.Downloaded }).ToArray();

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Pelbezo.Core.Models;
 using Pelbezo.Core.Storage;
-using Pelbezo.Core.Util;
 
 namespace Pelbezo.Core.Settings;
 
