@@ -20,7 +20,9 @@ public static class Program
         HostLog log = new(paths.LogsDir);
         void Log(LogLevel level, string message, Exception? ex) => log.Write(level, message, ex);
 
-        string? origin = args.Length > 0 ? args[0] : null;
+        // Chrome and Edge pass the caller's origin first; Firefox passes the host manifest's path, then the add-on's id.
+        string? origin = args.Length > 1 && args[0].EndsWith(".json", StringComparison.OrdinalIgnoreCase) ? args[1]
+            : args.Length > 0 ? args[0] : null;
         if (!NativeHostOrigin.IsAllowed(origin))
         {
             Log(LogLevel.Warning, "Rejected caller origin '" + (origin ?? "(none)") + "'", null);
