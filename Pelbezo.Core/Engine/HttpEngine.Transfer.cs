@@ -50,7 +50,7 @@ public sealed partial class HttpEngine
     {
         public DownloadItem Item { get; } = item;
         public TransferState Transfer => Item.Transfer;
-        public object Gate => Item.Transfer.Segments;
+        public object Gate { get; } = new();
         public Uri Url { get; } = url;
         public RequestInfo Info { get; } = info;
         public SafeFileHandle File { get; } = file;
@@ -119,30 +119,25 @@ public sealed partial class HttpEngine
     private bool PlanSegments(DownloadItem item, ProbeResult probe, bool partExists)
     {
         TransferState transfer = item.Transfer;
-        lock (transfer.Segments)
+        transfer.FinalUrl = probe.FinalUrl?.AbsoluteUri;
+        bool started = transfer.Segments.Any(s => s.Downloaded > 0);
+        if (partExists && started && transfer.ResumeSupported && probe.AcceptRanges)
         {
-            transfer.FinalUrl = probe.FinalUrl?.AbsoluteUri;
-            bool started = transfer.Segments.Any(s => s.Downloaded > 0);
-            if (partExists && started && transfer.ResumeSupported && probe.AcceptRanges)
-            {
-                if (probe.TotalBytes != transfer.TotalBytes)
-                    throw new DownloadException(DownloadErrorKind.ResumeMismatch,
-                        $"The file on {probe.FinalUrl?.Host} changed since the download started ({transfer.TotalBytes} bytes then, {probe.TotalBytes} now).");
-                item.TotalBytes = transfer.TotalBytes;
-                return true;
-            }
-
-            transfer.TotalBytes = probe.TotalBytes;
-            transfer.ResumeSupported = probe.AcceptRanges && probe.TotalBytes > 0;
-            transfer.Segments.Clear();
-            if (transfer.ResumeSupported)
-                transfer.Segments.AddRange(Split(probe.TotalBytes, Desired(item), Connection.MinSegmentSize));
-            else if (probe.TotalBytes != 0)
-                transfer.Segments.Add(new SegmentState { Start = 0, End = probe.TotalBytes - 1, Downloaded = 0 });
-            item.TotalBytes = probe.TotalBytes;
-            item.DownloadedBytes = 0;
-            return false;
+            if (probe.TotalBytes != transfer.TotalBytes)
+                throw new DownloadException(DownloadErrorKind.ResumeMismatch,
+                    $"The file on {probe.FinalUrl?.Host} changed since the download started ({transfer.TotalBytes} bytes then, {probe.TotalBytes} now).");
+            item.TotalBytes = transfer.TotalBytes;
+            return true;
         }
+
+        transfer.TotalBytes = probe.TotalBytes;
+        transfer.ResumeSupported = probe.AcceptRanges && probe.TotalBytes > 0;
+        transfer.Segments = transfer.ResumeSupported ? Split(probe.TotalBytes, Desired(item), Connection.MinSegmentSize)
+            : probe.TotalBytes == 0 ? []
+            : [new SegmentState { Start = 0, End = probe.TotalBytes > 0 ? probe.TotalBytes - 1 : -1, Downloaded = 0 }];
+        item.TotalBytes = probe.TotalBytes;
+        item.DownloadedBytes = 0;
+        return false;
     }
 
     /// <summary>Splits <paramref name="total"/> bytes into equal segments, one per connection, none smaller than
@@ -237,7 +232,10 @@ public sealed partial class HttpEngine
         long half = Remaining(largest) / 2;
         var piece = new SegmentState { Start = position + half, End = largest.End, Downloaded = 0 };
         largest.End = position + half - 1;
-        segments.Insert(segments.IndexOf(largest) + 1, piece);
+        // A new list rather than an insert: the list saver and the progress view may be reading the old one.
+        var next = new List<SegmentState>(segments);
+        next.Insert(next.IndexOf(largest) + 1, piece);
+        run.Transfer.Segments = next;
         return piece;
     }
 

@@ -230,8 +230,7 @@ public sealed partial class HttpEngine : IHttpEngine, IDisposable
 
     /// <summary>Failures worth another try: the network, the server being busy or broken for a moment.</summary>
     internal static bool IsTransient(DownloadException ex) =>
-        ex.Kind is DownloadErrorKind.Network or DownloadErrorKind.Connect or DownloadErrorKind.Timeout or DownloadErrorKind.ServerError
-        || ex.HttpStatus is 408 or 429;
+        ex.HttpStatus is { } code ? code >= 500 || code is 408 or 429 : ex.Kind is DownloadErrorKind.Network or DownloadErrorKind.Timeout;
 
     private static T? Find<T>(Exception ex) where T : Exception
     {

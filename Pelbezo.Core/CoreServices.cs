@@ -1,0 +1,63 @@
+using System.Text.Json;
+using Pelbezo.Core.Downloads;
+using Pelbezo.Core.Engine;
+using Pelbezo.Core.Settings;
+using Pelbezo.Core.Storage;
+using Pelbezo.Core.Util;
+
+namespace Pelbezo.Core;
+
+/// <summary>
+/// Everything Core runs, built once per process from the data folder. The app creates it on a background task while
+/// its pipe opens and disposes it on exit: the downloads stop (to resume next time) and the list is written.
+/// </summary>
+public sealed class CoreServices : IAsyncDisposable
+{
+    private readonly HttpEngine _engine;
+    private readonly DownloadManager _downloads;
+
+    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads)
+    {
+        Paths = paths;
+        Settings = settings;
+        _engine = engine;
+        _downloads = downloads;
+    }
+
+    public AppPaths Paths { get; }
+
+    public SettingsService Settings { get; }
+
+    public IHttpEngine Engine => _engine;
+
+    public IDownloadManager Downloads => _downloads;
+
+    /// <summary>Reads settings.json (the first run writes the defaults) and the download list.</summary>
+    public static async Task<CoreServices> CreateAsync(AppPaths paths)
+    {
+        ArgumentNullException.ThrowIfNull(paths);
+        var settings = new SettingsService(paths);
+        try
+        {
+            settings.Load();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
+        {
+            // The file stays as it is for the user to mend; this run uses the defaults.
+            Log.Warn("settings.json could not be read; running on the defaults", ex);
+            SettingsService.Normalize(settings.Current);
+        }
+
+        var engine = new HttpEngine(settings);
+        var downloads = new DownloadManager(settings, engine, paths);
+        await downloads.LoadAsync().ConfigureAwait(false);
+        return new CoreServices(paths, settings, engine, downloads);
+    }
+
+    /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        await _downloads.DisposeAsync().ConfigureAwait(false);
+        _engine.Dispose();
+    }
+}
