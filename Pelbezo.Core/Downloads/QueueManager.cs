@@ -50,11 +50,11 @@ public sealed class QueueManager : IQueueManager, IDisposable
         _clock = clock ?? TimeProvider.System;
         _lastCheck = _clock.GetUtcNow();
 
-        _downloads.ItemAdded += OnItemChanged;
-        _downloads.ItemChanged += OnItemChanged;
-        _downloads.ItemRemoved += OnItemChanged;
-        _downloads.ItemCompleted += OnItemCompleted;
-        _downloads.ItemFailed += OnItemFailed;
+        _downloads.ItemAdded += OnItemEvent;
+        _downloads.ItemChanged += OnItemEvent;
+        _downloads.ItemRemoved += OnItemEvent;
+        _downloads.ItemCompleted += OnItemEvent;
+        _downloads.ItemFailed += OnItemEvent;
 
         // A queue that was running when the app closed goes on where it was.
         foreach (var queue in Queues.Where(q => q.Running))
@@ -96,8 +96,8 @@ public sealed class QueueManager : IQueueManager, IDisposable
             _runs[queueId] = new QueueRun();
             queue.Running = true;
             queue.RunningSince = _clock.GetUtcNow().UtcDateTime;
-            Save();
         }
+        Save();
         Log.Info("Queue " + queueId + " started");
         QueueStarted?.Invoke(queue);
         Pump(queueId);
@@ -113,8 +113,8 @@ public sealed class QueueManager : IQueueManager, IDisposable
             if (!_runs.Remove(queueId, out run)) return;
             queue.Running = false;
             queue.RunningSince = null;
-            Save();
         }
+        Save();
         foreach (var id in run.Started)
             if (_downloads.Find(id) is { IsActive: true }) _downloads.Pause(id);
         Log.Info("Queue " + queueId + " stopped");
@@ -124,17 +124,18 @@ public sealed class QueueManager : IQueueManager, IDisposable
     public QueueDefinition CreateQueue(string name)
     {
         if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("A queue needs a name.", nameof(name));
+        QueueDefinition queue;
         lock (_gate)
         {
             var queues = _settings.Current.Queues;
             string id;
             do id = "q" + Guid.NewGuid().ToString("N")[..8];
             while (queues.Any(q => q.Id == id));
-            var queue = new QueueDefinition { Id = id, Name = name.Trim() };
+            queue = new QueueDefinition { Id = id, Name = name.Trim() };
             queues.Add(queue);
-            Save();
-            return queue;
         }
+        Save();
+        return queue;
     }
 
     public void DeleteQueue(string queueId)
@@ -146,11 +147,8 @@ public sealed class QueueManager : IQueueManager, IDisposable
         }
         StopQueue(queueId);
         foreach (var item in ItemsIn(queueId)) _downloads.MoveToQueue(item.Id, null);
-        lock (_gate)
-        {
-            _settings.Current.Queues.RemoveAll(q => q.Id == queueId);
-            Save();
-        }
+        lock (_gate) _settings.Current.Queues.RemoveAll(q => q.Id == queueId);
+        Save();
     }
 
     public void UpdateQueue(QueueDefinition queue)
@@ -175,8 +173,8 @@ public sealed class QueueManager : IQueueManager, IDisposable
                 RunningSince = current.RunningSince,
                 Schedule = queue.Schedule,
             };
-            Save();
         }
+        Save();
         // A larger MaxConcurrent takes effect at once.
         Pump(queue.Id);
     }
@@ -219,7 +217,8 @@ public sealed class QueueManager : IQueueManager, IDisposable
                 if (s.Days.Count == 0)
                 {
                     // A schedule for once has had its turn.
-                    lock (_gate) { s.StartEnabled = false; Save(); }
+                    lock (_gate) s.StartEnabled = false;
+                    Save();
                 }
                 return;
             }
@@ -247,35 +246,14 @@ public sealed class QueueManager : IQueueManager, IDisposable
 
     // ---------- the running queues ----------
 
-    private void OnItemCompleted(DownloadItem item) => Ended(item, failed: false);
-
-    private void OnItemFailed(DownloadItem item) => Ended(item, failed: true);
-
-    private void Ended(DownloadItem item, bool failed)
-    {
-        string? queueId = null;
-        lock (_gate)
-        {
-            foreach (var (id, run) in _runs)
-            {
-                if (!run.Started.Remove(item.Id)) continue;
-                queueId = id;
-                var tries = run.Retries.GetValueOrDefault(item.Id);
-                if (failed && tries < RetryLimit(id))
-                    run.Retries[item.Id] = tries + 1;   // stays pickable: the pump starts it again
-                else
-                    run.Done.Add(item.Id);
-            }
-            queueId ??= item.QueueId is { } q && _runs.ContainsKey(q) ? q : null;
-        }
-        if (queueId is not null) Pump(queueId);
-    }
-
     /// <summary>
-    /// Files join or leave a queue, and a file the queue started may be paused by the user; either way the
-    /// queue looks again. Progress reports of running files are passed over cheaply.
+    /// Every report of the download manager comes here: the file's state says what happened, so a report
+    /// that arrives late (the file already restarted) changes nothing. A file the queue started ends as
+    /// complete, failed (tried again while tries are left) or paused by the user, moved away or removed (this
+    /// pass is done with it); a file of a running queue that is not running may be new work or free a slot.
+    /// Progress reports of running files are passed over cheaply.
     /// </summary>
-    private void OnItemChanged(DownloadItem item)
+    private void OnItemEvent(DownloadItem item)
     {
         var pump = new List<string>();
         lock (_gate)
@@ -283,22 +261,24 @@ public sealed class QueueManager : IQueueManager, IDisposable
             foreach (var (id, run) in _runs)
             {
                 if (run.Pending.Contains(item.Id)) continue;
-                if (run.Started.Contains(item.Id))
+                if (!run.Started.Contains(item.Id))
                 {
-                    var gone = _downloads.Find(item.Id) is null || item.QueueId != id;
-                    if (!gone && (IsInFlight(item) || IsComplete(item) || IsFailed(item))) continue;
-                    // Paused by the user, moved away or removed: this pass is done with it.
-                    run.Started.Remove(item.Id);
-                    run.Done.Add(item.Id);
-                    pump.Add(id);
+                    if (item.QueueId == id && !item.IsActive) pump.Add(id);
+                    continue;
                 }
-                else if (item.QueueId == id && !IsInFlight(item) && run.Started.Count < RunLimit(id))
-                    pump.Add(id);
+                var gone = _downloads.Find(item.Id) is null || item.QueueId != id;
+                if (!gone && (item.IsActive || item.Status == DownloadStatus.Queued)) continue;
+                run.Started.Remove(item.Id);
+                var tries = run.Retries.GetValueOrDefault(item.Id);
+                if (!gone && IsFailed(item) && tries < RetryLimit(id))
+                    run.Retries[item.Id] = tries + 1;   // stays pickable: the pump starts it again
+                else
+                    run.Done.Add(item.Id);
+                pump.Add(id);
             }
         }
         foreach (var id in pump) Pump(id);
     }
-
     /// <summary>Starts what the queue has room for, or ends the pass when nothing is left.</summary>
     private void Pump(string queueId)
     {
@@ -311,11 +291,12 @@ public sealed class QueueManager : IQueueManager, IDisposable
             if (queue is null) return;
             var periodic = IsPeriodic(queue);
             var items = ItemsIn(queueId);
-            var inFlight = items.Count(IsInFlight);
+            // Files the queue handed over count even while the manager holds them for a free slot.
+            var inFlight = items.Count(i => i.IsActive || run.Started.Contains(i.Id));
             foreach (var item in items)
             {
                 if (inFlight >= queue.MaxConcurrent) break;
-                if (run.Done.Contains(item.Id) || run.Started.Contains(item.Id) || IsInFlight(item)) continue;
+                if (run.Done.Contains(item.Id) || run.Started.Contains(item.Id) || item.IsActive) continue;
                 if (IsComplete(item) && !periodic) continue;
                 run.Started.Add(item.Id);
                 run.Pending.Add(item.Id);
@@ -334,7 +315,6 @@ public sealed class QueueManager : IQueueManager, IDisposable
                     _runs.Remove(queueId);
                     queue.Running = false;
                     queue.RunningSince = null;
-                    Save();
                     completed = queue;
                 }
             }
@@ -366,6 +346,7 @@ public sealed class QueueManager : IQueueManager, IDisposable
         }
         if (completed is not null)
         {
+            Save();
             Log.Info("Queue " + queueId + " completed");
             QueueCompleted?.Invoke(completed, completed.OnComplete);
         }
@@ -380,14 +361,10 @@ public sealed class QueueManager : IQueueManager, IDisposable
 
     private static bool IsComplete(DownloadItem item) => item.Status == DownloadStatus.Completed;
 
-    private static bool IsFailed(DownloadItem item) => item.Status is DownloadStatus.Failed or DownloadStatus.Error;
-
-    /// <summary>Running, or handed to the download manager and waiting there for a slot.</summary>
-    private static bool IsInFlight(DownloadItem item) => item.IsActive || item.Status == DownloadStatus.Queued;
+    /// <summary>An Incomplete file (the server closed early) is tried again like a failed one.</summary>
+    private static bool IsFailed(DownloadItem item) => item.Status is DownloadStatus.Failed or DownloadStatus.Incomplete;
 
     private int RetryLimit(string queueId) => Find(queueId)?.RetryFailed ?? 0;
-
-    private int RunLimit(string queueId) => Find(queueId)?.MaxConcurrent ?? 1;
 
     private QueueDefinition? Find(string queueId) =>
         _settings.Current.Queues.FirstOrDefault(q => q.Id == queueId);
@@ -395,13 +372,14 @@ public sealed class QueueManager : IQueueManager, IDisposable
     private QueueDefinition Get(string queueId) =>
         Find(queueId) ?? throw new ArgumentException("No queue " + queueId + ".", nameof(queueId));
 
-    /// <summary>Queue state is kept in memory as well, so a settings file that cannot be written costs only
-    /// the state after a restart.</summary>
+    /// <summary>Called outside the lock, as Save raises the settings' Changed event. Queue state is kept in
+    /// memory as well, so a settings file that cannot be written costs only the state after a restart.</summary>
     private void Save()
     {
         try { _settings.Save(); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
+            // InvalidOperationException: another thread changed the settings while they were written.
             Log.Warn("The queues could not be saved", ex);
         }
     }
@@ -414,10 +392,10 @@ public sealed class QueueManager : IQueueManager, IDisposable
             _disposed = true;
         }
         _timer.Dispose();
-        _downloads.ItemAdded -= OnItemChanged;
-        _downloads.ItemChanged -= OnItemChanged;
-        _downloads.ItemRemoved -= OnItemChanged;
-        _downloads.ItemCompleted -= OnItemCompleted;
-        _downloads.ItemFailed -= OnItemFailed;
+        _downloads.ItemAdded -= OnItemEvent;
+        _downloads.ItemChanged -= OnItemEvent;
+        _downloads.ItemRemoved -= OnItemEvent;
+        _downloads.ItemCompleted -= OnItemEvent;
+        _downloads.ItemFailed -= OnItemEvent;
     }
 }
