@@ -17,7 +17,8 @@ internal static class MediaJson
             var list = entries.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.Object).ToList();
             if (list.Count == 0) throw new MediaError(MediaErrorReason.NoMedia, "The page holds no video.", null).ToException();
             // With --playlist-items only the asked entry comes back; it knows its own place.
-            var entry = list.FirstOrDefault(e => Int(e, "playlist_index") == entryIndex) ?? list[Math.Clamp((entryIndex ?? 1) - 1, 0, list.Count - 1)];
+            var at = list.FindIndex(e => entryIndex is not null && Int(e, "playlist_index") == entryIndex);
+            var entry = list[at >= 0 ? at : Math.Clamp((entryIndex ?? 1) - 1, 0, list.Count - 1)];
             var info = ParseInfo(entry, null);
             info.EntryIndex = entryIndex ?? Int(entry, "playlist_index") ?? 1;
             info.EntryCount = Math.Max(list.Count, Int(root, "playlist_count") ?? 0);
