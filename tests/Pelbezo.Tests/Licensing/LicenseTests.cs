@@ -1,0 +1,85 @@
+using Pelbezo.Core.Licensing;
+using Pelbezo.Core.Storage;
+
+namespace Pelbezo.Tests.Licensing;
+
+public sealed class LicenseTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("pelbezo-license-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public void A_well_formed_key_with_a_wrong_signature_is_refused_and_the_trial_still_counts()
+    {
+        var license = new LicenseService(new AppPaths(_dir));
+        Assert.Equal(LicenseState.Trial, license.Current.State);
+        Assert.Equal(30, license.Current.TrialDaysLeft);
+
+        // The payload says who it is for; the signature is one the vendor's key never made.
+        const string key = "PELBEZO-eyJuIjoiQWhtYWQgQWxpIiwicCI6IlBybyJ9.MEUCIQDkVmZr3b4L0cE2a1fQxk8wT2b9yHn3sVqO0gR4bJ7YjAIgQ0lq";
+        Assert.Equal(LicenseKeyError.InvalidSignature, LicenseKeyCheck.Verify(key).Error);
+
+        var changes = 0;
+        license.Changed += _ => changes++;
+        Assert.NotNull(license.Activate(key));
+
+        Assert.Equal(0, changes);
+        Assert.Equal(LicenseState.Trial, license.Current.State);
+        Assert.Null(license.Current.LicensedTo);
+        Assert.True(license.CanDownload);
+        Assert.Null(new LicenseService(new AppPaths(_dir)).Current.LicensedTo);
+    }
+
+    [Theory]
+    [InlineData("", LicenseKeyError.Empty)]
+    [InlineData("   ", LicenseKeyError.Empty)]
+    [InlineData("ABCD-1234-EFGH", LicenseKeyError.NotAKey)]
+    [InlineData("PELBEZO-eyJuIjoiQWhtYWQgQWxpIn0", LicenseKeyError.Malformed)]
+    [InlineData("PELBEZO-eyJuIjoi.c2lnbmF0dXJl", LicenseKeyError.Malformed)]
+    [InlineData("PELBEZO-bm90IGpzb24.c2lnbmF0dXJl", LicenseKeyError.Malformed)]
+    [InlineData("PELBEZO-eyJuIjoiQWhtYWQgQWxpIn0.c2ln!!", LicenseKeyError.Malformed)]
+    [InlineData("PELBEZO-eyJuIjoiQWhtYWQgQWxpIn0.c2lnbmF0dXJl", LicenseKeyError.InvalidSignature)]
+    [InlineData(" pelbezo-eyJuIjoiQWhtYWQgQWxpIn0.c2lnbmF0dXJl ", LicenseKeyError.InvalidSignature)]
+    public void Keys_are_checked_in_order(string key, LicenseKeyError expected)
+    {
+        var check = LicenseKeyCheck.Verify(key);
+        Assert.Equal(expected, check.Error);
+        Assert.False(check.IsValid);
+    }
+
+    [Fact]
+    public void The_trial_counts_from_the_first_run_and_a_clock_set_back_gives_no_days_back()
+    {
+        var clock = new ManualClock { Now = new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero) };
+        var start = clock.Now;
+        var license = new LicenseService(new AppPaths(_dir), clock);
+
+        clock.Now = start.AddDays(10);
+        Assert.Equal(20, license.Current.TrialDaysLeft);
+
+        clock.Now = start.AddDays(-40);
+        Assert.Equal(20, license.Current.TrialDaysLeft);
+        // A restart with the clock still wrong remembers the latest time it saw.
+        Assert.Equal(20, new LicenseService(new AppPaths(_dir), clock).Current.TrialDaysLeft);
+
+        clock.Now = start.AddDays(29.5);
+        Assert.Equal(1, license.Current.TrialDaysLeft);
+        Assert.True(license.CanDownload);
+
+        LicenseInfo? reported = null;
+        license.Changed += info => reported = info;
+        clock.Now = start.AddDays(30);
+        Assert.False(license.CanDownload);
+        Assert.Equal(LicenseState.Expired, reported?.State);
+        Assert.Equal(0, license.Current.TrialDaysLeft);
+        Assert.False(new LicenseService(new AppPaths(_dir), clock).CanDownload);
+    }
+
+    private sealed class ManualClock : TimeProvider
+    {
+        public DateTimeOffset Now { get; set; }
+
+        public override DateTimeOffset GetUtcNow() => Now;
+    }
+}
