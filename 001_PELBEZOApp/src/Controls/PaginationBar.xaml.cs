@@ -2,9 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using Pelbezo.Core.Grabber;
-using Pelbezo.Core.Models;
-using Pelbezo.Core.Utils;
 
 namespace Pelbezo.App.Controls;
 

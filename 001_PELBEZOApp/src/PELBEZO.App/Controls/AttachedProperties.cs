@@ -9,9 +9,6 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Pelbezo.App.Services.Integration;
-using Pelbezo.Core.Lang;
-using Pelbezo.Core.Utils;
 
 namespace Pelbezo.App.Controls;
 
@@ -367,7 +364,7 @@ public enum CaptionButtonKind { Minimize, Maximize, Restore, Close }
 public enum InfoBarSeverity { Informational, Success, Warning, Error }
 public enum InfoBarActionPlacement { Trailing, Bottom }
 
-public enum LogoVariant { Normal, Active, Glyph }
+public enum LogoVariant { Normal, Active, Glyph, Default = Normal, Lime = Active }
 
 #endregion
 

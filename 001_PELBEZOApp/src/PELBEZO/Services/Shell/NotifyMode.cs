@@ -1,3 +1,3 @@
 namespace Pelbezo.App.Services.Shell;
 
-public enum NotifyMode { Full, Silent, Suppressed }
+public enum NotifyMode { Full, Silent, Suppressed, Active = Full }
