@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Windows.Input;
-using Pelbezo.App.Infrastructure;
 using Pelbezo.App.Localization;
 using Pelbezo.Core.Settings;
 using System.Collections.ObjectModel;

@@ -7,7 +7,6 @@ using Pelbezo.App.Views;
 using Pelbezo.App.Views.Common;
 using Pelbezo.App.Views.Dialogs;
 using Pelbezo.Core;
-using Pelbezo.Core.Components;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Integration;
 using Pelbezo.Core.Licensing;

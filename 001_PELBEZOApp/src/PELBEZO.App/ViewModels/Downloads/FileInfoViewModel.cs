@@ -7,7 +7,6 @@ using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Engine;
 using Pelbezo.Core.Media;
 using Pelbezo.Core.Models;
-using Pelbezo.Core.Sniff;
 using Pelbezo.Core.Util;
 
 namespace Pelbezo.App.ViewModels.Downloads;

@@ -4,7 +4,6 @@ using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Engine;
 using Pelbezo.Core.Licensing;
 using Pelbezo.Core.Media;
-using Pelbezo.Core.Protocols;
 using Pelbezo.Core.Settings;
 using Pelbezo.App.Services;
 

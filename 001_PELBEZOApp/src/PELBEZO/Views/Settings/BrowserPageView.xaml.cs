@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using Pelbezo.App.Properties;
 using Pelbezo.App.ViewModels.Settings;
 
 namespace Pelbezo.App.Views.Settings;

@@ -1,5 +1,4 @@
 using System.Windows;
-using Pelbezo.App.Properties;
 using Pelbezo.App.ViewModels.Settings;
 
 namespace Pelbezo.App.Views.Settings;

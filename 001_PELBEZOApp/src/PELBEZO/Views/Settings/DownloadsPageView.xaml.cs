@@ -1,4 +1,3 @@
-using Pelbezo.App.Properties;
 
 namespace Pelbezo.App.Views.Settings;
 

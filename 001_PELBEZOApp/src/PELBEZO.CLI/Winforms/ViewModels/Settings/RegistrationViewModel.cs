@@ -2,7 +2,6 @@ using System;
 using System.Windows.Input;
 using Pelbezo.App.Controls;
 using Pelbezo.App.Localization;
-using Pelbezo.App.ViewModels.Dialogs;
 using Pelbezo.Core.Licensing;
 using Pelbezo.Core.Util;
 

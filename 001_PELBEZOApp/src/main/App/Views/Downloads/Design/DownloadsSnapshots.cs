@@ -1,5 +1,4 @@
 using System.Windows;
-using Pelbezo.App.Diagnostics;
 using Pelbezo.App.DesignTools;
 using Pelbezo.App.ViewModels.Downloads;
 using Pelbezo.Core.Engine;

@@ -1,8 +1,4 @@
 using Pelbezo.App.Services;
-using Pelbezo.App.Services.Capture;
-using Pelbezo.App.Services.Licensing;
-using Pelbezo.App.Services.Options;
-using Pelbezo.App.ViewModels.Shell;
 using Pelbezo.App.Views.Shell;
 using Pelbezo.App.Views.Settings;
 using Pelbezo.Core.Grabber;
