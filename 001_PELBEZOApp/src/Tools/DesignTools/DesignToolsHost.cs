@@ -62,6 +62,15 @@ public static class DesignToolsHost
     /// <summary>Builds the application, runs <paramref name="body"/> with it, and exits.</summary>
     private static int RunApp(Func<App, Task<int>> body)
     {
+        if (System.Windows.Application.Current is App running)
+        {
+            // App.xaml's generated Main already runs the App: the tool runs in a nested frame of its dispatcher.
+            var task = body(running);
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
+            return task.GetAwaiter().GetResult();
+        }
         var app = new App { DesignToolStartup = body };
         app.InitializeComponent();
         return app.Run();
