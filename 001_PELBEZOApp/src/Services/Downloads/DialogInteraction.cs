@@ -20,7 +20,7 @@ public interface IDialogInteraction
         MessageButtons buttons = MessageButtons.Ok,
         string? checkBoxText = null,
         bool checkBoxDefault = false,
-        string? primaryText = null,
+        string? confirmText = null,
         string? secondaryText = null);
 
     /// <summary>

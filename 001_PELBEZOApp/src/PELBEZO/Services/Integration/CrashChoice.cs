@@ -5,5 +5,7 @@ internal enum CrashChoice
 {
     Continue,
     Exit,
+    /// <summary>The crash handler's word for Exit: the window was closed and the app cannot go on.</summary>
+    Close = Exit,
     Restart,
 }

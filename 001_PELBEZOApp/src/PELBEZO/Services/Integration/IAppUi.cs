@@ -30,8 +30,8 @@ internal interface IAppUi
     /// <summary>Brings the main window forward.</summary>
     void ShowMainWindow();
 
-    /// <summary>Shows the registration dialog.</summary>
-    void ShowRegistration(Window owner);
+    /// <summary>Shows the registration dialog, over the main window when no owner is given.</summary>
+    void ShowRegistration(Window? owner = null);
 
     /// <summary>Shows the media picker.</summary>
     void ShowMediaPicker(MediaPickerRequest request);
@@ -65,8 +65,8 @@ internal interface IAppUi
 
     /// <summary>Shows an application message dialog and returns which button was pressed.</summary>
     MessageResult ShowMessage(Window? owner,
-        string title, string message, MessageKind kind, MessageButtons buttons,
-        string? primaryText = null, string? secondaryText = null, string? checkBoxText = null);
+        string title, string message, MessageKind kind, MessageButtons buttons = MessageButtons.Ok,
+        string? yesButton = null, string? noButton = null, string? checkBoxText = null);
 
     /// <summary>Asks whether a power action may run after its countdown.</summary>
     Task<bool> ConfirmPowerActionAsync(Pelbezo.Core.Models.CompletionAction action, string? queueName, TimeSpan countdown);
