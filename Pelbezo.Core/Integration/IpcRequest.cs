@@ -17,7 +17,7 @@ public sealed class IpcRequest
     /// <summary>The page a cookies.request asks about.</summary>
     public string? Url { get; set; }
 
-    /// <summary>Why the app asks, shown to the extension's permission logic.</summary>
+    /// <summary>Why the app asks ("api.request"), for the extension to weigh.</summary>
     public string? Reason { get; set; }
 
     internal byte[] ToUtf8() => ProtocolJson.Write(writer =>
