@@ -6,15 +6,6 @@ namespace Pelbezo.Core.Downloads;
 /// extension a server's content type implies when the name has none.</summary>
 public static class DownloadFileNames
 {
-    private static readonly char[] InvalidChars = ['<', '>', ':', '"', '/', '\\', '|', '?', '*'];
-
-    private static readonly HashSet<string> ReservedNames = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "CON", "PRN", "AUX", "NUL",
-        "COM1", "COM2", "COM3", "COM4", "COM5", "COM6", "COM7", "COM8", "COM9",
-        "LPT1", "LPT2", "LPT3", "LPT4", "LPT5", "LPT6", "LPT7", "LPT8", "LPT9",
-    };
-
     private static readonly Dictionary<string, string> ExtensionsByType = new(StringComparer.OrdinalIgnoreCase)
     {
         ["application/zip"] = "zip", ["application/x-zip-compressed"] = "zip", ["application/x-7z-compressed"] = "7z",
@@ -47,17 +38,8 @@ public static class DownloadFileNames
 
     /// <summary>Whether Windows takes <paramref name="name"/> as a file name: no folder parts, no reserved device
     /// name, no trailing dot or space.</summary>
-    public static bool IsValidFileName(string name)
-    {
-        if (string.IsNullOrWhiteSpace(name) || name.Length > 255 || name is "." or "..")
-            return false;
-        if (name.IndexOfAny(InvalidChars) >= 0 || name.Any(char.IsControl))
-            return false;
-        if (name.EndsWith('.') || name.EndsWith(' '))
-            return false;
-        string stem = name.Split('.')[0].TrimEnd();
-        return !ReservedNames.Contains(stem);
-    }
+    public static bool IsValidFileName(string name) =>
+        !string.IsNullOrWhiteSpace(name) && name.Length <= 255 && FileNameHelper.Sanitize(name, 255, "") == name;
 
     /// <summary>The extension in lower case without its dot; empty when the name has none.</summary>
     public static string GetExtension(string fileName)
