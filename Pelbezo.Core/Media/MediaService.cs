@@ -117,19 +117,52 @@ public sealed partial class MediaService : IMediaService
     public string BuildFileName(MediaRequest request) => MediaFileNames.Build(request, null);
 
     /// <summary>
-    /// Downloads a media request into <paramref name="folder"/> under <paramref name="fileName"/> (its
-    /// extension follows what yt-dlp produces) and returns the finished file. Progress reports the bytes of
-    /// all tracks together and, once they are in, the merge or conversion.
+    /// Runs a Kind Media download: yt-dlp fetches the chosen tracks into the item's folder, FFmpeg merges or
+    /// converts them, and the item follows along (bytes, speed, then Processing). On success the item names
+    /// the finished file, whose extension is what yt-dlp produced; on failure the item carries the reason.
     /// </summary>
-    internal async Task<string> DownloadAsync(MediaRequest media, string folder, string fileName, long speedLimit,
-        IProgress<MediaDownloadProgress>? progress, CancellationToken ct)
+    internal async Task RunAsync(DownloadItem item, Action<DownloadItem> changed, CancellationToken ct)
+    {
+        var media = item.Media
+            ?? throw new MediaError(MediaErrorReason.NoMedia, "The media download has no media details.", null).ToException();
+        item.Status = DownloadStatus.Connecting;
+        changed(item);
+        try
+        {
+            var reported = DateTime.MinValue;
+            var file = await DownloadAsync(media, item, p =>
+            {
+                item.Status = p.Processing ? DownloadStatus.Processing : DownloadStatus.Downloading;
+                item.ProcessingProgress = -1;
+                item.DownloadedBytes = item.LiveDownloaded = p.Downloaded;
+                if (p.Total > 0) item.TotalBytes = p.Total;
+                item.Speed = p.Speed;
+                item.EtaSeconds = p.EtaSeconds;
+                // yt-dlp prints many lines a second; the list needs a few.
+                if (p.Processing || DateTime.UtcNow - reported > TimeSpan.FromMilliseconds(250))
+                {
+                    reported = DateTime.UtcNow;
+                    changed(item);
+                }
+            }, ct).ConfigureAwait(false);
+            item.FileName = Path.GetFileName(file);
+            item.TotalBytes = item.DownloadedBytes = item.LiveDownloaded = new FileInfo(file).Length;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            var reason = MediaErrors.ReasonOf(ex);
+            item.ErrorReason = reason == MediaErrorReason.Unknown ? null : reason;
+            throw;
+        }
+    }
+
+    /// <summary>Downloads a media request where the item says and returns the finished file.</summary>
+    private async Task<string> DownloadAsync(MediaRequest media, DownloadItem item, Action<MediaDownloadProgress> progress, CancellationToken ct)
     {
         var exe = YtDlp();
-        Directory.CreateDirectory(folder);
-        var args = DownloadArgs(media, folder, fileName, speedLimit);
-        var options = new MediaExtractOptions { CookiesFile = media.CookiesFile };
-        var all = CommonArgs(options);
-        all.AddRange(args);
+        Directory.CreateDirectory(item.SaveDirectory);
+        var all = CommonArgs(new MediaExtractOptions { CookiesFile = media.CookiesFile, Referrer = item.Referrer });
+        all.AddRange(DownloadArgs(media, item.SaveDirectory, item.FileName, item.SpeedLimit));
         all.AddRange(["--", media.PageUrl]);
 
         string? output = null;
@@ -142,7 +175,7 @@ public sealed partial class MediaService : IMediaService
             }
             else if (line.StartsWith(ProcessMarker, StringComparison.Ordinal))
             {
-                progress?.Report(new MediaDownloadProgress(done + lastTotal, done + lastTotal, 0, -1, Processing: true));
+                progress(new MediaDownloadProgress(done + lastTotal, done + lastTotal, 0, -1, Processing: true));
             }
             else if (ProgressLine().Match(line) is { Success: true } m)
             {
@@ -154,7 +187,7 @@ public sealed partial class MediaService : IMediaService
                 lastTotal = total;
                 var speed = double.TryParse(m.Groups["speed"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) ? s : 0;
                 var eta = double.TryParse(m.Groups["eta"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var e) ? e : -1;
-                progress?.Report(new MediaDownloadProgress(done + downloaded, total > 0 ? done + total : -1, speed, eta, Processing: false));
+                progress(new MediaDownloadProgress(done + downloaded, total > 0 ? done + total : -1, speed, eta, Processing: false));
             }
         }, ct).ConfigureAwait(false);
 
