@@ -35,12 +35,13 @@ public static class MediaQuality
         var digits = new string((preferredQuality ?? "").Where(char.IsAsciiDigit).ToArray());
         var limit = int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out var h) && h > 0
             ? $"[height<={h.ToString(CultureInfo.InvariantCulture)}]" : "";
-        return container switch
+        string[] steps = container switch
         {
-            "mp4" => $"bestvideo{limit}[vcodec^=avc1]+bestaudio[ext=m4a]/best{limit}[ext=mp4]/bestvideo{limit}+bestaudio/best{limit}/best",
-            "webm" => $"bestvideo{limit}[ext=webm]+bestaudio[ext=webm]/bestvideo{limit}+bestaudio/best{limit}/best",
-            _ => $"bestvideo{limit}+bestaudio/best{limit}/best",
+            "mp4" => [$"bestvideo{limit}[vcodec^=avc1]+bestaudio[ext=m4a]", $"best{limit}[ext=mp4]", $"bestvideo{limit}+bestaudio", $"best{limit}", "best"],
+            "webm" => [$"bestvideo{limit}[ext=webm]+bestaudio[ext=webm]", $"bestvideo{limit}+bestaudio", $"best{limit}", "best"],
+            _ => [$"bestvideo{limit}+bestaudio", $"best{limit}", "best"],
         };
+        return string.Join('/', steps.Distinct());
     }
 
     /// <summary>
