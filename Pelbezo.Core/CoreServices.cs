@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Engine;
+using Pelbezo.Core.Media;
 using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
 using Pelbezo.Core.Util;
@@ -32,6 +33,12 @@ public sealed class CoreServices : IAsyncDisposable
 
     public IDownloadManager Downloads => _downloads;
 
+    /// <summary>Media pages through yt-dlp: formats, playlists, and the runner of Kind Media downloads.</summary>
+    public MediaService Media { get; private init; } = null!;
+
+    /// <summary>yt-dlp, FFmpeg and Deno, installed on demand into the data folder.</summary>
+    public ComponentManager Components { get; private init; } = null!;
+
     /// <summary>Reads settings.json (the first run writes the defaults) and the download list.</summary>
     public static async Task<CoreServices> CreateAsync(AppPaths paths)
     {
@@ -49,9 +56,11 @@ public sealed class CoreServices : IAsyncDisposable
         }
 
         var engine = new HttpEngine(settings);
-        var downloads = new DownloadManager(settings, engine, paths);
+        var components = new ComponentManager(paths, settings);
+        var media = new MediaService(components, settings);
+        var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
-        return new CoreServices(paths, settings, engine, downloads);
+        return new CoreServices(paths, settings, engine, downloads) { Media = media, Components = components };
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
@@ -59,5 +68,6 @@ public sealed class CoreServices : IAsyncDisposable
     {
         await _downloads.DisposeAsync().ConfigureAwait(false);
         _engine.Dispose();
+        Components.Dispose();
     }
 }

@@ -19,7 +19,7 @@ public sealed class ComponentManagerTests : IDisposable
     private static readonly byte[] NewerYtDlp = Encoding.ASCII.GetBytes("#!/bin/sh\necho 2099.01.01\n");
 
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "pelbezo-components-" + Guid.NewGuid().ToString("N"));
-    private readonly LocalFileServer _server = new();
+    private readonly RangeFileServer _server = new();
     private readonly AppPaths _paths;
     private readonly ComponentManager _manager;
     private readonly byte[] _ytDlp = File.ReadAllBytes("/usr/bin/yt-dlp");
@@ -27,7 +27,7 @@ public sealed class ComponentManagerTests : IDisposable
     public ComponentManagerTests()
     {
         _paths = new AppPaths(_dir);
-        _manager = new ComponentManager(_paths, new SettingsService(_paths), _server.BaseUri);
+        _manager = new ComponentManager(_paths, new SettingsService(_paths), new Uri(_server.BaseUrl));
     }
 
     [Fact]
@@ -79,7 +79,7 @@ public sealed class ComponentManagerTests : IDisposable
     [Fact]
     public async Task AMissingChecksumListLeavesTheComponentUninstalled()
     {
-        _server.Put(Release + "yt-dlp.exe", _ytDlp);
+        _server.Serve(Release + "yt-dlp.exe", _ytDlp);
 
         var ex = await Assert.ThrowsAsync<DownloadException>(() => _manager.EnsureAsync(ComponentKind.YtDlp, null, CancellationToken.None));
 
@@ -89,8 +89,8 @@ public sealed class ComponentManagerTests : IDisposable
 
     private void Serve(byte[] file, string sha)
     {
-        _server.Put(Release + "yt-dlp.exe", file);
-        _server.Put(Release + "SHA2-256SUMS", Encoding.ASCII.GetBytes($"{Sha([1])}  yt-dlp\n{sha}  yt-dlp.exe\n"));
+        _server.Serve(Release + "yt-dlp.exe", file);
+        _server.Serve(Release + "SHA2-256SUMS", Encoding.ASCII.GetBytes($"{Sha([1])}  yt-dlp\n{sha}  yt-dlp.exe\n"));
     }
 
     private static string Sha(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
