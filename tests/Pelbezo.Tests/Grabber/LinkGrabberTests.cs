@@ -24,7 +24,7 @@ public sealed class LinkGrabberTests
             .Map("releases/older/", """<a href="app-1.1.7z">1.1</a> <a href="../app-1.2.zip">again</a>""")
             .Map("releases/app-1.2.zip", new byte[1234])
             .Map("media/intro.mp4", new byte[5000], "video/mp4")
-            .Map("releases/app-1.1.7z", new byte[77]);
+            .Map("releases/older/app-1.1.7z", new byte[77]);
         using var http = new HttpClient();
         var reports = new List<GrabberProgress>();
 
