@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Engine;
+using Pelbezo.Core.Licensing;
 using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
 using Pelbezo.Core.Util;
@@ -16,10 +17,11 @@ public sealed class CoreServices : IAsyncDisposable
     private readonly HttpEngine _engine;
     private readonly DownloadManager _downloads;
 
-    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads)
+    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads, ILicenseService license)
     {
         Paths = paths;
         Settings = settings;
+        License = license;
         _engine = engine;
         _downloads = downloads;
     }
@@ -31,6 +33,9 @@ public sealed class CoreServices : IAsyncDisposable
     public IHttpEngine Engine => _engine;
 
     public IDownloadManager Downloads => _downloads;
+
+    /// <summary>The licence and the trial, counted from this data folder's first run.</summary>
+    public ILicenseService License { get; }
 
     /// <summary>Reads settings.json (the first run writes the defaults) and the download list.</summary>
     public static async Task<CoreServices> CreateAsync(AppPaths paths)
@@ -51,7 +56,7 @@ public sealed class CoreServices : IAsyncDisposable
         var engine = new HttpEngine(settings);
         var downloads = new DownloadManager(settings, engine, paths);
         await downloads.LoadAsync().ConfigureAwait(false);
-        return new CoreServices(paths, settings, engine, downloads);
+        return new CoreServices(paths, settings, engine, downloads, new LicenseService(paths));
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
