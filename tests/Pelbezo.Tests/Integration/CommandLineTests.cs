@@ -1,3 +1,4 @@
+using Pelbezo.App.Services.Integration;
 using Pelbezo.Core.Integration;
 
 namespace Pelbezo.Tests.Integration;
@@ -34,14 +35,17 @@ public sealed class CommandLineTests
     [InlineData("pelbezo://download?url=https%3A%2F%2Fa.example%2Ff.zip&referrer=https%3A%2F%2Fa.example%2F", "https://a.example/f.zip", "https://a.example/")]
     public void A_pelbezo_link_adds_its_download_and_always_asks(string link, string url, string? referrer)
     {
-        var line = AppCommandLine.Parse(["--protocol", link, "/n", "/q"]);
+        // As the program starts: the launch options pass a protocol launch on untouched.
+        var launch = LaunchOptions.Parse(["--protocol", link, "/n", "/q", "--register-host"], _ => null);
+        Assert.False(launch.RegisterHost);
+        var line = AppCommandLine.Parse(launch.Arguments);
 
         var download = Assert.Single(line.Downloads);
         Assert.Equal((url, referrer), (download.Url, download.Referrer));
         Assert.True(download.FromProtocol);
         Assert.True(download.RequiresConfirmation);
         Assert.False(download.QuitWhenDone);
-        Assert.Equal(2, line.Errors.Count);
+        Assert.Equal(3, line.Errors.Count);
     }
 
     [Theory]
