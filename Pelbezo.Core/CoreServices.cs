@@ -56,7 +56,7 @@ public sealed class CoreServices : IAsyncDisposable
         var engine = new HttpEngine(settings);
         var downloads = new DownloadManager(settings, engine, paths);
         await downloads.LoadAsync().ConfigureAwait(false);
-        return new CoreServices(paths, settings, engine, downloads, new LicenseService(paths));
+        return new CoreServices(paths, settings, engine, downloads, new LicenseService(paths, settings));
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>

@@ -1,3 +1,4 @@
+using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
 using Pelbezo.Core.Util;
 
@@ -5,9 +6,10 @@ namespace Pelbezo.Core.Licensing;
 
 /// <summary>
 /// The licence and the trial. The trial runs <see cref="TrialDays"/> days from the first run and is kept
-/// in the data folder with the latest time the program has seen, so setting the clock back does not give
-/// days back: the trial never counts from a time earlier than one it already saw. An activated key is
-/// stored there too and checked again on every start, so an edited file cannot pass for a licence.
+/// in the data folder (<c>trial.json</c>) with the latest time the program has seen, so setting the clock
+/// back does not give days back: the trial never counts from a time earlier than one it already saw. An
+/// activated key is kept in the settings and checked again on every start, so an edited file cannot pass
+/// for a licence.
 /// </summary>
 public sealed class LicenseService : ILicenseService
 {
@@ -18,23 +20,25 @@ public sealed class LicenseService : ILicenseService
     private static readonly TimeSpan SaveEvery = TimeSpan.FromMinutes(10);
 
     private readonly string _file;
+    private readonly SettingsService _settings;
     private readonly TimeProvider _time;
     private readonly object _gate = new();
-    private LicenseFile _state;
+    private TrialFile _state;
     private LicensePayload? _licence;
     private LicenseState? _lastState;
 
-    public LicenseService(AppPaths paths, TimeProvider? time = null)
+    public LicenseService(AppPaths paths, SettingsService settings, TimeProvider? time = null)
     {
-        _file = Path.Combine(paths.DataDir, "license.json");
+        _file = Path.Combine(paths.DataDir, "trial.json");
+        _settings = settings;
         _time = time ?? TimeProvider.System;
         var now = _time.GetUtcNow().UtcDateTime;
-        _state = JsonStore.Load<LicenseFile>(_file) ?? new LicenseFile();
+        _state = JsonStore.Load<TrialFile>(_file) ?? new TrialFile();
         var fresh = _state.FirstRunUtc is null;
         _state.FirstRunUtc ??= now;
         _state.LastSeenUtc ??= now;
 
-        if (_state.Key is { } key)
+        if (settings.Current.License.Key is { } key)
         {
             var check = LicenseKeyCheck.Verify(key);
             if (check.IsValid) _licence = check.Payload;
@@ -80,10 +84,10 @@ public sealed class LicenseService : ILicenseService
                 Log.Info("A licence key was refused: it has expired");
                 return $"The licence expired on {end:yyyy-MM-dd}.";
             }
-            _state.Key = key.Trim();
             _licence = check.Payload;
-            Save();
         }
+        _settings.Current.License.Key = key.Trim();
+        _settings.Save();
         Log.Info("Licence activated");
         Raise();
         return null;
@@ -91,12 +95,9 @@ public sealed class LicenseService : ILicenseService
 
     public void Deactivate()
     {
-        lock (_gate)
-        {
-            _state.Key = null;
-            _licence = null;
-            Save();
-        }
+        lock (_gate) _licence = null;
+        _settings.Current.License.Key = null;
+        _settings.Save();
         Log.Info("Licence removed");
         Raise();
     }
@@ -163,11 +164,10 @@ public sealed class LicenseService : ILicenseService
         }
     }
 
-    /// <summary>What <c>license.json</c> holds.</summary>
-    private sealed class LicenseFile
+    /// <summary>What <c>trial.json</c> holds.</summary>
+    private sealed class TrialFile
     {
         public DateTime? FirstRunUtc { get; set; }
         public DateTime? LastSeenUtc { get; set; }
-        public string? Key { get; set; }
     }
 }

@@ -1,4 +1,6 @@
+using Pelbezo.Core;
 using Pelbezo.Core.Licensing;
+using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
 
 namespace Pelbezo.Tests.Licensing;
@@ -9,10 +11,18 @@ public sealed class LicenseTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
+    private LicenseService Service(TimeProvider? clock = null)
+    {
+        var paths = new AppPaths(_dir);
+        var settings = new SettingsService(paths);
+        settings.Load();
+        return new LicenseService(paths, settings, clock);
+    }
+
     [Fact]
     public void A_well_formed_key_with_a_wrong_signature_is_refused_and_the_trial_still_counts()
     {
-        var license = new LicenseService(new AppPaths(_dir));
+        var license = Service();
         Assert.Equal(LicenseState.Trial, license.Current.State);
         Assert.Equal(30, license.Current.TrialDaysLeft);
 
@@ -28,7 +38,27 @@ public sealed class LicenseTests : IDisposable
         Assert.Equal(LicenseState.Trial, license.Current.State);
         Assert.Null(license.Current.LicensedTo);
         Assert.True(license.CanDownload);
-        Assert.Null(new LicenseService(new AppPaths(_dir)).Current.LicensedTo);
+
+        // Nor does the key pass when it is written into settings.json by hand.
+        var settings = new SettingsService(new AppPaths(_dir));
+        settings.Load();
+        settings.Current.License.Key = key;
+        settings.Save();
+        var restarted = Service();
+        Assert.Equal(LicenseState.Trial, restarted.Current.State);
+        Assert.Null(restarted.Current.LicensedTo);
+    }
+
+    [Fact]
+    public async Task An_ended_trial_stops_downloads()
+    {
+        File.WriteAllText(Path.Combine(_dir, "trial.json"),
+            $$"""{"firstRunUtc":"{{DateTime.UtcNow.AddDays(-31):O}}","lastSeenUtc":"{{DateTime.UtcNow.AddDays(-1):O}}"}""");
+
+        await using var core = await CoreServices.CreateAsync(new AppPaths(_dir));
+
+        Assert.Equal(LicenseState.TrialExpired, core.License.Current.State);
+        Assert.False(core.License.CanDownload);
     }
 
     [Theory]
@@ -53,7 +83,7 @@ public sealed class LicenseTests : IDisposable
     {
         var clock = new ManualClock { Now = new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero) };
         var start = clock.Now;
-        var license = new LicenseService(new AppPaths(_dir), clock);
+        var license = Service(clock);
 
         clock.Now = start.AddDays(10);
         Assert.Equal(20, license.Current.TrialDaysLeft);
@@ -61,7 +91,7 @@ public sealed class LicenseTests : IDisposable
         clock.Now = start.AddDays(-40);
         Assert.Equal(20, license.Current.TrialDaysLeft);
         // A restart with the clock still wrong remembers the latest time it saw.
-        Assert.Equal(20, new LicenseService(new AppPaths(_dir), clock).Current.TrialDaysLeft);
+        Assert.Equal(20, Service(clock).Current.TrialDaysLeft);
 
         clock.Now = start.AddDays(29.5);
         Assert.Equal(1, license.Current.TrialDaysLeft);
@@ -73,7 +103,7 @@ public sealed class LicenseTests : IDisposable
         Assert.False(license.CanDownload);
         Assert.Equal(LicenseState.Expired, reported?.State);
         Assert.Equal(0, license.Current.TrialDaysLeft);
-        Assert.False(new LicenseService(new AppPaths(_dir), clock).CanDownload);
+        Assert.False(Service(clock).CanDownload);
     }
 
     private sealed class ManualClock : TimeProvider
