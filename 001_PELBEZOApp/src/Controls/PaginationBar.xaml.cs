@@ -16,4 +16,5 @@ public enum ProgressVisualState
     Error,
     Processing,
     Completed,
+    Hidden,
 }

@@ -1,7 +1,6 @@
 namespace Pelbezo.App.Controls;
 
 using System;
-using Pelbezo.App.Platform;
 using System.Windows;
 using System.Windows.Controls;
 

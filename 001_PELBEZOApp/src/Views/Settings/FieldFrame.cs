@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using Pelbezo.App.Properties;
 
 namespace Pelbezo.App.Views.Settings;
 
