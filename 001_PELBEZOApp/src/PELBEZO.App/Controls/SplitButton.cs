@@ -24,8 +24,9 @@ public sealed class SplitButton : Button
 
     protected override void OnClick()
     {
-        // The mouse is still over the button when Click fires; a click that landed on the arrow opens the menu instead.
-        if (Mouse.LeftButton == MouseButtonState.Released && IsMouseOver && IsOverArrow(Mouse.GetPosition(this)))
+        // The mouse is still over the button when a mouse click fires; one that landed on the arrow opens the menu
+        // instead. Space and Enter are plain clicks wherever the pointer rests.
+        if (InputManager.Current.MostRecentInputDevice is MouseDevice && IsMouseOver && IsOverArrow(Mouse.GetPosition(this)))
         {
             OpenMenu();
             return;
