@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Threading;
 using Pelbezo.App.Services.Integration.Ui;
-using Pelbezo.App.Services.Startup;
 using Pelbezo.Core.Util;
 
 namespace Pelbezo.App.Services.Integration;
