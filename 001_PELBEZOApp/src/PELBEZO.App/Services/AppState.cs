@@ -15,7 +15,7 @@ public sealed class AppState
 {
     private readonly object _gate = new();
     private readonly List<Waiter> _waiters = [];
-    private ExtensionConnectionState _extensionState = ExtensionConnectionState.NotConnected;
+    private ExtensionConnectionState _extensionState;
     private string? _extensionVersion;
     private DateTime? _lastExtensionContact;
 

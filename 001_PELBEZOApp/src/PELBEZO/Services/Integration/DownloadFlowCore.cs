@@ -64,7 +64,7 @@ internal sealed partial class DownloadFlowCore
     /// Adds a single requested download. A failure is logged and, unless <paramref name="silent"/> is set,
     /// reported to the user.
     /// </summary>
-    public async Task<DownloadItem?> AddAsync(NewDownloadRequest request, Window? owner, bool silent,
+    public async Task<DownloadItem?> AddAsync(NewDownloadRequest request, Window? owner = null, bool silent = false,
         bool forceConfirmation = false, Action<DownloadItem>? beforeStart = null, bool showProgressWindow = true)
     {
         ArgumentNullException.ThrowIfNull(request);
@@ -520,6 +520,36 @@ internal sealed partial class DownloadFlowCore
             SubtitleLanguages = settings.Media.EmbedSubtitles ? settings.Media.SubtitleLanguages.ToList() : new()
         };
         return request;
+    }
+
+    /// <summary>
+    /// An address already in the list is offered instead of being added twice: a finished download is
+    /// shown, an unfinished one resumed; "Download again" adds a second copy, and closing adds nothing.
+    /// </summary>
+    private ListedAddress ResolveListedAddress(NewDownloadRequest request, Window? owner, out DownloadItem? existing,
+        Action<DownloadItem>? beforeStart, bool showProgressWindow)
+    {
+        existing = _downloads.Items.FirstOrDefault(i => string.Equals(i.Url, request.Url, StringComparison.Ordinal));
+        if (existing is null) return ListedAddress.NotListed;
+        bool completed = existing.Status == DownloadStatus.Completed;
+        var answer = _ui.ShowMessage(owner,
+            Loc.Get("S.Flow.Listed.Title"),
+            Loc.Format("S.Flow.Listed.Message", BidiText.Embed(KeepTogether(existing.FileName))),
+            MessageKind.Question, MessageButtons.YesNoCancel,
+            yesButton: Loc.Get(completed ? "S.Flow.Listed.Show" : "S.Flow.Listed.Resume"),
+            noButton: Loc.Get("S.Flow.Listed.DownloadAgain"));
+        if (answer.Choice == MessageChoice.No) return ListedAddress.DownloadAgain;
+        if (answer.Choice != MessageChoice.Yes) return ListedAddress.Cancel;
+        if (completed)
+        {
+            _ui.ShowComplete(existing.Id);
+            return ListedAddress.UseListed;
+        }
+        beforeStart?.Invoke(existing);
+        _downloads.Start(existing.Id);
+        if (showProgressWindow && _settings.Current.General.ShowProgressWindow)
+            _ui.ShowProgress(existing.Id);
+        return ListedAddress.UseListed;
     }
 
     internal enum ListedAddress
