@@ -1,0 +1,29 @@
+using Pelbezo.App.Services.Integration;
+
+namespace Pelbezo.Tests.Support;
+
+/// <summary>
+/// The app's UI-thread hand-off for tests that have no dispatcher: invoked work runs at once, posted work runs on
+/// the thread pool and is kept in <see cref="Posted"/> so a test can wait for it.
+/// </summary>
+internal sealed class InlineUiDispatcher : IUiDispatcher
+{
+    public List<Task> Posted { get; } = [];
+
+    public bool CheckAccess() => true;
+
+    public Task InvokeAsync(Func<Task> work) => work();
+
+    public Task<T> InvokeAsync<T>(Func<T> work) => Task.FromResult(work());
+
+    public void Post(Func<Task> work, string what)
+    {
+        lock (Posted) Posted.Add(Task.Run(work));
+    }
+
+    /// <summary>Waits for everything posted so far.</summary>
+    public Task DrainAsync()
+    {
+        lock (Posted) return Task.WhenAll(Posted.ToArray());
+    }
+}
