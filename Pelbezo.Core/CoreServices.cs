@@ -15,13 +15,16 @@ public sealed class CoreServices : IAsyncDisposable
 {
     private readonly HttpEngine _engine;
     private readonly DownloadManager _downloads;
+    private readonly QueueManager _queues;
 
-    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads)
+    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads,
+        QueueManager queues)
     {
         Paths = paths;
         Settings = settings;
         _engine = engine;
         _downloads = downloads;
+        _queues = queues;
     }
 
     public AppPaths Paths { get; }
@@ -32,8 +35,12 @@ public sealed class CoreServices : IAsyncDisposable
 
     public IDownloadManager Downloads => _downloads;
 
-    /// <summary>Reads settings.json (the first run writes the defaults) and the download list.</summary>
-    public static async Task<CoreServices> CreateAsync(AppPaths paths)
+    public IQueueManager Queues => _queues;
+
+    /// <summary>Reads settings.json (the first run writes the defaults) and the download list, then lets the queues
+    /// that were running go on.</summary>
+    /// <param name="clock">The queue schedules' clock; tests pass one they move by hand.</param>
+    public static async Task<CoreServices> CreateAsync(AppPaths paths, TimeProvider? clock = null)
     {
         ArgumentNullException.ThrowIfNull(paths);
         var settings = new SettingsService(paths);
@@ -51,12 +58,16 @@ public sealed class CoreServices : IAsyncDisposable
         var engine = new HttpEngine(settings);
         var downloads = new DownloadManager(settings, engine, paths);
         await downloads.LoadAsync().ConfigureAwait(false);
-        return new CoreServices(paths, settings, engine, downloads);
+        var queues = new QueueManager(downloads, settings, clock);
+        return new CoreServices(paths, settings, engine, downloads, queues);
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
     public async ValueTask DisposeAsync()
     {
+        // First, so the downloads pausing for the exit neither start the next file of a queue nor complete it
+        // (its action could be a shutdown); the queues stay marked running and go on next time.
+        _queues.Dispose();
         await _downloads.DisposeAsync().ConfigureAwait(false);
         _engine.Dispose();
     }

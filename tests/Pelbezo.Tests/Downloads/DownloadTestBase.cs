@@ -13,13 +13,16 @@ public abstract class DownloadTestBase : IAsyncLifetime
     protected RangeFileServer Server { get; } = new();
     protected CoreServices Core { get; private set; } = null!;
 
+    /// <summary>The queue schedules' clock; null is the real one.</summary>
+    protected virtual TimeProvider? Clock => null;
+
     public async Task InitializeAsync() => Core = await NewCoreAsync();
 
     /// <summary>CoreServices on the test's data folder, as a new user gets it, with downloads saved inside it and
     /// short retry waits.</summary>
     protected async Task<CoreServices> NewCoreAsync()
     {
-        var core = await CoreServices.CreateAsync(new AppPaths(DataDir));
+        var core = await CoreServices.CreateAsync(new AppPaths(DataDir), Clock);
         core.Settings.Current.Save.DefaultFolder = SaveDir;
         core.Settings.Current.Categories = Category.CreateDefaults(SaveDir);
         core.Settings.Current.Connection.RetryDelaySeconds = 1;

@@ -1,37 +1,26 @@
 using Microsoft.Extensions.Time.Testing;
-using Pelbezo.Core;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Models;
-using Pelbezo.Core.Storage;
+using Pelbezo.Tests.Downloads;
+using Pelbezo.Tests.Support;
 
 namespace Pelbezo.Tests.Queues;
 
 /// <summary>The queues as the app runs them: CoreServices on a fresh data folder, files from a server on
 /// 127.0.0.1, and a clock the test moves so a schedule fires without waiting.</summary>
-public sealed class QueueManagerTests : IAsyncLifetime
+public sealed class QueueManagerTests : DownloadTestBase
 {
-    private static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
+    private readonly FakeTimeProvider _clock = NewClock();
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("pelbezo-queues-").FullName;
-    private readonly FakeTimeProvider _clock = new(new DateTimeOffset(2026, 3, 10, 8, 0, 0, TimeSpan.Zero));
-    private readonly QueueTestServer _server = new();
-    private CoreServices _core = null!;
+    protected override TimeProvider? Clock => _clock;
 
-    private IQueueManager Queues => _core.Queues;
+    private IQueueManager Queues => Core.Queues;
 
-    public async Task InitializeAsync()
+    private static FakeTimeProvider NewClock()
     {
-        _clock.SetLocalTimeZone(QueueScheduleTests.Europe);
-        _core = await CoreServices.CreateAsync(new AppPaths(_dir), _clock);
-        // One try of the engine is one failure the queue sees.
-        _core.Settings.Current.Connection.RetryCount = 0;
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _core.DisposeAsync();
-        _server.Dispose();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
+        var clock = new FakeTimeProvider(new DateTimeOffset(2026, 3, 10, 8, 0, 0, TimeSpan.Zero));
+        clock.SetLocalTimeZone(QueueScheduleTests.Europe);
+        return clock;
     }
 
     private QueueDefinition NewQueue(int maxConcurrent = 1, int retryFailed = 0,
@@ -46,17 +35,16 @@ public sealed class QueueManagerTests : IAsyncLifetime
         return Queues.Queues.Single(q => q.Id == queue.Id);
     }
 
-    private DownloadItem AddTo(QueueDefinition queue, string path) => _core.Downloads.Add(new NewDownloadRequest
+    /// <summary>A file of 64 KiB that takes about a quarter of a second, so two at once would overlap.</summary>
+    private DownloadItem AddTo(QueueDefinition queue, string path, bool serve = true, int bytesPerSecond = 256 * 1024)
     {
-        Url = _server.Url(path),
-        FileName = path.TrimStart('/') + ".bin",
-        SaveDirectory = _dir,
-        QueueId = queue.Id,
-    }, start: false);
+        if (serve) Server.Serve(path, RangeFileServer.RandomBytes(64 * 1024, path.Length), ranges: false, bytesPerSecond);
+        return Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url(path), QueueId = queue.Id }, start: false);
+    }
 
-    private async Task UntilAsync(Func<bool> condition)
+    private static async Task UntilAsync(Func<bool> condition)
     {
-        var deadline = DateTime.UtcNow + Patience;
+        var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "timed out");
@@ -68,7 +56,7 @@ public sealed class QueueManagerTests : IAsyncLifetime
     public async Task Three_files_download_one_after_another_and_the_queue_completes_once_with_its_action()
     {
         var queue = NewQueue(maxConcurrent: 1, onComplete: CompletionAction.Shutdown);
-        var items = new[] { "/a", "/b", "/c" }.Select(p => AddTo(queue, p)).ToList();
+        var items = new[] { "a.bin", "bb.bin", "ccc.bin" }.Select(p => AddTo(queue, p)).ToList();
         var completions = new List<CompletionAction>();
         Queues.QueueCompleted += (q, action) => { if (q.Id == queue.Id) lock (completions) completions.Add(action); };
 
@@ -76,41 +64,48 @@ public sealed class QueueManagerTests : IAsyncLifetime
 
         Assert.True(Queues.IsRunning(queue.Id));
         await UntilAsync(() => { lock (completions) return completions.Count > 0; });
-        await Task.Delay(200);   // a second completion would arrive here
+        await Task.Delay(300);   // a second completion would arrive here
         Assert.Equal([CompletionAction.Shutdown], completions);
         Assert.False(Queues.IsRunning(queue.Id));
-        Assert.All(items, i => Assert.Equal(DownloadStatus.Completed, _core.Downloads.Find(i.Id)!.Status));
-        Assert.All(items, i => Assert.Equal(QueueTestServer.Body("/" + i.FileName[..1]), File.ReadAllBytes(i.FullPath)));
-        Assert.Equal(["/a", "/b", "/c"], _server.FirstRequests);
-        Assert.Equal(1, _server.MostFilesAtOnce);
+        var done = items.Select(i => Core.Downloads.Find(i.Id)!).ToList();
+        Assert.All(done, i => Assert.Equal(DownloadStatus.Completed, i.Status));
+        Assert.All(done, i => Assert.Equal(RangeFileServer.RandomBytes(64 * 1024, i.FileName.Length), File.ReadAllBytes(i.FullPath)));
+        // In the queue's order, each started only once the one before it had finished.
+        for (var i = 1; i < done.Count; i++)
+            Assert.True(done[i].LastTryAt >= done[i - 1].CompletedAt, $"file {i + 1} started before file {i} finished");
     }
 
     [Fact]
     public async Task Stopping_the_queue_pauses_its_running_file()
     {
         var queue = NewQueue();
-        var item = AddTo(queue, "/slow");
+        var item = AddTo(queue, "slow.bin", bytesPerSecond: 16 * 1024);
         var stopped = 0;
         var completed = 0;
         Queues.QueueStopped += q => { if (q.Id == queue.Id) Interlocked.Increment(ref stopped); };
         Queues.QueueCompleted += (q, _) => { if (q.Id == queue.Id) Interlocked.Increment(ref completed); };
         Queues.StartQueue(queue.Id);
-        await UntilAsync(() => _core.Downloads.Find(item.Id)!.Status == DownloadStatus.Downloading);
+        await WaitForAsync(Core, item.Id, i => i.Status == DownloadStatus.Downloading);
 
         Queues.StopQueue(queue.Id);
 
         Assert.False(Queues.IsRunning(queue.Id));
-        await UntilAsync(() => _core.Downloads.Find(item.Id)!.Status == DownloadStatus.Paused);
+        await WaitForAsync(Core, item.Id, i => i.Status == DownloadStatus.Paused);
+        await Task.Delay(200);
         Assert.Equal(1, stopped);
         Assert.Equal(0, completed);
     }
 
     [Fact]
-    public async Task A_start_time_a_minute_ahead_starts_the_queue_by_itself_once()
+    public void A_start_time_a_minute_ahead_starts_the_queue_by_itself_once()
     {
         var wall = TimeZoneInfo.ConvertTime(_clock.GetUtcNow(), QueueScheduleTests.Europe);
-        var queue = NewQueue(schedule: new ScheduleDefinition { StartEnabled = true, StartTime = wall.TimeOfDay + TimeSpan.FromMinutes(1) });
-        AddTo(queue, "/slow");
+        var queue = NewQueue(schedule: new ScheduleDefinition
+        {
+            StartEnabled = true,
+            StartTime = wall.TimeOfDay + TimeSpan.FromMinutes(1),
+        });
+        AddTo(queue, "slow.bin", bytesPerSecond: 16 * 1024);
         var started = 0;
         Queues.QueueStarted += q => { if (q.Id == queue.Id) Interlocked.Increment(ref started); };
 
@@ -122,8 +117,6 @@ public sealed class QueueManagerTests : IAsyncLifetime
         Assert.Equal(1, started);
         // A schedule for once has had its turn.
         Assert.False(Queues.Queues.Single(q => q.Id == queue.Id).Schedule!.StartEnabled);
-        Queues.StopQueue(queue.Id);
-        await Task.CompletedTask;
     }
 
     [Theory]
@@ -132,19 +125,20 @@ public sealed class QueueManagerTests : IAsyncLifetime
     public async Task A_failed_file_is_tried_RetryFailed_more_times_before_the_queue_moves_on(int retryFailed)
     {
         var queue = NewQueue(retryFailed: retryFailed);
-        var failing = AddTo(queue, "/missing");
-        var next = AddTo(queue, "/a");
+        var failing = AddTo(queue, "missing.bin", serve: false);
+        var next = AddTo(queue, "a.bin");
         var failures = 0;
         var completed = 0;
-        _core.Downloads.ItemFailed += i => { if (i.Id == failing.Id) Interlocked.Increment(ref failures); };
+        Core.Downloads.ItemFailed += i => { if (i.Id == failing.Id) Interlocked.Increment(ref failures); };
         Queues.QueueCompleted += (q, _) => { if (q.Id == queue.Id) Interlocked.Increment(ref completed); };
 
         Queues.StartQueue(queue.Id);
 
         await UntilAsync(() => Volatile.Read(ref completed) > 0);
+        await Task.Delay(200);
         Assert.Equal(retryFailed + 1, failures);
-        Assert.Equal(DownloadStatus.Failed, _core.Downloads.Find(failing.Id)!.Status);
-        Assert.Equal(DownloadStatus.Completed, _core.Downloads.Find(next.Id)!.Status);
+        Assert.Equal(DownloadStatus.Failed, Core.Downloads.Find(failing.Id)!.Status);
+        Assert.Equal(DownloadStatus.Completed, Core.Downloads.Find(next.Id)!.Status);
     }
 
     [Fact]
@@ -157,10 +151,11 @@ public sealed class QueueManagerTests : IAsyncLifetime
         Queues.StartQueue(queue.Id);
         Assert.False(Queues.IsRunning(queue.Id));
 
-        var item = AddTo(queue, "/a");
+        var item = AddTo(queue, "a.bin");
         Queues.StartQueue(queue.Id);
         await UntilAsync(() => !Queues.IsRunning(queue.Id));
-        Assert.Equal(DownloadStatus.Completed, _core.Downloads.Find(item.Id)!.Status);
+        var firstDone = Core.Downloads.Find(item.Id)!.CompletedAt;
+        Assert.NotNull(firstDone);
 
         // Only a complete file: nothing for a regular queue, but a periodic one fetches it again.
         Queues.StartQueue(queue.Id);
@@ -170,7 +165,7 @@ public sealed class QueueManagerTests : IAsyncLifetime
         Queues.UpdateQueue(queue);
         Queues.StartQueue(queue.Id);
         Assert.True(Queues.IsRunning(queue.Id));
-        await UntilAsync(() => _server.Served("/a") >= 2 && _core.Downloads.Find(item.Id)!.Status == DownloadStatus.Completed);
+        await WaitForAsync(Core, item.Id, i => i.Status == DownloadStatus.Completed && i.CompletedAt > firstDone);
         Assert.True(Queues.IsRunning(queue.Id));
     }
 }
