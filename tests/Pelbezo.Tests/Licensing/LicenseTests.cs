@@ -1,6 +1,5 @@
 using Pelbezo.Core;
 using Pelbezo.Core.Licensing;
-using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
 
 namespace Pelbezo.Tests.Licensing;
@@ -11,13 +10,7 @@ public sealed class LicenseTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private LicenseService Service(TimeProvider? clock = null)
-    {
-        var paths = new AppPaths(_dir);
-        var settings = new SettingsService(paths);
-        settings.Load();
-        return new LicenseService(paths, settings, clock);
-    }
+    private LicenseService Service(TimeProvider? clock = null) => new(new AppPaths(_dir), clock);
 
     [Fact]
     public void A_well_formed_key_with_a_wrong_signature_is_refused_and_the_trial_still_counts()
@@ -39,11 +32,9 @@ public sealed class LicenseTests : IDisposable
         Assert.Null(license.Current.LicensedTo);
         Assert.True(license.CanDownload);
 
-        // Nor does the key pass when it is written into settings.json by hand.
-        var settings = new SettingsService(new AppPaths(_dir));
-        settings.Load();
-        settings.Current.License.Key = key;
-        settings.Save();
+        // Nor does the key pass when it is written into license.json by hand.
+        var file = Path.Combine(_dir, "license.json");
+        File.WriteAllText(file, File.ReadAllText(file).Replace("\"firstRunUtc\"", $"\"key\": \"{key}\", \"firstRunUtc\""));
         var restarted = Service();
         Assert.Equal(LicenseState.Trial, restarted.Current.State);
         Assert.Null(restarted.Current.LicensedTo);
@@ -52,7 +43,7 @@ public sealed class LicenseTests : IDisposable
     [Fact]
     public async Task An_ended_trial_stops_downloads()
     {
-        File.WriteAllText(Path.Combine(_dir, "trial.json"),
+        File.WriteAllText(Path.Combine(_dir, "license.json"),
             $$"""{"firstRunUtc":"{{DateTime.UtcNow.AddDays(-31):O}}","lastSeenUtc":"{{DateTime.UtcNow.AddDays(-1):O}}"}""");
 
         await using var core = await CoreServices.CreateAsync(new AppPaths(_dir));
