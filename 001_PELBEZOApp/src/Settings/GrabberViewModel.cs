@@ -307,6 +307,74 @@ public sealed partial class GrabberViewModel : ViewModelBase, IDisposable
 
     #region Scan
 
+    /// <summary>
+    /// Reads the page (and, with Follow links, the pages it links to on the same site) through the backend. A
+    /// second scan of the same list merges into it, so the rows already checked and sized stay as they are.
+    /// </summary>
+    private async Task ScanAsync()
+    {
+        if (!Uri.TryCreate(_pageUrl.Trim(), UriKind.Absolute, out var page) || page.Scheme is not ("http" or "https"))
+        {
+            AddressError = Loc.Get("S.Grabber.InvalidAddress");
+            FocusAddressRequested?.Invoke();
+            return;
+        }
+
+        using var cts = new CancellationTokenSource();
+        _scanCts = cts;
+        DismissMessage();
+        foreach (var row in Rows.Where(r => r.Size is null))
+            row.ProbeRequested = false;
+        ResetProbes();
+        _startPage = page;
+        ScanProgress = -1;
+        IsScanning = true;
+        var progress = new Progress<GrabberProgress>(p =>
+        {
+            ScanProgress = p.PagesTotal > 0 ? Math.Clamp((double)p.PagesDone / p.PagesTotal, 0, 1) : -1;
+            SetScanStatus(() => p.CurrentUrl);
+        });
+        try
+        {
+            var options = new GrabberOptions { Depth = _followLinks ? 1 : 0, SameSiteOnly = _sameSiteOnly };
+            var result = await _backend.ScanAsync(page, options, progress, cts.Token).ConfigureAwait(true);
+            _hasScanned = true;
+            _lastScanFailed = false;
+            if (Rows.Count > 0) MergeResults(result.Links);
+            else ShowResults(result.Links);
+            foreach (var error in result.Errors)
+                Log.Warn("Link grabber: " + error);
+        }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested)
+        {
+            Log.Info("Link grabber scan stopped");
+        }
+        catch (Exception ex) when (ex is GrabberException or HttpRequestException or OperationCanceledException)
+        {
+            Log.Warn("Link grabber scan failed", ex);
+            _lastScanFailed = true;
+            ShowMessage(InfoBarSeverity.Error, () => DescribeScanError(ex), null);
+        }
+        finally
+        {
+            _scanCts = null;
+            SetScanStatus(null);
+            ScanProgress = -1;
+            IsScanning = false;
+        }
+    }
+
+    /// <summary>Queues a size probe for a file row the user can see; pages and rows already asked about are left alone.</summary>
+    private void RequestSize(GrabbedRow row)
+    {
+        if (row.ProbeRequested || row.Size is not null || row.Kind == GrabbedLinkKind.Page)
+            return;
+        row.ProbeRequested = true;
+        var cts = CancellationTokenSource.CreateLinkedTokenSource(_probeCts.Token);
+        _queuedProbes[row] = cts;
+        _ = ProbeAsync(row, cts);
+    }
+
     /// <summary>کد HTTP و خطای شبکه را به پیام خوانا تبدیل می‌کند تا کاربر
     /// بداند مشکل در دسترسی به سایت است نه در نشانی داده‌شده.</summary>
     internal static string DescribeScanError(Exception ex)
