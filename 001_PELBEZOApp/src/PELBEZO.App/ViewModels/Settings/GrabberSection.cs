@@ -1,7 +1,5 @@
 using Pelbezo.App.Localization;
 using Pelbezo.App.Services;
-using Pelbezo.App.Services.Interop;
-using Pelbezo.Core.Fetch;
 using Pelbezo.Core.Grabber;
 using Pelbezo.Core.Util;
 
