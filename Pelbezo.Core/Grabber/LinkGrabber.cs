@@ -234,8 +234,8 @@ public static partial class LinkGrabber
     private static Dictionary<string, GrabbedLinkKind> Table(params (GrabbedLinkKind Kind, string[] Extensions)[] rows) =>
         rows.SelectMany(r => r.Extensions.Select(e => (e, r.Kind))).ToDictionary(p => p.e, p => p.Kind, StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>An anchor with its text, or a media/frame tag with its source.</summary>
-    [GeneratedRegex("""<a\b[^>]*?\bhref\s*=\s*(?:"(?<v>[^"]*)"|'(?<v>[^']*)'|(?<v>[^\s>]+))[^>]*>(?<text>.*?)</a\s*>|<(?:area|img|video|audio|source|embed|track|iframe)\b[^>]*?\b(?:src|href)\s*=\s*(?:"(?<v>[^"]*)"|'(?<v>[^']*)'|(?<v>[^\s>]+))[^>]*>""",
+    /// <summary>An anchor with its text, or (an anchor left open,) a media or frame tag with its source.</summary>
+    [GeneratedRegex("""<a\b[^>]*?\bhref\s*=\s*(?:"(?<v>[^"]*)"|'(?<v>[^']*)'|(?<v>[^\s>]+))[^>]*>(?<text>(?:(?!<a\b).)*?)</a\s*>|<(?:a|area|img|video|audio|source|embed|track|iframe)\b[^>]*?\b(?:src|href)\s*=\s*(?:"(?<v>[^"]*)"|'(?<v>[^']*)'|(?<v>[^\s>]+))[^>]*>""",
         RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant)]
     private static partial Regex LinkRegex();
 

@@ -15,7 +15,7 @@ public sealed class LinkGrabberTests
             .Map("releases/", """
                 <html><head><title>Releases &amp; notes</title></head><body>
                 <a href="app-1.2.zip">The <b>app</b></a> <a href='/media/intro.mp4#t=3'>Intro</a>
-                <a href="guide.pdf">Guide</a> <a href="setup.exe">Setup</a> <a href="live.m3u8">Live</a>
+                <a href="guide.pdf">Guide <a href="setup.exe">Setup</a> <a href="live.m3u8">Live</a>
                 <img src="shot.png" alt="Screenshot"> <a href="older/">Older</a> <a href="#top">Top</a>
                 <a href="mailto:a@example.org">Mail</a> <a href="https://elsewhere.example/other/">Other site</a>
                 <a href="app-1.2.zip">Duplicate</a>
@@ -41,7 +41,7 @@ public sealed class LinkGrabberTests
         Assert.Equal(server.BaseUrl + "media/intro.mp4", byName["intro.mp4"].Url);
         Assert.Equal(5000, byName["intro.mp4"].Size);
         Assert.Equal("video/mp4", byName["intro.mp4"].ContentType);
-        Assert.Equal(GrabbedLinkKind.Document, byName["guide.pdf"].Kind);
+        Assert.Equal(GrabbedLinkKind.Document, byName["guide.pdf"].Kind); // its anchor is never closed
         Assert.Equal(GrabbedLinkKind.Program, byName["setup.exe"].Kind);
         Assert.Equal(GrabbedLinkKind.M3u8, byName["live.m3u8"].Kind);
         Assert.Equal(GrabbedLinkKind.Image, byName["shot.png"].Kind);
