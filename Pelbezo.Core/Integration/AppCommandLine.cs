@@ -101,7 +101,8 @@ public sealed class AppCommandLine
             if (IsIdmSwitch(arg, 'n')) { (group ??= new Group()).NoConfirm = true; continue; }
             if (IsIdmSwitch(arg, 'q')) { (group ??= new Group()).Quit = true; continue; }
             if (IsIdmSwitch(arg, 'h')) { (group ??= new Group()).HangUp = true; continue; }
-            if (IsIdmSwitch(arg, 'a')) continue; // "add without starting": every command-line download is added that way first.
+            // /a ("add to the queue without starting") is accepted from scripts written for other download managers; the add dialog decides.
+            if (IsIdmSwitch(arg, 'a')) continue;
 
             if (arg[0] == '-' || arg[0] == '/' && arg.IndexOfAny(['/', '\\'], 1) < 0)
             {
