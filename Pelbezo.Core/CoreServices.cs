@@ -73,7 +73,7 @@ public sealed class CoreServices : IAsyncDisposable
         var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
         var queues = new QueueManager(downloads, settings, clock);
-        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths, settings))
+        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths))
             { Media = media, Components = components };
     }
 
