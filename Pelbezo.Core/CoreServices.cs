@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Engine;
+using Pelbezo.Core.Licensing;
 using Pelbezo.Core.Media;
 using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
@@ -17,10 +18,11 @@ public sealed class CoreServices : IAsyncDisposable
     private readonly HttpEngine _engine;
     private readonly DownloadManager _downloads;
 
-    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads)
+    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads, ILicenseService license)
     {
         Paths = paths;
         Settings = settings;
+        License = license;
         _engine = engine;
         _downloads = downloads;
     }
@@ -38,6 +40,9 @@ public sealed class CoreServices : IAsyncDisposable
 
     /// <summary>yt-dlp, FFmpeg and Deno, installed on demand into the data folder.</summary>
     public ComponentManager Components { get; private init; } = null!;
+
+    /// <summary>The licence and the trial, counted from this data folder's first run.</summary>
+    public ILicenseService License { get; }
 
     /// <summary>Reads settings.json (the first run writes the defaults) and the download list.</summary>
     public static async Task<CoreServices> CreateAsync(AppPaths paths)
@@ -60,7 +65,7 @@ public sealed class CoreServices : IAsyncDisposable
         var media = new MediaService(components, settings);
         var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
-        return new CoreServices(paths, settings, engine, downloads) { Media = media, Components = components };
+        return new CoreServices(paths, settings, engine, downloads, new LicenseService(paths)) { Media = media, Components = components };
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
