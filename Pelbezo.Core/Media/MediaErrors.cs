@@ -53,7 +53,7 @@ public static partial class MediaErrors
         (MediaErrorReason.ProtectedDrm, ["drm protected", "drm-protected", "uses drm", "is drm"]),
         (MediaErrorReason.GeoBlocked, ["in your country", "geo restrict", "geo-restrict", "not available from your location", "from your location"]),
         (MediaErrorReason.LiveStream, ["premieres in", "live event will begin", "this live event", "is not live yet", "is upcoming", "live stream recording is not available"]),
-        (MediaErrorReason.NeedsSignIn, ["authentication is required", "sign in", "log in", "login required", "--cookies", "requires login", "need to log in"]),
+        (MediaErrorReason.NeedsSignIn, ["authentication is required", "sign in", "log in", "login required", "--cookies", "requires login", "need to log in", "http error 401"]),
         (MediaErrorReason.Unsupported, ["unsupported url"]),
         (MediaErrorReason.NoMedia, ["no video could be found", "no media found", "no video formats found", "no video in", "there's no video"]),
         (MediaErrorReason.NoFormats, ["requested format is not available", "no formats found"]),

@@ -2,7 +2,9 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Pelbezo.App.Services.Integration;
 using Pelbezo.Core.Engine;
+using Pelbezo.Core.Integration;
 using Pelbezo.Core.Media;
 using Pelbezo.Core.Models;
 using Pelbezo.Core.Storage;
@@ -14,9 +16,12 @@ namespace Pelbezo.Tests.Media;
 /// Media pages through CoreServices with the real yt-dlp (linked into the components folder as the catalog
 /// names it) against a two-second clip made with ffmpeg and a page on 127.0.0.1 that describes it.
 /// </summary>
-public sealed class MediaDownloadTests : DownloadTestBase
+public sealed class MediaDownloadTests : DownloadTestBase, IDisposable
 {
     private readonly byte[] _clip;
+
+    private readonly HttpListener _members = new();
+    private string _page = "";
 
     public MediaDownloadTests()
     {
@@ -30,11 +35,12 @@ public sealed class MediaDownloadTests : DownloadTestBase
         }
         _clip = File.ReadAllBytes(clip);
         Server.Serve("clip.mp4", _clip);
-        Server.Serve("watch.html", Encoding.UTF8.GetBytes($$"""
+        _page = $$"""
             <html><head><title>Clip page</title><script type="application/ld+json">
             {"@context":"https://schema.org","@type":"VideoObject","name":"Test clip","duration":"PT2S","contentUrl":"{{Server.Url("clip.mp4")}}"}
             </script></head><body></body></html>
-            """));
+            """;
+        Server.Serve("watch.html", Encoding.UTF8.GetBytes(_page));
         var folder = Path.Combine(new AppPaths(DataDir).ComponentsDir, ComponentCatalog.Folder(ComponentKind.YtDlp));
         Directory.CreateDirectory(folder);
         File.CreateSymbolicLink(Path.Combine(folder, ComponentCatalog.Executable(ComponentKind.YtDlp)), "/usr/bin/yt-dlp");
@@ -69,6 +75,60 @@ public sealed class MediaDownloadTests : DownloadTestBase
     }
 
     [Fact]
+    public async Task ADownloadThatNeedsASignInIsRetriedOnceWithTheBrowserCookies()
+    {
+        var page = StartMembersPage();
+        // The retry answers the failure event, as the notification router calls it.
+        var failure = new TaskCompletionSource<DownloadItem>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Core.Downloads.ItemFailed += i => failure.TrySetResult(i);
+        var item = Core.Downloads.Add(new NewDownloadRequest { Url = page, Kind = DownloadKind.Media, Media = new MediaRequest { PageUrl = page, Title = "Members clip" } }, start: true);
+        var failed = await failure.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Equal((DownloadStatus.Failed, MediaErrorReason.NeedsSignIn), (failed.Status, failed.ErrorReason));
+
+        var asked = new List<string>();
+        var retry = new MediaSignInRetry(Core.Downloads, Core.Settings, Core.Paths, () => (url, _) =>
+        {
+            asked.Add(url);
+            return Task.FromResult<IReadOnlyList<NetscapeCookie>>([new NetscapeCookie { Domain = "127.0.0.1", Name = "session", Value = "ok" }]);
+        });
+
+        Assert.True(await retry.TryAsync(failed));
+        var done = await WaitForEndAsync(Core, item.Id, 60);
+
+        Assert.Equal([page], asked);
+        Assert.Equal(DownloadStatus.Completed, done.Status);
+        Assert.Equal(_clip, File.ReadAllBytes(done.FullPath));
+        Assert.False(await retry.TryAsync(done));
+    }
+
+    /// <summary>A page on 127.0.0.1 that answers 401 unless the request carries the session cookie.</summary>
+    private string StartMembersPage()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var prefix = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        _members.Prefixes.Add(prefix);
+        _members.Start();
+        var body = Encoding.UTF8.GetBytes(_page);
+        _ = Task.Run(async () =>
+        {
+            while (_members.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _members.GetContextAsync(); }
+                catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
+                var signedIn = context.Request.Headers["Cookie"]?.Contains("session=ok", StringComparison.Ordinal) == true;
+                context.Response.StatusCode = signedIn ? 200 : 401;
+                context.Response.ContentType = "text/html";
+                if (signedIn) context.Response.OutputStream.Write(body);
+                context.Response.Close();
+            }
+        });
+        return prefix + "members.html";
+    }
+
+    [Fact]
     public async Task AnUnreachablePageEndsWithTheNetworkReason()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -84,4 +144,6 @@ public sealed class MediaDownloadTests : DownloadTestBase
 
         Assert.Equal((DownloadStatus.Failed, MediaErrorReason.Network, DownloadErrorKind.Network), (failed.Status, failed.ErrorReason, failed.ErrorKind));
     }
+
+    public void Dispose() => _members.Close();
 }

@@ -27,6 +27,7 @@ public sealed class MediaRulesTests
     [InlineData("ERROR: [youtube] _cMxraX_5RE: Unable to download webpage: <urlopen error [Errno 11001] getaddrinfo failed>", MediaErrorReason.Network)]
     [InlineData("ERROR: [generic] None: Unable to download webpage: <urlopen error [Errno 111] Connection refused>", MediaErrorReason.Network)]
     [InlineData("ERROR: [vimeo] 56015672: HTTP Error 403: Forbidden", MediaErrorReason.Forbidden)]
+    [InlineData("ERROR: [generic] None: Unable to download webpage: HTTP Error 401: Unauthorized (caused by <HTTPError 401>)", MediaErrorReason.NeedsSignIn)]
     [InlineData("ERROR: [youtube] _cMxraX_5RE: Failed to extract any player response; please report this issue on https://github.com/yt-dlp/yt-dlp/issues", MediaErrorReason.ExtractorFailed)]
     [InlineData("ERROR: [site] x: something nobody has seen before", MediaErrorReason.Generic)]
     public void YtDlpErrorTextGivesTheReasonThePickerShows(string line, MediaErrorReason expected)
