@@ -1,3 +1,4 @@
+using Pelbezo.Core;
 using Pelbezo.Core.Licensing;
 using Pelbezo.Core.Storage;
 
@@ -9,10 +10,12 @@ public sealed class LicenseTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
+    private LicenseService Service(TimeProvider? clock = null) => new(new AppPaths(_dir), clock);
+
     [Fact]
     public void A_well_formed_key_with_a_wrong_signature_is_refused_and_the_trial_still_counts()
     {
-        var license = new LicenseService(new AppPaths(_dir));
+        var license = Service();
         Assert.Equal(LicenseState.Trial, license.Current.State);
         Assert.Equal(30, license.Current.TrialDaysLeft);
 
@@ -28,7 +31,25 @@ public sealed class LicenseTests : IDisposable
         Assert.Equal(LicenseState.Trial, license.Current.State);
         Assert.Null(license.Current.LicensedTo);
         Assert.True(license.CanDownload);
-        Assert.Null(new LicenseService(new AppPaths(_dir)).Current.LicensedTo);
+
+        // Nor does the key pass when it is written into license.json by hand.
+        var file = Path.Combine(_dir, "license.json");
+        File.WriteAllText(file, File.ReadAllText(file).Replace("\"firstRunUtc\"", $"\"key\": \"{key}\", \"firstRunUtc\""));
+        var restarted = Service();
+        Assert.Equal(LicenseState.Trial, restarted.Current.State);
+        Assert.Null(restarted.Current.LicensedTo);
+    }
+
+    [Fact]
+    public async Task An_ended_trial_stops_downloads()
+    {
+        File.WriteAllText(Path.Combine(_dir, "license.json"),
+            $$"""{"firstRunUtc":"{{DateTime.UtcNow.AddDays(-31):O}}","lastSeenUtc":"{{DateTime.UtcNow.AddDays(-1):O}}"}""");
+
+        await using var core = await CoreServices.CreateAsync(new AppPaths(_dir));
+
+        Assert.Equal(LicenseState.TrialExpired, core.License.Current.State);
+        Assert.False(core.License.CanDownload);
     }
 
     [Theory]
@@ -53,7 +74,7 @@ public sealed class LicenseTests : IDisposable
     {
         var clock = new ManualClock { Now = new DateTimeOffset(2026, 3, 1, 9, 0, 0, TimeSpan.Zero) };
         var start = clock.Now;
-        var license = new LicenseService(new AppPaths(_dir), clock);
+        var license = Service(clock);
 
         clock.Now = start.AddDays(10);
         Assert.Equal(20, license.Current.TrialDaysLeft);
@@ -61,7 +82,7 @@ public sealed class LicenseTests : IDisposable
         clock.Now = start.AddDays(-40);
         Assert.Equal(20, license.Current.TrialDaysLeft);
         // A restart with the clock still wrong remembers the latest time it saw.
-        Assert.Equal(20, new LicenseService(new AppPaths(_dir), clock).Current.TrialDaysLeft);
+        Assert.Equal(20, Service(clock).Current.TrialDaysLeft);
 
         clock.Now = start.AddDays(29.5);
         Assert.Equal(1, license.Current.TrialDaysLeft);
@@ -73,7 +94,7 @@ public sealed class LicenseTests : IDisposable
         Assert.False(license.CanDownload);
         Assert.Equal(LicenseState.Expired, reported?.State);
         Assert.Equal(0, license.Current.TrialDaysLeft);
-        Assert.False(new LicenseService(new AppPaths(_dir), clock).CanDownload);
+        Assert.False(Service(clock).CanDownload);
     }
 
     private sealed class ManualClock : TimeProvider
