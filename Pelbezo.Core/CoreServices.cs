@@ -65,7 +65,8 @@ public sealed class CoreServices : IAsyncDisposable
         var media = new MediaService(components, settings);
         var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
-        return new CoreServices(paths, settings, engine, downloads, new LicenseService(paths)) { Media = media, Components = components };
+        return new CoreServices(paths, settings, engine, downloads, new LicenseService(paths))
+            { Media = media, Components = components };
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
