@@ -38,14 +38,14 @@ public sealed class CoreServices : IAsyncDisposable
 
     public IDownloadManager Downloads => _downloads;
 
+    /// <summary>The licence and the trial, counted from this data folder's first run.</summary>
+    public ILicenseService License { get; }
+
     /// <summary>Media pages through yt-dlp: formats, playlists, and the runner of Kind Media downloads.</summary>
     public MediaService Media { get; private init; } = null!;
 
     /// <summary>yt-dlp, FFmpeg and Deno, installed on demand into the data folder.</summary>
     public ComponentManager Components { get; private init; } = null!;
-
-    /// <summary>The licence and the trial, counted from this data folder's first run.</summary>
-    public ILicenseService License { get; }
 
     public IQueueManager Queues => _queues;
 
