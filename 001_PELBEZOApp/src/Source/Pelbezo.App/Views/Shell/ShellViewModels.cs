@@ -76,6 +76,8 @@ public interface IQueueItem
 public enum ExtensionConnectionState
 {
     NotInstalled,
+    /// <summary>ExtensionBridge's word for NotInstalled: no extension has ever been seen.</summary>
+    NotConnected = NotInstalled,
     Disconnected,
     Connected,
 }

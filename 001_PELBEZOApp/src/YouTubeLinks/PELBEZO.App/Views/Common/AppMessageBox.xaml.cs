@@ -31,4 +31,6 @@ public enum MessageKind
     Warning,
     Error,
     Question,
+    /// <summary>A question asking to go ahead; shown as <see cref="Question"/>.</summary>
+    Confirm = Question,
 }
