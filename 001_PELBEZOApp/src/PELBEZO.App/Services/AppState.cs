@@ -54,12 +54,13 @@ public sealed class AppState
         var waiter = new Waiter(match);
         lock (_gate)
             _waiters.Add(waiter);
-        ct.Register(() =>
+        var registration = ct.Register(() =>
         {
             lock (_gate)
                 _waiters.Remove(waiter);
             waiter.Result.TrySetResult(null);
         });
+        waiter.Result.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
         return waiter.Result.Task;
     }
 

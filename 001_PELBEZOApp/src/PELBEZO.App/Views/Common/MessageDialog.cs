@@ -66,7 +66,7 @@ public static class MessageDialog
     {
         var dialog = new MessageDialogWindow(options);
         // An owner that is hidden (in the tray) or not yet shown cannot own a modal window.
-        if (owner is { IsVisible: true } && !ReferenceEquals(owner, dialog))
+        if (owner is { IsVisible: true })
             dialog.Owner = owner;
         else
             dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
