@@ -65,6 +65,9 @@ public sealed partial class HttpEngine : IHttpEngine, IDisposable
             (HttpResponseMessage get, Uri getUrl) = await SendAsync(HttpMethod.Get, url, info, (0, 0), timeout.Token).ConfigureAwait(false);
             using (get)
             {
+                // An empty file has no first byte to send.
+                if (get.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable && get.Content.Headers.ContentRange?.Length == 0)
+                    return new ProbeResult { FinalUrl = getUrl, StatusCode = 416, TotalBytes = 0, FileName = DownloadFileNames.FromUrl(getUrl) };
                 EnsureSuccess(get, getUrl);
                 return ResultOf(get, getUrl);
             }

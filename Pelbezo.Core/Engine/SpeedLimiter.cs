@@ -27,8 +27,8 @@ internal sealed class SpeedLimiter(Func<long> limit)
                 _tokens = 0;
                 return ValueTask.CompletedTask;
             }
-            // At most an eighth of a second saved up, so an idle moment is no licence for a burst.
-            _tokens = Math.Min(_tokens + elapsed * rate, rate / 8.0) - bytes;
+            // Nothing is saved up while idle, so no stretch of time ever gets more than the limit.
+            _tokens = Math.Min(_tokens + elapsed * rate, 0) - bytes;
             if (_tokens >= 0)
                 return ValueTask.CompletedTask;
             wait = TimeSpan.FromSeconds(Math.Min(-_tokens / rate, 10));

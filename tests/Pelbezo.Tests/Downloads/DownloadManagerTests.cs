@@ -77,6 +77,26 @@ public sealed class DownloadManagerTests : DownloadTestBase
     }
 
     [Fact]
+    public async Task Downloads_beyond_the_settings_limit_wait_their_turn()
+    {
+        Core.Settings.Current.Connection.MaxConcurrentDownloads = 1;
+        Server.Serve("one.bin", RangeFileServer.RandomBytes(256 * 1024), bytesPerSecond: 512 * 1024)
+              .Serve("two.bin", RangeFileServer.RandomBytes(256 * 1024), bytesPerSecond: 512 * 1024);
+        var idle = new TaskCompletionSource();
+        Core.Downloads.AllIdle += () => idle.TrySetResult();
+
+        var one = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("one.bin") }, start: true);
+        var two = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("two.bin") }, start: true);
+        Assert.Equal(DownloadStatus.Queued, two.Status);
+        Assert.Equal(1, Core.Downloads.ActiveCount);
+        await idle.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(DownloadStatus.Completed, one.Status);
+        Assert.Equal(DownloadStatus.Completed, two.Status);
+        Assert.True(two.LastTryAt >= one.CompletedAt);
+    }
+
+    [Fact]
     public async Task A_missing_file_fails_as_not_found()
     {
         var item = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("gone.zip") }, start: true);
