@@ -168,8 +168,8 @@ public sealed partial class HttpEngine
     {
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
         run.Stop = stop;
-        var samples = new Queue<(long Time, long Bytes)>();
         long lastTick = Stopwatch.GetTimestamp();
+        var samples = new Queue<(long Time, long Bytes)>([(lastTick, 0)]);
         while (true)
         {
             Task[] pending;

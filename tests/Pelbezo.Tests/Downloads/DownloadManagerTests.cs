@@ -50,7 +50,9 @@ public sealed class DownloadManagerTests : DownloadTestBase
         var item = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("resume.bin"), Connections = 2 }, start: true);
 
         // Paused midway, started again, paused again.
-        await WaitForAsync(Core, item.Id, i => i.CurrentDownloaded > size / 8);
+        var running = await WaitForAsync(Core, item.Id, i => i.CurrentDownloaded > size / 8);
+        Assert.True(running.Speed > 0 && running.EtaSeconds > 0);
+        Assert.Contains(running.Transfer.LiveSegments, s => s.Active && s.Downloaded > 0);
         Core.Downloads.Pause(item.Id);
         item = await WaitForEndAsync(Core, item.Id);
         Assert.Equal(DownloadStatus.Paused, item.Status);
