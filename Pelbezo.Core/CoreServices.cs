@@ -49,7 +49,7 @@ public sealed class CoreServices : IAsyncDisposable
         }
 
         var engine = new HttpEngine(settings);
-        var downloads = new DownloadManager(settings, engine, new DownloadListStore(paths));
+        var downloads = new DownloadManager(settings, engine, paths);
         await downloads.LoadAsync().ConfigureAwait(false);
         return new CoreServices(paths, settings, engine, downloads);
     }
