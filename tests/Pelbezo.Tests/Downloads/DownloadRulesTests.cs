@@ -62,13 +62,19 @@ public sealed class DownloadRulesTests : DownloadTestBase
     }
 
     [Fact]
-    public async Task A_redirect_is_followed_to_the_file_and_its_name()
+    public async Task A_redirect_is_followed_to_the_file_and_its_name_with_the_requests_headers()
     {
         byte[] body = RangeFileServer.RandomBytes(200 * 1024, seed: 6);
         Server.Serve("files/real-name.zip", body).Redirect("get", "/files/real-name.zip");
+        var request = new NewDownloadRequest
+        {
+            Url = Server.Url("get"), UserAgent = "PelbezoTest/1", Referrer = Server.Url("page"), Cookies = "session=abc",
+            Headers = new() { ["X-Token"] = "t1" },
+        };
 
-        var probe = await Core.Downloads.ProbeAsync(new NewDownloadRequest { Url = Server.Url("get") }, CancellationToken.None);
-        var item = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("get"), FileName = probe.FileName }, start: true);
+        var probe = await Core.Downloads.ProbeAsync(request, CancellationToken.None);
+        request.FileName = probe.FileName;
+        var item = Core.Downloads.Add(request, start: true);
         item = await WaitForEndAsync(Core, item.Id);
 
         Assert.Equal(Server.Url("files/real-name.zip"), probe.FinalUrl!.AbsoluteUri);
@@ -77,6 +83,8 @@ public sealed class DownloadRulesTests : DownloadTestBase
         Assert.Equal(DownloadStatus.Completed, item.Status);
         Assert.Equal("Compressed", item.Category);
         Assert.Equal(body, await File.ReadAllBytesAsync(item.FullPath));
+        var sent = Server.LastHeaders("files/real-name.zip")!;
+        Assert.Equal(("PelbezoTest/1", Server.Url("page"), "session=abc", "t1"), (sent["User-Agent"], sent["Referer"], sent["Cookie"], sent["X-Token"]));
     }
 
     [Theory]

@@ -17,6 +17,7 @@ public sealed class RangeFileServer : IDisposable
     private readonly ConcurrentDictionary<string, int> _gets = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, int> _open = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, int> _mostOpen = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, System.Collections.Specialized.NameValueCollection> _lastHeaders = new(StringComparer.Ordinal);
     private long _bytesSent;
 
     private sealed record Route(byte[] Body, bool Ranges, int BytesPerSecond, string? RedirectTo, int RedirectStatus)
@@ -46,6 +47,9 @@ public sealed class RangeFileServer : IDisposable
     public int Gets(string path) => _gets.GetValueOrDefault("/" + path.TrimStart('/'));
 
     public int MostOpen(string path) => _mostOpen.GetValueOrDefault("/" + path.TrimStart('/'));
+
+    /// <summary>The headers of the last GET for the path.</summary>
+    public System.Collections.Specialized.NameValueCollection? LastHeaders(string path) => _lastHeaders.GetValueOrDefault("/" + path.TrimStart('/'));
 
     public static byte[] RandomBytes(int length, int seed = 1)
     {
@@ -95,7 +99,10 @@ public sealed class RangeFileServer : IDisposable
         string? range = request.Headers["Range"];
         bool transfer = get && range != "bytes=0-0";
         if (get)
+        {
             _gets.AddOrUpdate(path, 1, (_, n) => n + 1);
+            _lastHeaders[path] = request.Headers;
+        }
         if (transfer)
         {
             int open = _open.AddOrUpdate(path, 1, (_, n) => n + 1);
