@@ -115,8 +115,8 @@ public sealed class QueueManager : IQueueManager, IDisposable
             queue.RunningSince = null;
         }
         Save();
-        foreach (var id in run.Started)
-            if (_downloads.Find(id) is { IsActive: true }) _downloads.Pause(id);
+        // Pause also takes back a file still waiting in the manager for a free slot.
+        foreach (var id in run.Started) _downloads.Pause(id);
         Log.Info("Queue " + queueId + " stopped");
         QueueStopped?.Invoke(queue);
     }
