@@ -279,6 +279,7 @@ public sealed class QueueManager : IQueueManager, IDisposable
         }
         foreach (var id in pump) Pump(id);
     }
+
     /// <summary>Starts what the queue has room for, or ends the pass when nothing is left.</summary>
     private void Pump(string queueId)
     {
