@@ -17,71 +17,41 @@ public static class ComponentCatalog
     /// <summary>One download: the file, the checksum list that names it, the executable it holds and its install folder.</summary>
     internal sealed record Source(string FilePath, string SumsPath, string FileName, string Executable, string Folder, bool IsZip);
 
-    public static string Name(ComponentKind k) => k switch
+    /// <summary>What is shown about a component and where it lives once installed.</summary>
+    private sealed record Entry(string Name, string Description, string License, string Website, long Bytes, string Executable, string Folder);
+
+    private static readonly Entry FfmpegEntry = new("FFmpeg", "Merges video and audio streams and converts audio.", "LGPL-3.0-or-later",
+        "https://ffmpeg.org", 62_000_000, "ffmpeg.exe", "ffmpeg");
+
+    private static Entry Of(ComponentKind k) => k switch
     {
-        ComponentKind.YtDlp => "yt-dlp",
-        ComponentKind.Ffmpeg => "FFmpeg",
-        ComponentKind.FfProbe => "FFprobe",
-        ComponentKind.Deno => "Deno",
-        ComponentKind.QuickJs => "QuickJS-NG",
-        _ => "aria2",
+        ComponentKind.YtDlp => new("yt-dlp", "Finds the downloadable media on YouTube and other supported sites.",
+            "Unlicense (Windows build: GPL-3.0-or-later)", "https://github.com/yt-dlp/yt-dlp", 18_000_000, "yt-dlp.exe", "yt-dlp"),
+        ComponentKind.Ffmpeg => FfmpegEntry,
+        // FFprobe comes in FFmpeg's download and lives in its folder.
+        ComponentKind.FfProbe => FfmpegEntry with { Name = "FFprobe", Executable = "ffprobe.exe" },
+        ComponentKind.Deno => new("Deno", "Faster JavaScript runtime for YouTube when installed.", "MIT", "https://deno.com",
+            45_000_000, "deno.exe", "deno"),
+        ComponentKind.QuickJs => new("QuickJS-NG", "JavaScript runtime that yt-dlp uses to solve YouTube player challenges.", "MIT",
+            "https://github.com/quickjs-ng/quickjs", 0, "qjs.exe", "quickjs"),
+        _ => new("aria2", "Multi-connection downloader.", "GPL-2.0-or-later", "https://aria2.github.io", 0, "aria2c.exe", "aria2"),
     };
 
-    public static string Description(ComponentKind k) => k switch
-    {
-        ComponentKind.YtDlp => "Finds the downloadable media on YouTube and other supported sites.",
-        ComponentKind.Ffmpeg or ComponentKind.FfProbe => "Merges video and audio streams and converts audio.",
-        ComponentKind.Deno => "Faster JavaScript runtime for YouTube when installed.",
-        ComponentKind.QuickJs => "JavaScript runtime that yt-dlp uses to solve YouTube player challenges.",
-        _ => "Multi-connection downloader.",
-    };
+    public static string Name(ComponentKind k) => Of(k).Name;
 
-    public static string License(ComponentKind k) => k switch
-    {
-        ComponentKind.YtDlp => "Unlicense (Windows build: GPL-3.0-or-later)",
-        ComponentKind.Ffmpeg or ComponentKind.FfProbe => "LGPL-3.0-or-later",
-        ComponentKind.Deno or ComponentKind.QuickJs => "MIT",
-        _ => "GPL-2.0-or-later",
-    };
+    public static string Description(ComponentKind k) => Of(k).Description;
 
-    public static string Website(ComponentKind k) => k switch
-    {
-        ComponentKind.YtDlp => "https://github.com/yt-dlp/yt-dlp",
-        ComponentKind.Ffmpeg or ComponentKind.FfProbe => "https://ffmpeg.org",
-        ComponentKind.Deno => "https://deno.com",
-        ComponentKind.QuickJs => "https://github.com/quickjs-ng/quickjs",
-        _ => "https://aria2.github.io",
-    };
+    public static string License(ComponentKind k) => Of(k).License;
 
-    /// <summary>About how many bytes the download is, for the total shown before it starts.</summary>
-    public static long DownloadBytes(ComponentKind k) => k switch
-    {
-        ComponentKind.YtDlp => 18_000_000,
-        ComponentKind.Ffmpeg or ComponentKind.FfProbe => 62_000_000,
-        ComponentKind.Deno => 45_000_000,
-        _ => 0,
-    };
+    public static string Website(ComponentKind k) => Of(k).Website;
 
-    /// <summary>The executable name of a component, also for those found next to another (FFprobe beside FFmpeg).</summary>
-    internal static string Executable(ComponentKind k) => k switch
-    {
-        ComponentKind.YtDlp => "yt-dlp.exe",
-        ComponentKind.Ffmpeg => "ffmpeg.exe",
-        ComponentKind.FfProbe => "ffprobe.exe",
-        ComponentKind.Deno => "deno.exe",
-        ComponentKind.QuickJs => "qjs.exe",
-        _ => "aria2c.exe",
-    };
+    /// <summary>About how many bytes the download is, for the total shown before it starts (0 when it is never downloaded).</summary>
+    public static long DownloadBytes(ComponentKind k) => Of(k).Bytes;
 
-    /// <summary>The folder under the components folder that holds a component (FFprobe lives in FFmpeg's).</summary>
-    internal static string Folder(ComponentKind k) => k switch
-    {
-        ComponentKind.YtDlp => "yt-dlp",
-        ComponentKind.Ffmpeg or ComponentKind.FfProbe => "ffmpeg",
-        ComponentKind.Deno => "deno",
-        ComponentKind.QuickJs => "quickjs",
-        _ => "aria2",
-    };
+    internal static string Executable(ComponentKind k) => Of(k).Executable;
+
+    /// <summary>The folder under the components folder that holds a component.</summary>
+    internal static string Folder(ComponentKind k) => Of(k).Folder;
 
     /// <summary>Where a component is downloaded from; null for those that are only ever bundled.</summary>
     internal static Source? SourceOf(ComponentKind k, string ytDlpChannel) => k switch

@@ -94,7 +94,9 @@ internal static class MediaJson
         {
             Index = Int(e, "playlist_index") ?? fallbackIndex,
             Id = Str(e, "id") ?? "",
-            Url = Str(e, "url") is { } url && Uri.IsWellFormedUriString(url, UriKind.Absolute) ? url : Str(e, "webpage_url") ?? Str(e, "original_url") ?? "",
+            // A flat entry points at its page with "url"; a full video's "url" is its media file, so its page is webpage_url.
+            Url = (Str(e, "_type") is "url" or "url_transparent" ? Str(e, "url") : null)
+                ?? Str(e, "webpage_url") ?? Str(e, "original_url") ?? Str(e, "url") ?? "",
             Title = Str(e, "title"),
             Duration = Num(e, "duration"),
             ThumbnailUrl = thumbnail,

@@ -41,6 +41,8 @@ public sealed class MediaDownloadTests : DownloadTestBase, IDisposable
             </script></head><body></body></html>
             """;
         Server.Serve("watch.html", Encoding.UTF8.GetBytes(_page));
+        Server.Serve("two.html", Encoding.UTF8.GetBytes(
+            $"""<html><head><title>Two clips</title></head><body><video src="{Server.Url("clip.mp4")}"></video><video src="{Server.Url("clip.mp4")}?2"></video></body></html>"""));
         var folder = Path.Combine(new AppPaths(DataDir).ComponentsDir, ComponentCatalog.Folder(ComponentKind.YtDlp));
         Directory.CreateDirectory(folder);
         File.CreateSymbolicLink(Path.Combine(folder, ComponentCatalog.Executable(ComponentKind.YtDlp)), "/usr/bin/yt-dlp");
@@ -72,6 +74,23 @@ public sealed class MediaDownloadTests : DownloadTestBase, IDisposable
         Assert.Equal(Path.Combine(SaveDir, "Video", "Test clip.mp4"), done.FullPath);
         Assert.Equal(_clip, File.ReadAllBytes(done.FullPath));
         Assert.Equal(_clip.Length, done.TotalBytes);
+    }
+
+    [Fact]
+    public async Task APageWithTwoVideosListsBothAndReadsEachAlone()
+    {
+        var page = Server.Url("two.html");
+        var streamed = new List<PlaylistEntry>();
+
+        var first = await Core.Media.ExtractAsync(page, new MediaExtractOptions { NoPlaylist = true }, CancellationToken.None);
+        var second = await Core.Media.ExtractEntryAsync(page, new MediaExtractOptions(), 2, CancellationToken.None);
+        var list = await Core.Media.ExtractPlaylistAsync(page, new MediaExtractOptions(), streamed.Add, null, CancellationToken.None);
+
+        Assert.Equal((1, 2), (first.EntryIndex, first.EntryCount));
+        Assert.Equal(("Two clips (2)", 2), (second.Title, second.EntryIndex));
+        Assert.Equal(("Two clips", 2), (list.Title, list.TotalCount));
+        Assert.Equal([1, 2], streamed.Select(e => e.Index));
+        Assert.All(streamed, e => Assert.Equal(page, e.Url));
     }
 
     [Fact]
