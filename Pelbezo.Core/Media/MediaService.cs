@@ -162,6 +162,9 @@ public sealed partial class MediaService : IMediaService
         var exe = YtDlp();
         Directory.CreateDirectory(item.SaveDirectory);
         var all = CommonArgs(new MediaExtractOptions { CookiesFile = media.CookiesFile, Referrer = item.Referrer });
+        // A sniffed stream is often served only with the headers the browser sent for it.
+        if (!string.IsNullOrWhiteSpace(item.UserAgent)) all.AddRange(["--user-agent", item.UserAgent]);
+        foreach (var (name, value) in item.Headers ?? []) all.AddRange(["--add-header", name + ":" + value]);
         all.AddRange(DownloadArgs(media, item.SaveDirectory, item.FileName, item.SpeedLimit));
         all.AddRange(["--", media.PageUrl]);
 
