@@ -176,10 +176,6 @@ public sealed partial class MediaService : IMediaService
             {
                 output = line[FileMarker.Length..].Trim();
             }
-            else if (line.StartsWith(ProcessMarker, StringComparison.Ordinal))
-            {
-                progress(new MediaDownloadProgress(done + lastTotal, done + lastTotal, 0, -1, Processing: true));
-            }
             else if (ProgressLine().Match(line) is { Success: true } m)
             {
                 var downloaded = ParseLong(m.Groups["done"].Value);
@@ -190,7 +186,9 @@ public sealed partial class MediaService : IMediaService
                 lastTotal = total;
                 var speed = double.TryParse(m.Groups["speed"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) ? s : 0;
                 var eta = double.TryParse(m.Groups["eta"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var e) ? e : -1;
-                progress(new MediaDownloadProgress(done + downloaded, total > 0 ? done + total : -1, speed, eta, Processing: false));
+                // A finished track is followed by FFmpeg's work (merge, conversion, embedding) or by the next track.
+                var finished = m.Groups["status"].Value == "finished";
+                progress(new MediaDownloadProgress(done + downloaded, total > 0 ? done + total : -1, finished ? 0 : speed, finished ? -1 : eta, finished));
             }
         }, ct).ConfigureAwait(false);
 
@@ -201,7 +199,6 @@ public sealed partial class MediaService : IMediaService
     }
 
     private const string FileMarker = "[pelbezo-file] ";
-    private const string ProcessMarker = "[pelbezo-pp]";
 
     /// <summary>yt-dlp's arguments for a download: format, container or audio conversion, subtitles, embedding, output and progress lines.</summary>
     internal List<string> DownloadArgs(MediaRequest media, string folder, string fileName, long speedLimit)
@@ -235,8 +232,7 @@ public sealed partial class MediaService : IMediaService
         // yt-dlp's output template treats % as a field marker.
         args.AddRange(["-o", Path.Combine(folder, stem.Replace("%", "%%", StringComparison.Ordinal)) + ".%(ext)s"]);
         args.AddRange(["--no-mtime", "--newline", "--progress",
-            "--progress-template", "download:[pelbezo] %(progress.downloaded_bytes)s %(progress.total_bytes)s %(progress.total_bytes_estimate)s %(progress.speed)s %(progress.eta)s",
-            "--progress-template", "postprocess:" + ProcessMarker + " %(progress.status)s",
+            "--progress-template", "download:[pelbezo] %(progress.status)s %(progress.downloaded_bytes)s %(progress.total_bytes)s %(progress.total_bytes_estimate)s %(progress.speed)s %(progress.eta)s",
             "--print", "after_move:" + FileMarker + "%(filepath)s"]);
         return args;
     }
@@ -298,7 +294,7 @@ public sealed partial class MediaService : IMediaService
     private static long ParseLong(string text) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value) ? (long)value : 0;
 
-    [GeneratedRegex(@"^\[pelbezo\] (?<done>\S+) (?<total>\S+) (?<estimate>\S+) (?<speed>\S+) (?<eta>\S+)$")]
+    [GeneratedRegex(@"^\[pelbezo\] (?<status>\S+) (?<done>\S+) (?<total>\S+) (?<estimate>\S+) (?<speed>\S+) (?<eta>\S+)$")]
     private static partial Regex ProgressLine();
 }
 

@@ -77,6 +77,28 @@ public sealed class MediaDownloadTests : DownloadTestBase, IDisposable
     }
 
     [Fact]
+    public async Task AnAudioChoiceIsConvertedToMp3WhileTheItemShowsProcessing()
+    {
+        var page = Server.Url("watch.html");
+        var info = await Core.Media.ExtractAsync(page, new MediaExtractOptions { NoPlaylist = true }, CancellationToken.None);
+        var mp3 = Core.Media.BuildQualityOptions(info).First(o => o is { AudioFormat: "mp3", AudioBitrateKbps: 128 });
+        var statuses = new List<DownloadStatus>();
+        Core.Downloads.ItemChanged += i => { lock (statuses) statuses.Add(i.Status); };
+
+        var item = Core.Downloads.Add(new NewDownloadRequest
+        {
+            Url = page,
+            Kind = DownloadKind.Media,
+            Media = new MediaRequest { PageUrl = page, Title = info.Title, AudioOnly = true, AudioFormatId = mp3.AudioFormatId, AudioFormat = "mp3", AudioBitrateKbps = 128 },
+        }, start: true);
+        var done = await WaitForEndAsync(Core, item.Id, 60);
+
+        Assert.Equal((DownloadStatus.Completed, "Test clip.mp3"), (done.Status, done.FileName));
+        Assert.Equal("ID3"u8.ToArray(), File.ReadAllBytes(done.FullPath)[..3]);
+        lock (statuses) Assert.Contains(DownloadStatus.Processing, statuses);
+    }
+
+    [Fact]
     public async Task APageWithTwoVideosListsBothAndReadsEachAlone()
     {
         var page = Server.Url("two.html");
