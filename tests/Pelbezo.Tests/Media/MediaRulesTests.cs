@@ -2,6 +2,8 @@ using Pelbezo.Core.Engine;
 using Pelbezo.Core.Integration;
 using Pelbezo.Core.Media;
 using Pelbezo.Core.Models;
+using Pelbezo.Core.Settings;
+using Pelbezo.Core.Storage;
 
 namespace Pelbezo.Tests.Media;
 
@@ -89,6 +91,27 @@ public sealed class MediaRulesTests
         var media = new MediaRequest { VideoFormatId = video, AudioFormatId = audio, AudioOnly = audioOnly, PreferredQuality = quality, Container = container };
 
         Assert.Equal(expected, MediaService.FormatFor(media));
+    }
+
+    [Theory]
+    [InlineData("https://www.youtube.com/watch?v=_cMxraX_5RE&list=PLa1F2ddGya_-UvuAqHAksYnB0qL9yWDO6", true, true, "_cMxraX_5RE", false)]
+    [InlineData("https://youtu.be/_cMxraX_5RE?t=10", true, false, "_cMxraX_5RE", false)]
+    [InlineData("https://m.youtube.com/shorts/_cMxraX_5RE", true, false, "_cMxraX_5RE", false)]
+    [InlineData("https://www.youtube.com/playlist?list=PLa1F2ddGya_-UvuAqHAksYnB0qL9yWDO6", true, true, null, false)]
+    [InlineData("https://soundcloud.com/artist/sets/album", true, true, null, false)]
+    [InlineData("https://cdn.example.com/live/master.m3u8?token=1", true, false, null, true)]
+    [InlineData("https://downloads.example.com/setup.exe", false, false, null, false)]
+    [InlineData("https://notyoutube.com/watch?v=_cMxraX_5RE", false, false, null, false)]
+    [InlineData("not a url", false, false, null, false)]
+    public void AddressesAreToldApart(string url, bool mediaPage, bool playlist, string? videoId, bool manifest)
+    {
+        var paths = new AppPaths(Path.Combine(Path.GetTempPath(), "pelbezo-unused"));
+        var settings = new SettingsService(paths);
+        using var components = new ComponentManager(paths, settings);
+        var media = new MediaService(components, settings);
+
+        Assert.Equal((mediaPage, playlist, videoId, manifest),
+            (media.IsMediaPageUrl(url), MediaUrlClassifier.IsPlaylistUrl(url), MediaUrlClassifier.GetYouTubeVideoId(url), MediaUrlClassifier.IsStreamManifestUrl(url)));
     }
 
     [Theory]
