@@ -201,7 +201,7 @@ public sealed partial class MediaService : IMediaService
     private const string FileMarker = "[pelbezo-file] ";
 
     /// <summary>yt-dlp's arguments for a download: format, container or audio conversion, subtitles, embedding, output and progress lines.</summary>
-    internal List<string> DownloadArgs(MediaRequest media, string folder, string fileName, long speedLimit)
+    private List<string> DownloadArgs(MediaRequest media, string folder, string fileName, long speedLimit)
     {
         var args = new List<string> { "-f", FormatFor(media) };
         if (media.AudioOnly)
