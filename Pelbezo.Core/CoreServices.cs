@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Engine;
+using Pelbezo.Core.Media;
 using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
 using Pelbezo.Core.Util;
@@ -37,6 +38,12 @@ public sealed class CoreServices : IAsyncDisposable
 
     public IQueueManager Queues => _queues;
 
+    /// <summary>Media pages through yt-dlp: formats, playlists, and the runner of Kind Media downloads.</summary>
+    public MediaService Media { get; private init; } = null!;
+
+    /// <summary>yt-dlp, FFmpeg and Deno, installed on demand into the data folder.</summary>
+    public ComponentManager Components { get; private init; } = null!;
+
     /// <summary>Reads settings.json (the first run writes the defaults) and the download list, then lets the queues
     /// that were running go on.</summary>
     /// <param name="clock">The queue schedules' clock; tests pass one they move by hand.</param>
@@ -56,10 +63,12 @@ public sealed class CoreServices : IAsyncDisposable
         }
 
         var engine = new HttpEngine(settings);
-        var downloads = new DownloadManager(settings, engine, paths);
+        var components = new ComponentManager(paths, settings);
+        var media = new MediaService(components, settings);
+        var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
         var queues = new QueueManager(downloads, settings, clock);
-        return new CoreServices(paths, settings, engine, downloads, queues);
+        return new CoreServices(paths, settings, engine, downloads, queues) { Media = media, Components = components };
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
@@ -70,5 +79,6 @@ public sealed class CoreServices : IAsyncDisposable
         _queues.Dispose();
         await _downloads.DisposeAsync().ConfigureAwait(false);
         _engine.Dispose();
+        Components.Dispose();
     }
 }
