@@ -50,7 +50,9 @@ public sealed class DownloadManagerTests : DownloadTestBase
         var item = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("resume.bin"), Connections = 2 }, start: true);
 
         // Paused midway, started again, paused again.
-        await WaitForAsync(Core, item.Id, i => i.CurrentDownloaded > size / 8);
+        var running = await WaitForAsync(Core, item.Id, i => i.CurrentDownloaded > size / 8);
+        Assert.True(running.Speed > 0 && running.EtaSeconds > 0);
+        Assert.Contains(running.Transfer.LiveSegments, s => s.Active && s.Downloaded > 0);
         Core.Downloads.Pause(item.Id);
         item = await WaitForEndAsync(Core, item.Id);
         Assert.Equal(DownloadStatus.Paused, item.Status);
@@ -74,6 +76,26 @@ public sealed class DownloadManagerTests : DownloadTestBase
         Assert.Equal(DownloadStatus.Completed, reloaded.Status);
         Assert.Equal(body, await File.ReadAllBytesAsync(reloaded.FullPath));
         Assert.True(Server.BytesSent < size, $"{Server.BytesSent} bytes fetched again of {size}");
+    }
+
+    [Fact]
+    public async Task Downloads_beyond_the_settings_limit_wait_their_turn()
+    {
+        Core.Settings.Current.Connection.MaxConcurrentDownloads = 1;
+        Server.Serve("one.bin", RangeFileServer.RandomBytes(256 * 1024), bytesPerSecond: 512 * 1024)
+              .Serve("two.bin", RangeFileServer.RandomBytes(256 * 1024), bytesPerSecond: 512 * 1024);
+        var idle = new TaskCompletionSource();
+        Core.Downloads.AllIdle += () => idle.TrySetResult();
+
+        var one = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("one.bin") }, start: true);
+        var two = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("two.bin") }, start: true);
+        Assert.Equal(DownloadStatus.Queued, two.Status);
+        Assert.Equal(1, Core.Downloads.ActiveCount);
+        await idle.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(DownloadStatus.Completed, one.Status);
+        Assert.Equal(DownloadStatus.Completed, two.Status);
+        Assert.True(two.LastTryAt >= one.CompletedAt);
     }
 
     [Fact]

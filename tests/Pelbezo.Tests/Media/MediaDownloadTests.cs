@@ -41,6 +41,8 @@ public sealed class MediaDownloadTests : DownloadTestBase, IDisposable
             </script></head><body></body></html>
             """;
         Server.Serve("watch.html", Encoding.UTF8.GetBytes(_page));
+        Server.Serve("two.html", Encoding.UTF8.GetBytes(
+            $"""<html><head><title>Two clips</title></head><body><video src="{Server.Url("clip.mp4")}"></video><video src="{Server.Url("clip.mp4")}?2"></video></body></html>"""));
         var folder = Path.Combine(new AppPaths(DataDir).ComponentsDir, ComponentCatalog.Folder(ComponentKind.YtDlp));
         Directory.CreateDirectory(folder);
         File.CreateSymbolicLink(Path.Combine(folder, ComponentCatalog.Executable(ComponentKind.YtDlp)), "/usr/bin/yt-dlp");
@@ -72,6 +74,45 @@ public sealed class MediaDownloadTests : DownloadTestBase, IDisposable
         Assert.Equal(Path.Combine(SaveDir, "Video", "Test clip.mp4"), done.FullPath);
         Assert.Equal(_clip, File.ReadAllBytes(done.FullPath));
         Assert.Equal(_clip.Length, done.TotalBytes);
+    }
+
+    [Fact]
+    public async Task AnAudioChoiceIsConvertedToMp3WhileTheItemShowsProcessing()
+    {
+        var page = Server.Url("watch.html");
+        var info = await Core.Media.ExtractAsync(page, new MediaExtractOptions { NoPlaylist = true }, CancellationToken.None);
+        var mp3 = Core.Media.BuildQualityOptions(info).First(o => o is { AudioFormat: "mp3", AudioBitrateKbps: 128 });
+        var statuses = new List<DownloadStatus>();
+        Core.Downloads.ItemChanged += i => { lock (statuses) statuses.Add(i.Status); };
+
+        var item = Core.Downloads.Add(new NewDownloadRequest
+        {
+            Url = page,
+            Kind = DownloadKind.Media,
+            Media = new MediaRequest { PageUrl = page, Title = info.Title, AudioOnly = true, AudioFormatId = mp3.AudioFormatId, AudioFormat = "mp3", AudioBitrateKbps = 128 },
+        }, start: true);
+        var done = await WaitForEndAsync(Core, item.Id, 60);
+
+        Assert.Equal((DownloadStatus.Completed, "Test clip.mp3"), (done.Status, done.FileName));
+        Assert.Equal("ID3"u8.ToArray(), File.ReadAllBytes(done.FullPath)[..3]);
+        lock (statuses) Assert.Contains(DownloadStatus.Processing, statuses);
+    }
+
+    [Fact]
+    public async Task APageWithTwoVideosListsBothAndReadsEachAlone()
+    {
+        var page = Server.Url("two.html");
+        var streamed = new List<PlaylistEntry>();
+
+        var first = await Core.Media.ExtractAsync(page, new MediaExtractOptions { NoPlaylist = true }, CancellationToken.None);
+        var second = await Core.Media.ExtractEntryAsync(page, new MediaExtractOptions(), 2, CancellationToken.None);
+        var list = await Core.Media.ExtractPlaylistAsync(page, new MediaExtractOptions(), streamed.Add, null, CancellationToken.None);
+
+        Assert.Equal((1, 2), (first.EntryIndex, first.EntryCount));
+        Assert.Equal(("Two clips (2)", 2), (second.Title, second.EntryIndex));
+        Assert.Equal(("Two clips", 2), (list.Title, list.TotalCount));
+        Assert.Equal([1, 2], streamed.Select(e => e.Index));
+        Assert.All(streamed, e => Assert.Equal(page, e.Url));
     }
 
     [Fact]
