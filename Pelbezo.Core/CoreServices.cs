@@ -16,14 +16,17 @@ public sealed class CoreServices : IAsyncDisposable
 {
     private readonly HttpEngine _engine;
     private readonly DownloadManager _downloads;
+    private readonly QueueManager _queues;
 
-    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads, ILicenseService license)
+    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads,
+        QueueManager queues, ILicenseService license)
     {
         Paths = paths;
         Settings = settings;
         License = license;
         _engine = engine;
         _downloads = downloads;
+        _queues = queues;
     }
 
     public AppPaths Paths { get; }
@@ -34,11 +37,15 @@ public sealed class CoreServices : IAsyncDisposable
 
     public IDownloadManager Downloads => _downloads;
 
+    public IQueueManager Queues => _queues;
+
     /// <summary>The licence and the trial, counted from this data folder's first run.</summary>
     public ILicenseService License { get; }
 
-    /// <summary>Reads settings.json (the first run writes the defaults) and the download list.</summary>
-    public static async Task<CoreServices> CreateAsync(AppPaths paths)
+    /// <summary>Reads settings.json (the first run writes the defaults) and the download list, then lets the queues
+    /// that were running go on.</summary>
+    /// <param name="clock">The queue schedules' and the trial's clock; tests pass one they move by hand.</param>
+    public static async Task<CoreServices> CreateAsync(AppPaths paths, TimeProvider? clock = null)
     {
         ArgumentNullException.ThrowIfNull(paths);
         var settings = new SettingsService(paths);
@@ -56,12 +63,16 @@ public sealed class CoreServices : IAsyncDisposable
         var engine = new HttpEngine(settings);
         var downloads = new DownloadManager(settings, engine, paths);
         await downloads.LoadAsync().ConfigureAwait(false);
-        return new CoreServices(paths, settings, engine, downloads, new LicenseService(paths));
+        var queues = new QueueManager(downloads, settings, clock);
+        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths, clock));
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
     public async ValueTask DisposeAsync()
     {
+        // First, so the downloads pausing for the exit neither start the next file of a queue nor complete it
+        // (its action could be a shutdown); the queues stay marked running and go on next time.
+        _queues.Dispose();
         await _downloads.DisposeAsync().ConfigureAwait(false);
         _engine.Dispose();
     }
