@@ -51,7 +51,7 @@ public sealed class CoreServices : IAsyncDisposable
 
     /// <summary>Reads settings.json (the first run writes the defaults) and the download list, then lets the queues
     /// that were running go on.</summary>
-    /// <param name="clock">The queue schedules' clock; tests pass one they move by hand.</param>
+    /// <param name="clock">The queue schedules' and the trial's clock; tests pass one they move by hand.</param>
     public static async Task<CoreServices> CreateAsync(AppPaths paths, TimeProvider? clock = null)
     {
         ArgumentNullException.ThrowIfNull(paths);
@@ -73,7 +73,7 @@ public sealed class CoreServices : IAsyncDisposable
         var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
         var queues = new QueueManager(downloads, settings, clock);
-        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths))
+        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths, clock))
             { Media = media, Components = components };
     }
 
