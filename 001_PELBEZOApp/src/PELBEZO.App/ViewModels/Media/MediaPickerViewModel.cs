@@ -180,7 +180,7 @@ public sealed partial class MediaPickerViewModel : ViewModelBase, IDisposable
 
     public ICommand GoCommand { get; }
     public ICommand RetryCommand { get; }
-    public ICommand SignInCommand { get; }
+    public AsyncRelayCommand SignInCommand { get; }
     public ICommand ConnectExtensionCommand { get; }
     public ICommand SetUpCommand { get; }
     public ICommand UseStreamsCommand { get; }
@@ -188,7 +188,7 @@ public sealed partial class MediaPickerViewModel : ViewModelBase, IDisposable
     public ICommand RegisterCommand { get; }
     public ICommand CopyDetailsCommand { get; }
     public ICommand BrowseCommand { get; }
-    public ICommand DownloadCommand { get; }
+    public AsyncRelayCommand DownloadCommand { get; }
     public ICommand DownloadLaterCommand { get; }
     public ICommand SelectAllCommand { get; }
     public ICommand SelectNoneCommand { get; }

@@ -174,8 +174,13 @@ public sealed record SummaryPart(string Text, int Priority)
     public const int Size = 2;
     public const int Quality = 3;
 
+    public SummaryPart(string text, SummaryKind kind) : this(text, (int)kind) { }
+
     public override string ToString() => Text;
 }
+
+/// <summary>What a summary part names; each kind keeps the priority of its place in the line.</summary>
+public enum SummaryKind { None = SummaryPart.Count, Format = SummaryPart.Detail, Info = SummaryPart.Size, Quality = SummaryPart.Quality }
 
 public sealed class QualityRowViewModel : ViewModelBase
 {

@@ -1,4 +1,3 @@
-using ApiUrl = Pelbezo.Core.Util.Url;
 using Pelbezo.App.Localization;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Integration;

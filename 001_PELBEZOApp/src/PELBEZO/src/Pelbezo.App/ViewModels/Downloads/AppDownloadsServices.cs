@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using Pelbezo.App.Services.Integration;
-using ApiUrl = Pelbezo.Core.Util.Url;
 using Pelbezo.Core;
 using Pelbezo.Core.Engine;
 using Pelbezo.Core.Downloads;
