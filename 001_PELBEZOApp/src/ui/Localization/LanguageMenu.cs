@@ -10,7 +10,7 @@ namespace Pelbezo.App.Localization
   /// </summary>
   public static class LanguageMenu
   {
-    public static void Populate(MenuItem parent, string currentSetting, string commandPath = nameof(ViewModels.SettingsPageViewModel.SetLanguageCommand))
+    public static void Populate(MenuItem parent, string currentSetting, string commandPath = nameof(Views.Shell.IMainViewModel.SetLanguageCommand))
     {
       ArgumentNullException.ThrowIfNull(parent);
       string current = Languages.Normalize(currentSetting);
