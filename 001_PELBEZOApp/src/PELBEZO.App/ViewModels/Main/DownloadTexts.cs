@@ -149,7 +149,7 @@ public static partial class DownloadTexts
     public static string WithPercent(string text, double fraction) =>
         text + " " + Loc.Percent(Math.Clamp(fraction, 0, 1));
 
-    private static string StatusDetailCore(DownloadItem item, string? queueName)
+    internal static string StatusDetailCore(DownloadItem item, string? queueName)
     {
         string raw = item.StatusDetail;
         if (IsLive(item.Status) && !string.IsNullOrWhiteSpace(raw)

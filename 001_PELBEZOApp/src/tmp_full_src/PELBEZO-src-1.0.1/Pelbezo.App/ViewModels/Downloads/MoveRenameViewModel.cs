@@ -194,14 +194,14 @@ public sealed class MoveRenameViewModel : ViewModelBase
             {
                 if (!await RenameInPlaceAsync(folder, name))
                     return;
-                DownloadSaver.SetError(null);
+                ClearError();
                 Interaction.Close(true);
                 return;
             }
 
             if (!await MoveAsync(item, folder, name))
                 return;
-            DownloadSaver.SetError(null);
+            ClearError();
             Interaction.Close(true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
