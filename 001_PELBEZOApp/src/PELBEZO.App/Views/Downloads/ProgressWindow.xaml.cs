@@ -21,12 +21,12 @@ public partial class ProgressWindow
     public ProgressWindow(
         ProgressViewModel vm,
         Action<ProgressViewModel>? onCompleted = null,
-        Action<ProgressViewModel>? onRefreshAddress = null,
+        Action<ProgressViewModel>? onRefresh = null,
         bool live = true)
     {
         ViewModel = vm;
         _onCompleted = onCompleted;
-        _onRefreshAddress = onRefreshAddress;
+        _onRefreshAddress = onRefresh;
         InitializeComponent();
         DataContext = vm;
         vm.Interaction = new WindowInteraction(this);

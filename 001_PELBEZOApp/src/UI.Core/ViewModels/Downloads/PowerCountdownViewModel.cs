@@ -15,15 +15,17 @@ public sealed class PowerCountdownViewModel : ViewModelBase
 
     /// <summary>
     ///     With <paramref name="startTimer"/> false no timer runs, and the
-    ///     countdown moves only through <see cref="Step"/>.
+    ///     countdown moves only through <see cref="Step"/>. With
+    ///     <paramref name="skipCountdown"/> false "Now" is not offered.
     /// </summary>
     public PowerCountdownViewModel(CompletionAction action, int seconds = DefaultSeconds,
-        bool startTimer = true)
+        bool startTimer = true, bool skipCountdown = true)
     {
+        CanSkipCountdown = skipCountdown;
         Action = action;
         TotalSeconds = Math.Max(1, seconds);
         _secondsLeft = TotalSeconds;
-        NowCommand = new RelayCommand(() => Finish(true));
+        NowCommand = new RelayCommand(() => Finish(true), () => CanSkipCountdown);
         CancelCommand = new RelayCommand(() => Finish(false));
         if (!startTimer) return;
         _timer = new DispatcherTimer(DispatcherPriority.Normal)
@@ -35,6 +37,9 @@ public sealed class PowerCountdownViewModel : ViewModelBase
     }
 
     public RelayCommand NowCommand { get; }
+
+    /// <summary>Whether "Now" skips the wait.</summary>
+    public bool CanSkipCountdown { get; }
     public RelayCommand CancelCommand { get; }
 
     /// <summary>

@@ -36,11 +36,11 @@ public sealed class SchedulerViewModel : ViewModelBase, IDisposable
     public ObservableCollection<QueueFileRow> Files { get; } = new();
 
     public SchedulerViewModel(ISchedulerBackend backend, ISettingsShell shell,
-        Func<string, IReadOnlyCollection<string>, string?> askName, Func<DateTime>? now = null)
+        Func<string, IReadOnlyCollection<string>, string?> askQueueName, Func<DateTime>? now = null)
     {
         _backend = backend;
         _shell = shell;
-        _askName = askName;
+        _askName = askQueueName;
         Now = now ?? (() => DateTime.Now);
 
         CompletionChoices =

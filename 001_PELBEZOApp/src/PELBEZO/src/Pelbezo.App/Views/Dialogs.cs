@@ -459,7 +459,7 @@ public static class Dialogs
             ThumbnailLoader,
             services);
 
-        window = new MediaPickerWindow(vm, keepCookiesFile: true);
+        window = new MediaPickerWindow(vm);
         // Placed over the main window when that is showing.
         if (AppHost.MainWindow is { IsVisible: true } main && main.WindowState != WindowState.Minimized)
             window.PlaceOver(main);
@@ -505,8 +505,8 @@ public static class Dialogs
         var wanted = (kinds is { Length: > 0 } ? kinds : MediaComponents).Distinct().ToArray();
 
         return ComponentSetup.EnsureAsync(
-            allInstalled: () => wanted.All(k => components.GetPath(k) != null),
-            showAndInstall: async () =>
+            ready: () => wanted.All(k => components.GetPath(k) != null),
+            runSetup: async () =>
             {
                 var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -671,7 +671,7 @@ public static class Dialogs
             ShowRegistration = () => ShowRegistration(window),
             ShowExtensionHelp = () => ShowExtensionHelp(window),
             ShowThirdPartyNotices = () => SettingsDialogs.ShowThirdPartyNotices(window),
-            CheckForUpdates = () => UpdateService.CheckNowAsync(window, userInitiated: false),
+            CheckForUpdates = () => UpdateService.CheckNowAsync(window, silent: false),
             // Category editor; true when the user confirmed it.
             EditCategory = editor => SettingsDialogs.ShowModal(new CategoryEditorWindow(editor), window) == true
         };
