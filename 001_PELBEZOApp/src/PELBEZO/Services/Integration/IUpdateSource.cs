@@ -15,7 +15,7 @@ internal interface IUpdateSource
 
     /// <summary>Downloads the installer and verifies it. Returns the downloaded file.</summary>
     Task<string> DownloadInstallerAsync(UpdateManifest manifest,
-        IProgress<UpdateProgress> progress, Action verifying, CancellationToken ct);
+        IProgress<UpdateProgress> progress, Action onVerifying, CancellationToken ct);
 
     /// <summary>False when the process could not be started.</summary>
     bool Launch(string installer, string relaunchExe);
