@@ -82,14 +82,18 @@ public static class LocalizationManager
 
     private const char WordJoiner = '\u2060';
 
-    private static readonly XmlLanguage NeutralLanguage = XmlLanguage.GetLanguage("en-US");
+    private static XmlLanguage NeutralLanguage => XmlLanguage.GetLanguage("en-US");
 
     /// <summary>
     /// The operating system's UI culture the Auto setting follows — captured before this app touches it.
     /// </summary>
     internal static CultureInfo WindowsUiCulture { get; } = CultureInfo.CurrentUICulture;
 
-    private static readonly Dictionary<string, ResourceDictionary> Cache = new(StringComparer.OrdinalIgnoreCase);
+    // Made on first use, like the language below: the type initializer stays free of WPF objects, so view models
+    // that format through Loc also run where no WPF is installed (the tests).
+    private static Dictionary<string, ResourceDictionary>? _cache;
+
+    private static Dictionary<string, ResourceDictionary> Cache => _cache ??= new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Every localized-strings dictionary this assembly compiled in, as (language, catalog key, resource name) — read from the assembly's <c>.g.resources</c>, so a catalog added to the project is picked up with no code change here.
@@ -147,7 +151,9 @@ public static class LocalizationManager
     /// <summary>
     /// <see cref="XmlLanguage"/> assigned to <c>FrameworkElement.Language</c> — the lang/xml:lang the UI Automation client reads, which is what a screen reader picks its voice from.
     /// </summary>
-    public static XmlLanguage XmlLanguage { get; private set; } = NeutralLanguage;
+    public static XmlLanguage XmlLanguage { get => _xmlLanguage ??= NeutralLanguage; private set => _xmlLanguage = value; }
+
+    private static XmlLanguage? _xmlLanguage;
 
     /// <summary>
     /// The culture used to format numbers, dates and sizes.

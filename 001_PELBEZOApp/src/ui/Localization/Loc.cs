@@ -21,7 +21,7 @@ namespace Pelbezo.App.Localization
     public static string Get(string key)
     {
       // `FindResource` throws for a missing key, so probe for it instead.
-      if (System.Windows.Application.Current?.TryFindResource(key) is string value)
+      if (FindString(key) is string value)
         return value;
 
       // A key missing from every dictionary is shown as the key itself; worth a trace.
@@ -31,7 +31,18 @@ namespace Pelbezo.App.Localization
 
     /// <summary>Whether the key has a string behind it.</summary>
     public static bool Has(string key)
-      => System.Windows.Application.Current?.TryFindResource(key) is string;
+      => FindString(key) is string;
+
+    /// <summary>Whether WPF is there at all: view models run in the tests on the bare .NET runtime, where every key
+    /// reads as itself.</summary>
+    private static readonly bool HasWpf = Type.GetType("System.Windows.Application, PresentationFramework") is not null;
+
+    private static string? FindString(string key) => HasWpf ? FindInApplication(key) : null;
+
+    // Kept apart so that no WPF type is resolved where WPF is missing.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static string? FindInApplication(string key)
+      => System.Windows.Application.Current?.TryFindResource(key) as string;
 
     /// <summary>Format a localized string with positional placeholders ({0}, {1}, ...).</summary>
     public static string Format(string key, params object[] args)
