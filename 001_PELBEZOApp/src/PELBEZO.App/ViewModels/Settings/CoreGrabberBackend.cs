@@ -14,17 +14,28 @@ namespace Pelbezo.App.ViewModels.Settings;
 /// from the download engine's own probe (with the row's referrer and cookies), and what is chosen goes through
 /// the same add procedure as every other download.
 /// </summary>
-public sealed class CoreGrabberBackend(CoreServices core, Func<Window?> owner) : IGrabberBackend
+public sealed class CoreGrabberBackend : IGrabberBackend
 {
-    public IReadOnlyList<Category> Categories => core.Settings.Current.Categories;
+    private readonly CoreServices _core;
 
-    public IReadOnlyList<QueueDefinition> Queues => core.Queues.Queues;
+    // The grabber window, as a plain Delegate: the scan and the probes run where WPF is missing too (the tests).
+    private readonly Delegate? _owner;
 
-    public string ResolveSaveDirectory(string categoryKey) => core.Downloads.ResolveSaveDirectory(categoryKey);
+    /// <summary>The chosen links' reports show over <paramref name="owner"/> (the grabber window).</summary>
+    public CoreGrabberBackend(CoreServices core, Func<Window?> owner) : this(core) => _owner = owner;
+
+    /// <summary>The chosen links' reports show over the main window.</summary>
+    public CoreGrabberBackend(CoreServices core) => _core = core;
+
+    public IReadOnlyList<Category> Categories => _core.Settings.Current.Categories;
+
+    public IReadOnlyList<QueueDefinition> Queues => _core.Queues.Queues;
+
+    public string ResolveSaveDirectory(string categoryKey) => _core.Downloads.ResolveSaveDirectory(categoryKey);
 
     public async Task<GrabResult> ScanAsync(Uri page, GrabberOptions options, IProgress<GrabberProgress>? progress, CancellationToken ct)
     {
-        var settings = core.Settings.Current;
+        var settings = _core.Settings.Current;
         using var handler = new SocketsHttpHandler
         {
             Proxy = ProxyFactory.Create(settings.Proxy, out var useProxy),
@@ -38,10 +49,10 @@ public sealed class CoreGrabberBackend(CoreServices core, Func<Window?> owner) :
 
     public async Task<long?> ProbeSizeAsync(NewDownloadRequest request, CancellationToken ct)
     {
-        var probe = await core.Downloads.ProbeAsync(request, ct).ConfigureAwait(false);
+        var probe = await _core.Downloads.ProbeAsync(request, ct).ConfigureAwait(false);
         return probe.TotalBytes >= 0 ? probe.TotalBytes : null;
     }
 
     public Task<int> AddAsync(IReadOnlyList<NewDownloadRequest> requests, string queueId, bool start) =>
-        DownloadFlow.AddManyAsync(requests, owner()!, queueId, start);
+        DownloadFlow.AddManyAsync(requests, ((Func<Window?>?)_owner)?.Invoke()!, queueId, start);
 }
