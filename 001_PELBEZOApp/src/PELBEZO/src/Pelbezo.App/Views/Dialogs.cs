@@ -673,7 +673,7 @@ public static class Dialogs
             ShowThirdPartyNotices = () => SettingsDialogs.ShowThirdPartyNotices(window),
             CheckForUpdates = () => UpdateService.CheckNowAsync(window, userInitiated: false),
             // Category editor; true when the user confirmed it.
-            EditCategory = editor => SettingsDialogs.ShowModal(new CategoryEditorWindow(editor), window) == true
+            EditCategory = editor => SettingsDialogs.ShowModal(new Settings.CategoryEditorWindow(editor), window) == true
         };
 
         var vm = new OptionsViewModel(backend, new WindowSettingsShell(() => window), actions);
