@@ -135,7 +135,7 @@ public sealed class OptionsViewModel : ViewModelBase, IDisposable
         if (p is OptionsPage page)
         {
             SelectedPage = page;
-            if (page.FirstInvalidField is { } field) FocusFieldRequested?.Invoke(page, field);
+            if (page.FirstInvalidField is { } name) FocusFieldRequested?.Invoke(page, name);
         }
     });
 

@@ -82,7 +82,7 @@ public sealed class CoreMediaPickerBackend : IMediaPickerBackend
             : _media.ExtractAsync(url, options, ct);
     }
 
-    public Task<PlaylistInfo?> ExtractPlaylistAsync(string url, MediaExtractOptions options,
+    public Task<PlaylistInfo> ExtractPlaylistAsync(string url, MediaExtractOptions options,
         Action<PlaylistEntry>? onEntry, CancellationToken ct)
     {
         return _media.ExtractPlaylistAsync(url, options, onEntry, null, ct);

@@ -26,8 +26,15 @@ public sealed class ConnectionRow : INotifyPropertyChanged
     public string InfoText { get; private set; } = "";
     public bool IsActive { get; private set; }
 
+    private SegmentSnapshot _segment;
+    private DownloadStatus _status;
+
+    /// <summary>Words the last figures again, after a language switch.</summary>
+    public void Refresh() => Update(_segment, _status);
+
     public void Update(SegmentSnapshot segment, DownloadStatus status)
     {
+        (_segment, _status) = (segment, status);
         long length = segment.End >= 0 ? segment.End - segment.Start + 1 : 0;
         bool complete = status == DownloadStatus.Completed || (segment.End >= 0 && segment.Downloaded >= length);
         DownloadedText = Format.Bytes(Math.Max(0, segment.Downloaded));

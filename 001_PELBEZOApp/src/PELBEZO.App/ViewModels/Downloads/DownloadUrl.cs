@@ -36,6 +36,9 @@ public static class DownloadUrl
 
     public static bool IsValid(string? text) => TryNormalize(text, out _);
 
+    /// <summary>The address <paramref name="text"/> makes, or null.</summary>
+    public static Uri? ToUri(string? text) => TryNormalize(text, out Uri? uri) ? uri : null;
+
     /// <summary>A page address (a referrer): http or https only, typed in full.</summary>
     public static bool IsValidPage(string? text) =>
         Uri.TryCreate(text?.Trim(), UriKind.Absolute, out Uri? uri) && uri.Host.Length > 0
@@ -96,6 +99,20 @@ public static class DownloadUrl
         string info = uri.UserInfo;
         string masked = info[..info.IndexOf(':')] + ":***";
         return url.Replace(info + "@", masked + "@", StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// The address a field showing <see cref="MaskPassword"/>'s form stands for: while the field
+    /// still shows the same user with "***", the real password from <paramref name="original"/>
+    /// goes back in; a field typed anew is taken as it is.
+    /// </summary>
+    public static string UnmaskPassword(string shown, string original)
+    {
+        if (string.Equals(shown, MaskPassword(original), StringComparison.Ordinal)) return original;
+        if (!Uri.TryCreate(original, UriKind.Absolute, out Uri? source) || !source.UserInfo.Contains(':')) return shown;
+        string user = source.UserInfo[..source.UserInfo.IndexOf(':')];
+        int at = shown.IndexOf(user + ":***@", StringComparison.Ordinal);
+        return at < 0 ? shown : shown.Remove(at, user.Length + 5).Insert(at, source.UserInfo + "@");
     }
 
     /// <summary>The Authorization header of HTTP basic sign-in.</summary>

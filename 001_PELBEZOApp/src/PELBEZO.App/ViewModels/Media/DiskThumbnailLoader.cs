@@ -53,7 +53,7 @@ public sealed class DiskThumbnailLoader : IThumbnailLoader
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 timeout.CancelAfter(FetchTimeout);
                 using var request = new HttpRequestMessage(HttpMethod.Get, uri);
-                request.Headers.TryAddWithoutValidation("User-Agent", _settings().UserAgent);
+                request.Headers.TryAddWithoutValidation("User-Agent", _settings().Connection.UserAgent);
                 using var response = await Client().SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
                 if (!response.IsSuccessStatusCode) return null;
                 bytes = await response.Content.ReadAsByteArrayAsync(timeout.Token);

@@ -304,7 +304,7 @@ public sealed partial class MediaPickerViewModel
             // Automatic captions only where no manual track has the language.
             .Where(t => !t.IsAutomatic || !manualLanguages.Contains(t.Language))
             .Select(t => new SubtitleRowViewModel(t))
-            .OrderBy(r => r.IsAutomatic).ThenBy(Rank)
+            .OrderBy(r => r.IsAutomatic).ThenBy(r => Rank(r.Track))
             // Original-language tracks first.
             .ThenByDescending(r => r.Code.EndsWith("-orig", StringComparison.OrdinalIgnoreCase))
             .ThenBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase))

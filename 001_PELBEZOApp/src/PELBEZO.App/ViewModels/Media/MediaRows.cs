@@ -12,25 +12,26 @@ public sealed class StreamRowViewModel : ViewModelBase
     public StreamRowViewModel(SniffedStream stream)
     {
         Stream = stream;
-        Kind = MediaText.StreamKind(stream);
         IsAdaptive = stream.Kind is "hls" or "dash";
         Height = MediaText.StreamHeight(stream.Url);
         Quality = Height is { } h ? h + "p" : "";
         // A manifest is a list of streams, not a file of one container.
         Container = IsAdaptive ? "" : MediaText.StreamContainer(stream) ?? "";
-        SizeText = MediaText.Size(stream.Size ?? 0, approximate: false);
         Address = MediaText.StreamAddress(stream.Url);
     }
 
     public SniffedStream Stream { get; }
     public string Url => Stream.Url;
-    public string Kind { get; }
+    public string Kind => MediaText.StreamKind(Stream);
     public bool IsAdaptive { get; }
     public int? Height { get; }
     public string Quality { get; }
     public string Container { get; }
-    public string SizeText { get; }
+    public string SizeText => MediaText.Size(Stream.Size ?? 0, approximate: false);
     public string Address { get; }
+
+    /// <summary>The kind and size are worded in the interface language.</summary>
+    public void RaiseTexts() => RaiseAll();
 
     public override string ToString() => string.Join(" · ", new[] { Kind, Quality, Container, SizeText }.Where(p => p.Length > 0));
 }
@@ -111,8 +112,12 @@ public sealed class EntryTileViewModel : ViewModelBase
     public string? EditedFileName { get; set; }
 
     private MediaInfo? _info;
-    public MediaInfo? Info { get => _info; set { if (Set(ref _info, value)) Raise(nameof(Title)); } }
-    public string Title => _info?.Title ?? "";
+    public MediaInfo? Info { get => _info; set { if (Set(ref _info, value)) RaiseCaption(); } }
+
+    /// <summary>The video's title, or "Video 3" until it is known.</summary>
+    public string Caption => _info?.Title is { Length: > 0 } title ? title : Loc.Format("S.Media.Entries.Entry", Index);
+
+    public void RaiseCaption() => Raise(nameof(Caption));
 
     private bool _isChecked;
     public bool IsChecked { get => _isChecked; set => Set(ref _isChecked, value); }

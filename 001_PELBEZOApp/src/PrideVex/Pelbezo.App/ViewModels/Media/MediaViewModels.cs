@@ -47,7 +47,7 @@ public sealed record PickerError(
         return From(reason, site, signedIn, hasStreams, url, signInTurnedOn);
     }
 
-    public static PickerError From(MediaErrorReason reason, string site, bool signedIn, bool hasStreams,
+    public static PickerError From(MediaErrorReason reason, string site, bool signedIn, bool hasStreams = false,
                                    string? detail = null, bool signInTurnedOn = false)
     {
         var s = string.IsNullOrWhiteSpace(site) ? Loc.Get("S.Media.TheSite") : site;

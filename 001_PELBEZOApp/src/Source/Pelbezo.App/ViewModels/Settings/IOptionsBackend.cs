@@ -17,7 +17,7 @@ public interface IOptionsBackend
     bool IsBrowserConnectionRegistered();
     void RegisterBrowserConnection();
 
-    Task<ProxyTestResult> TestProxyAsync(Core.Settings.ProxySettings proxy, string password, CancellationToken ct);
+    Task<ProxyTestResult> TestProxyAsync(Core.Settings.ProxySettings proxy, string? password, CancellationToken ct);
     string ProtectSecret(string plainText);
 
     IComponentsBackend Components { get; }
