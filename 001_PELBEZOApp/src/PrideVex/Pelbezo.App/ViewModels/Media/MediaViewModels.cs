@@ -47,7 +47,7 @@ public sealed record PickerError(
         return From(reason, site, signedIn, hasStreams, url, signInTurnedOn);
     }
 
-    public static PickerError From(MediaErrorReason reason, string site, bool signedIn, bool hasStreams,
+    public static PickerError From(MediaErrorReason reason, string site, bool signedIn, bool hasStreams = false,
                                    string? detail = null, bool signInTurnedOn = false)
     {
         var s = string.IsNullOrWhiteSpace(site) ? Loc.Get("S.Media.TheSite") : site;
@@ -174,8 +174,13 @@ public sealed record SummaryPart(string Text, int Priority)
     public const int Size = 2;
     public const int Quality = 3;
 
+    public SummaryPart(string text, SummaryKind kind) : this(text, (int)kind) { }
+
     public override string ToString() => Text;
 }
+
+/// <summary>What a summary part names; each kind keeps the priority of its place in the line.</summary>
+public enum SummaryKind { None = SummaryPart.Count, Format = SummaryPart.Detail, Info = SummaryPart.Size, Quality = SummaryPart.Quality }
 
 public sealed class QualityRowViewModel : ViewModelBase
 {
