@@ -437,15 +437,12 @@ public sealed partial class MainViewModel : Observable, IMainViewModel, IRowCont
         InvalidateCommands();
     }
 
+    /// <summary>The totals come from the download manager, not the rows: the tray shows them while the window is
+    /// hidden and its rows are not refreshed.</summary>
     private void UpdateTotals()
     {
-        var active = 0;
-        var speed = 0d;
-        foreach (var row in _rows)
-        {
-            if (row.IsActive) active++;
-            speed += row.Speed;
-        }
+        var active = _services.Downloads.ActiveCount;
+        var speed = Math.Max(0, _services.Downloads.TotalSpeed);
         if (Set(ref _activeCount, active, nameof(ActiveCount))) Raise(nameof(ActiveText));
         if (Math.Abs(speed - _totalSpeed) > 0.5 || (speed == 0 && _totalSpeed != 0))
         {
@@ -499,40 +496,46 @@ public sealed partial class MainViewModel : Observable, IMainViewModel, IRowCont
     /// queues with one node each.</summary>
     private void BuildCategories()
     {
-        CategoryNodeViewModel Group(string key, CategoryScope scope, CategoryIconKind icon, string titleKey)
-        {
-            var node = new CategoryNodeViewModel(key, scope, icon, titleKey);
-            foreach (var category in _services.Settings.Current.Categories)
-                node.ChildNodes.Add(new CategoryNodeViewModel(key + "/" + category.Key, scope, IconOf(category),
-                    category.BuiltIn ? "S.Category." + category.Key : null,
-                    category.BuiltIn || string.IsNullOrWhiteSpace(category.Name) ? null : category.Name, category.Key));
-            return node;
-        }
-
-        var all = Group("all", CategoryScope.All, CategoryIconKind.All, "S.Category.All");
-        all.IsExpanded = true;
+        var all = new CategoryNodeViewModel("all", CategoryScope.All, CategoryIconKind.All, "S.Category.All") { IsExpanded = true };
         _categories.Add(all);
-        _categories.Add(Group("unfinished", CategoryScope.Unfinished, CategoryIconKind.Unfinished, "S.Category.Unfinished"));
-        _categories.Add(Group("finished", CategoryScope.Finished, CategoryIconKind.Finished, "S.Category.Finished"));
+        _categories.Add(new CategoryNodeViewModel("unfinished", CategoryScope.Unfinished, CategoryIconKind.Unfinished, "S.Category.Unfinished"));
+        _categories.Add(new CategoryNodeViewModel("finished", CategoryScope.Finished, CategoryIconKind.Finished, "S.Category.Finished"));
         _categories.Add(new CategoryNodeViewModel("grabber", CategoryScope.Grabber, CategoryIconKind.Grabber, "S.Category.Grabber"));
-        var queues = new CategoryNodeViewModel("queues", CategoryScope.Queues, CategoryIconKind.QueuesRoot, "S.Category.Queues");
-        _categories.Add(queues);
-        RebuildQueueNodes(queues);
+        _categories.Add(new CategoryNodeViewModel("queues", CategoryScope.Queues, CategoryIconKind.QueuesRoot, "S.Category.Queues"));
+        SyncTree();
     }
 
-    private void RebuildQueueNodes(CategoryNodeViewModel parent)
+    /// <summary>Gives the three state nodes one child per storage category and the queues node one per queue, as
+    /// the settings now have them. Children that are still right stay, so the tree keeps its selection.</summary>
+    private void SyncTree()
     {
-        var selected = parent.ChildNodes.Contains(_selectedCategory) ? _selectedCategory.QueueId : null;
-        parent.ChildNodes.Clear();
-        foreach (var queue in _queues)
-            parent.ChildNodes.Add(new CategoryNodeViewModel("queue/" + queue.Id, CategoryScope.Queue, queue.IconKind, null,
-                queue.Name, queueId: queue.Id));
-        if (selected is not null)
+        var categories = _services.Settings.Current.Categories;
+        foreach (var group in _categories.Where(c => c.Scope is CategoryScope.All or CategoryScope.Unfinished or CategoryScope.Finished))
+            SyncChildren(group, categories.Select(c => (group.Key + "/" + c.Key, c.BuiltIn || string.IsNullOrWhiteSpace(c.Name) ? null : c.Name)).ToList(),
+                i => new CategoryNodeViewModel(group.Key + "/" + categories[i].Key, group.Scope, IconOf(categories[i]),
+                    categories[i].BuiltIn ? "S.Category." + categories[i].Key : null,
+                    categories[i].BuiltIn || string.IsNullOrWhiteSpace(categories[i].Name) ? null : categories[i].Name, categories[i].Key));
+        var queues = _categories.First(c => c.Scope == CategoryScope.Queues);
+        SyncChildren(queues, _queues.Select(q => ("queue/" + q.Id, (string?)q.Name)).ToList(),
+            i => new CategoryNodeViewModel("queue/" + _queues[i].Id, CategoryScope.Queue, _queues[i].IconKind, null, _queues[i].Name,
+                queueId: _queues[i].Id));
+    }
+
+    private void SyncChildren(CategoryNodeViewModel parent, List<(string Key, string? Title)> wanted, Func<int, CategoryNodeViewModel> create)
+    {
+        if (parent.ChildNodes.Select(n => n.Key).SequenceEqual(wanted.Select(w => w.Key)))
         {
-            _selectedCategory = parent.ChildNodes.FirstOrDefault(n => n.QueueId == selected) ?? parent;
-            _selectedCategory.IsSelected = true;
-            Raise(nameof(SelectedCategory));
+            for (var i = 0; i < wanted.Count; i++) parent.ChildNodes[i].SetCustomTitle(wanted[i].Title);
+            return;
         }
+        var selected = parent.ChildNodes.Contains(_selectedCategory) ? _selectedCategory.Key : null;
+        parent.ChildNodes.Clear();
+        for (var i = 0; i < wanted.Count; i++) parent.ChildNodes.Add(create(i));
+        if (selected is null || _selectedCategory is null) return;
+        _selectedCategory = parent.ChildNodes.FirstOrDefault(n => n.Key == selected) ?? parent;
+        _selectedCategory.IsSelected = true;
+        Raise(nameof(SelectedCategory));
+        RefreshView();
     }
 
     private static CategoryIconKind IconOf(Category category) =>
@@ -579,7 +582,7 @@ public sealed partial class MainViewModel : Observable, IMainViewModel, IRowCont
     {
         if (_disposed) return;
         RebuildQueues();
-        if (_categories.FirstOrDefault(c => c.Scope == CategoryScope.Queues) is { } queues) RebuildQueueNodes(queues);
+        SyncTree();
         foreach (var row in _rows) row.RefreshQueue();
         UpdateCounts();
         Raise(nameof(IsSpeedLimiterOn));
@@ -603,10 +606,8 @@ public sealed partial class MainViewModel : Observable, IMainViewModel, IRowCont
         foreach (var queue in _queues) queue.RefreshTexts();
         foreach (var row in _rows) row.RefreshTexts();
         foreach (var node in _categories) node.RefreshTexts();
-        if (_categories.FirstOrDefault(c => c.Scope == CategoryScope.Queues) is { } queues)
-            foreach (var node in queues.ChildNodes)
-                node.SetCustomTitle(_queues.FirstOrDefault(q => q.Id == node.QueueId)?.Name);
-        RefreshFreeSpaceNow();
+        SyncTree();
+        RefreshFreeSpace();
         RaiseAll();
     });
 
