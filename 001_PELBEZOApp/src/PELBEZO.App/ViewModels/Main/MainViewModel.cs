@@ -331,7 +331,8 @@ public sealed partial class MainViewModel : Observable, IMainViewModel, IRowCont
         var resort = false;
         foreach (var row in _rows)
         {
-            if (!row.IsActive && row.SpeedHistory.Count == 0) continue;
+            // The others change only when the download manager says so (OnItemChanged).
+            if (!row.IsActive) continue;
             row.SampleSpeed();
             if (_viewVisible && row.RefreshLive()) resort = true;
         }
