@@ -616,6 +616,7 @@ public sealed partial class MainViewModel : Observable, IMainViewModel, IRowCont
     {
         if (value == current) return;
         set(_services.Settings.Current.Window, value);
+        SaveSettings();
         Raise(name);
     }
 
