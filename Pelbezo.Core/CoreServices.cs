@@ -38,6 +38,8 @@ public sealed class CoreServices : IAsyncDisposable
 
     public IDownloadManager Downloads => _downloads;
 
+    public IQueueManager Queues => _queues;
+
     /// <summary>The licence and the trial, counted from this data folder's first run.</summary>
     public ILicenseService License { get; }
 
@@ -46,8 +48,6 @@ public sealed class CoreServices : IAsyncDisposable
 
     /// <summary>yt-dlp, FFmpeg and Deno, installed on demand into the data folder.</summary>
     public ComponentManager Components { get; private init; } = null!;
-
-    public IQueueManager Queues => _queues;
 
     /// <summary>Reads settings.json (the first run writes the defaults) and the download list, then lets the queues
     /// that were running go on.</summary>
