@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Engine;
+using Pelbezo.Core.Media;
 using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
 using Pelbezo.Core.Util;
@@ -15,13 +16,16 @@ public sealed class CoreServices : IAsyncDisposable
 {
     private readonly HttpEngine _engine;
     private readonly DownloadManager _downloads;
+    private readonly QueueManager _queues;
 
-    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads)
+    private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads,
+        QueueManager queues)
     {
         Paths = paths;
         Settings = settings;
         _engine = engine;
         _downloads = downloads;
+        _queues = queues;
     }
 
     public AppPaths Paths { get; }
@@ -32,8 +36,18 @@ public sealed class CoreServices : IAsyncDisposable
 
     public IDownloadManager Downloads => _downloads;
 
-    /// <summary>Reads settings.json (the first run writes the defaults) and the download list.</summary>
-    public static async Task<CoreServices> CreateAsync(AppPaths paths)
+    public IQueueManager Queues => _queues;
+
+    /// <summary>Media pages through yt-dlp: formats, playlists, and the runner of Kind Media downloads.</summary>
+    public MediaService Media { get; private init; } = null!;
+
+    /// <summary>yt-dlp, FFmpeg and Deno, installed on demand into the data folder.</summary>
+    public ComponentManager Components { get; private init; } = null!;
+
+    /// <summary>Reads settings.json (the first run writes the defaults) and the download list, then lets the queues
+    /// that were running go on.</summary>
+    /// <param name="clock">The queue schedules' clock; tests pass one they move by hand.</param>
+    public static async Task<CoreServices> CreateAsync(AppPaths paths, TimeProvider? clock = null)
     {
         ArgumentNullException.ThrowIfNull(paths);
         var settings = new SettingsService(paths);
@@ -49,15 +63,22 @@ public sealed class CoreServices : IAsyncDisposable
         }
 
         var engine = new HttpEngine(settings);
-        var downloads = new DownloadManager(settings, engine, paths);
+        var components = new ComponentManager(paths, settings);
+        var media = new MediaService(components, settings);
+        var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
-        return new CoreServices(paths, settings, engine, downloads);
+        var queues = new QueueManager(downloads, settings, clock);
+        return new CoreServices(paths, settings, engine, downloads, queues) { Media = media, Components = components };
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
     public async ValueTask DisposeAsync()
     {
+        // First, so the downloads pausing for the exit neither start the next file of a queue nor complete it
+        // (its action could be a shutdown); the queues stay marked running and go on next time.
+        _queues.Dispose();
         await _downloads.DisposeAsync().ConfigureAwait(false);
         _engine.Dispose();
+        Components.Dispose();
     }
 }

@@ -117,19 +117,55 @@ public sealed partial class MediaService : IMediaService
     public string BuildFileName(MediaRequest request) => MediaFileNames.Build(request, null);
 
     /// <summary>
-    /// Downloads a media request into <paramref name="folder"/> under <paramref name="fileName"/> (its
-    /// extension follows what yt-dlp produces) and returns the finished file. Progress reports the bytes of
-    /// all tracks together and, once they are in, the merge or conversion.
+    /// Runs a Kind Media download: yt-dlp fetches the chosen tracks into the item's folder, FFmpeg merges or
+    /// converts them, and the item follows along (bytes, speed, then Processing). On success the item names
+    /// the finished file, whose extension is what yt-dlp produced; on failure the item carries the reason.
     /// </summary>
-    internal async Task<string> DownloadAsync(MediaRequest media, string folder, string fileName, long speedLimit,
-        IProgress<MediaDownloadProgress>? progress, CancellationToken ct)
+    internal async Task RunAsync(DownloadItem item, Action<DownloadItem> changed, CancellationToken ct)
+    {
+        var media = item.Media
+            ?? throw new MediaError(MediaErrorReason.NoMedia, "The media download has no media details.", null).ToException();
+        item.Status = DownloadStatus.Connecting;
+        changed(item);
+        try
+        {
+            var reported = DateTime.MinValue;
+            var file = await DownloadAsync(media, item, p =>
+            {
+                item.Status = p.Processing ? DownloadStatus.Processing : DownloadStatus.Downloading;
+                item.ProcessingProgress = -1;
+                item.DownloadedBytes = item.LiveDownloaded = p.Downloaded;
+                if (p.Total > 0) item.TotalBytes = p.Total;
+                item.Speed = p.Speed;
+                item.EtaSeconds = p.EtaSeconds;
+                // yt-dlp prints many lines a second; the list needs a few.
+                if (p.Processing || DateTime.UtcNow - reported > TimeSpan.FromMilliseconds(250))
+                {
+                    reported = DateTime.UtcNow;
+                    changed(item);
+                }
+            }, ct).ConfigureAwait(false);
+            item.FileName = Path.GetFileName(file);
+            item.TotalBytes = item.DownloadedBytes = item.LiveDownloaded = new FileInfo(file).Length;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            var reason = MediaErrors.ReasonOf(ex);
+            item.ErrorReason = reason == MediaErrorReason.Unknown ? null : reason;
+            throw;
+        }
+    }
+
+    /// <summary>Downloads a media request where the item says and returns the finished file.</summary>
+    private async Task<string> DownloadAsync(MediaRequest media, DownloadItem item, Action<MediaDownloadProgress> progress, CancellationToken ct)
     {
         var exe = YtDlp();
-        Directory.CreateDirectory(folder);
-        var args = DownloadArgs(media, folder, fileName, speedLimit);
-        var options = new MediaExtractOptions { CookiesFile = media.CookiesFile };
-        var all = CommonArgs(options);
-        all.AddRange(args);
+        Directory.CreateDirectory(item.SaveDirectory);
+        var all = CommonArgs(new MediaExtractOptions { CookiesFile = media.CookiesFile, Referrer = item.Referrer });
+        // A sniffed stream is often served only with the headers the browser sent for it.
+        if (!string.IsNullOrWhiteSpace(item.UserAgent)) all.AddRange(["--user-agent", item.UserAgent]);
+        foreach (var (name, value) in item.Headers ?? []) all.AddRange(["--add-header", name + ":" + value]);
+        all.AddRange(DownloadArgs(media, item.SaveDirectory, item.FileName, item.SpeedLimit));
         all.AddRange(["--", media.PageUrl]);
 
         string? output = null;
@@ -139,10 +175,6 @@ public sealed partial class MediaService : IMediaService
             if (line.StartsWith(FileMarker, StringComparison.Ordinal))
             {
                 output = line[FileMarker.Length..].Trim();
-            }
-            else if (line.StartsWith(ProcessMarker, StringComparison.Ordinal))
-            {
-                progress?.Report(new MediaDownloadProgress(done + lastTotal, done + lastTotal, 0, -1, Processing: true));
             }
             else if (ProgressLine().Match(line) is { Success: true } m)
             {
@@ -154,7 +186,9 @@ public sealed partial class MediaService : IMediaService
                 lastTotal = total;
                 var speed = double.TryParse(m.Groups["speed"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) ? s : 0;
                 var eta = double.TryParse(m.Groups["eta"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var e) ? e : -1;
-                progress?.Report(new MediaDownloadProgress(done + downloaded, total > 0 ? done + total : -1, speed, eta, Processing: false));
+                // A finished track is followed by FFmpeg's work (merge, conversion, embedding) or by the next track.
+                var finished = m.Groups["status"].Value == "finished";
+                progress(new MediaDownloadProgress(done + downloaded, total > 0 ? done + total : -1, finished ? 0 : speed, finished ? -1 : eta, finished));
             }
         }, ct).ConfigureAwait(false);
 
@@ -165,10 +199,9 @@ public sealed partial class MediaService : IMediaService
     }
 
     private const string FileMarker = "[pelbezo-file] ";
-    private const string ProcessMarker = "[pelbezo-pp]";
 
     /// <summary>yt-dlp's arguments for a download: format, container or audio conversion, subtitles, embedding, output and progress lines.</summary>
-    internal List<string> DownloadArgs(MediaRequest media, string folder, string fileName, long speedLimit)
+    private List<string> DownloadArgs(MediaRequest media, string folder, string fileName, long speedLimit)
     {
         var args = new List<string> { "-f", FormatFor(media) };
         if (media.AudioOnly)
@@ -199,8 +232,7 @@ public sealed partial class MediaService : IMediaService
         // yt-dlp's output template treats % as a field marker.
         args.AddRange(["-o", Path.Combine(folder, stem.Replace("%", "%%", StringComparison.Ordinal)) + ".%(ext)s"]);
         args.AddRange(["--no-mtime", "--newline", "--progress",
-            "--progress-template", "download:[pelbezo] %(progress.downloaded_bytes)s %(progress.total_bytes)s %(progress.total_bytes_estimate)s %(progress.speed)s %(progress.eta)s",
-            "--progress-template", "postprocess:" + ProcessMarker + " %(progress.status)s",
+            "--progress-template", "download:[pelbezo] %(progress.status)s %(progress.downloaded_bytes)s %(progress.total_bytes)s %(progress.total_bytes_estimate)s %(progress.speed)s %(progress.eta)s",
             "--print", "after_move:" + FileMarker + "%(filepath)s"]);
         return args;
     }
@@ -262,7 +294,7 @@ public sealed partial class MediaService : IMediaService
     private static long ParseLong(string text) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value) ? (long)value : 0;
 
-    [GeneratedRegex(@"^\[pelbezo\] (?<done>\S+) (?<total>\S+) (?<estimate>\S+) (?<speed>\S+) (?<eta>\S+)$")]
+    [GeneratedRegex(@"^\[pelbezo\] (?<status>\S+) (?<done>\S+) (?<total>\S+) (?<estimate>\S+) (?<speed>\S+) (?<eta>\S+)$")]
     private static partial Regex ProgressLine();
 }
 
