@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Engine;
+using Pelbezo.Core.Licensing;
 using Pelbezo.Core.Media;
 using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
@@ -19,10 +20,11 @@ public sealed class CoreServices : IAsyncDisposable
     private readonly QueueManager _queues;
 
     private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads,
-        QueueManager queues)
+        QueueManager queues, ILicenseService license)
     {
         Paths = paths;
         Settings = settings;
+        License = license;
         _engine = engine;
         _downloads = downloads;
         _queues = queues;
@@ -38,6 +40,9 @@ public sealed class CoreServices : IAsyncDisposable
 
     public IQueueManager Queues => _queues;
 
+    /// <summary>The licence and the trial, counted from this data folder's first run.</summary>
+    public ILicenseService License { get; }
+
     /// <summary>Media pages through yt-dlp: formats, playlists, and the runner of Kind Media downloads.</summary>
     public MediaService Media { get; private init; } = null!;
 
@@ -46,7 +51,7 @@ public sealed class CoreServices : IAsyncDisposable
 
     /// <summary>Reads settings.json (the first run writes the defaults) and the download list, then lets the queues
     /// that were running go on.</summary>
-    /// <param name="clock">The queue schedules' clock; tests pass one they move by hand.</param>
+    /// <param name="clock">The queue schedules' and the trial's clock; tests pass one they move by hand.</param>
     public static async Task<CoreServices> CreateAsync(AppPaths paths, TimeProvider? clock = null)
     {
         ArgumentNullException.ThrowIfNull(paths);
@@ -68,7 +73,8 @@ public sealed class CoreServices : IAsyncDisposable
         var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
         var queues = new QueueManager(downloads, settings, clock);
-        return new CoreServices(paths, settings, engine, downloads, queues) { Media = media, Components = components };
+        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths, clock))
+            { Media = media, Components = components };
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
