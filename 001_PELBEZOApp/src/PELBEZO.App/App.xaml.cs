@@ -60,4 +60,11 @@ public partial class App : Application
         _runtime.StartEarly();
         await _runtime.StartAsync(this);
     }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        base.OnExit(e);
+        // The generated Main returns nothing: the process ends with the code Shutdown was given.
+        Environment.ExitCode = e.ApplicationExitCode;
+    }
 }
