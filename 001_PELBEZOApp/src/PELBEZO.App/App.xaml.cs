@@ -15,8 +15,6 @@ namespace Pelbezo.App;
 /// </summary>
 public partial class App : Application
 {
-    private AppRuntime? _runtime;
-
     /// <summary>Set by DesignToolsHost: runs in place of the normal start; its result is the exit code.</summary>
     public Func<App, Task<int>>? DesignToolStartup { get; init; }
 
@@ -54,11 +52,11 @@ public partial class App : Application
             return;
         }
 
-        _runtime = new AppRuntime(launch, paths, instance, stopwatch);
-        Exit += (_, _) => _runtime.OnApplicationExit();
-        SessionEnding += (_, args) => _runtime.OnSessionEnding(args.ReasonSessionEnding);
-        _runtime.StartEarly();
-        await _runtime.StartAsync(this);
+        var runtime = new AppRuntime(launch, paths, instance, stopwatch);
+        Exit += (_, _) => runtime.OnApplicationExit();
+        SessionEnding += (_, args) => runtime.OnSessionEnding(args.ReasonSessionEnding);
+        runtime.StartEarly();
+        await runtime.StartAsync(this);
     }
 
     protected override void OnExit(ExitEventArgs e)
