@@ -42,7 +42,7 @@ internal sealed class HeadlessAppUi : IAppUi
     public void ShowMediaPicker(MediaPickerRequest request) => Record("ShowMediaPicker", ("url", request.PageUrl));
 
     /// <summary>Nobody can confirm where to save a download: the confirmation is cancelled and nothing is added.</summary>
-    public Task<FileInfoResult> ShowFileInfoAsync(Window owner, NewDownloadRequest request)
+    public Task<FileInfoResult> ShowFileInfoAsync(Window? owner, NewDownloadRequest request)
     {
         Record("ShowFileInfo", ("url", request.Url), ("answer", nameof(FileInfoAction.Cancel)));
         return Task.FromResult(new FileInfoResult(FileInfoAction.Cancel, request, false));

@@ -31,7 +31,7 @@ internal sealed class ShellAppUi : IAppUi
 
     public void ShowMediaPicker(MediaPickerRequest request) => Dialogs.ShowMediaPicker(request);
 
-    public Task<FileInfoResult> ShowFileInfoAsync(Window owner, NewDownloadRequest request) =>
+    public Task<FileInfoResult> ShowFileInfoAsync(Window? owner, NewDownloadRequest request) =>
         Dialogs.ShowFileInfoAsync(owner, request);
 
     public void ShowProgress(Guid downloadId) => Dialogs.ShowProgress(downloadId);

@@ -37,7 +37,7 @@ internal interface IAppUi
     void ShowMediaPicker(MediaPickerRequest request);
 
     /// <summary>Shows the file information dialog.</summary>
-    Task<FileInfoResult> ShowFileInfoAsync(Window owner, Pelbezo.Core.Models.NewDownloadRequest request);
+    Task<FileInfoResult> ShowFileInfoAsync(Window? owner, Pelbezo.Core.Models.NewDownloadRequest request);
 
     /// <summary>Shows the download's progress window and brings it forward.</summary>
     void ShowProgress(Guid downloadId);

@@ -12,9 +12,9 @@ public static class UpdateService
 {
     private static UpdateController? _controller;
 
-    internal static void Initialize(UpdateController controller) => _controller = controller;
+    internal static void Initialize(UpdateController? controller) => _controller = controller;
 
     /// <summary>No-op while no controller is set.</summary>
-    public static Task CheckNowAsync(Window owner, bool silent) =>
+    public static Task CheckNowAsync(Window? owner, bool silent) =>
         _controller?.CheckAsync(owner, silent) ?? Task.CompletedTask;
 }
