@@ -22,9 +22,12 @@ public static class DownloadUrl
         if (value.Length == 0 || value.Any(char.IsWhiteSpace)) return false;
         if (!value.Contains("://", StringComparison.Ordinal))
         {
-            // A bare host needs a dot (or to be this machine) to be taken for one.
+            // A bare host needs a dot (or to be this machine) to be taken for one; "name:" other than a port
+            // is a scheme of its own (mailto:, file:), which is not a download.
             string host = value.Split('/', '?', '#')[0];
             if (!host.Contains('.') && !host.StartsWith("localhost", StringComparison.OrdinalIgnoreCase)) return false;
+            int colon = host.IndexOf(':');
+            if (colon >= 0 && (colon == host.Length - 1 || !host[(colon + 1)..].All(char.IsAsciiDigit))) return false;
             value = "http://" + value;
         }
         if (!Uri.TryCreate(value, UriKind.Absolute, out Uri? parsed) || parsed.Host.Length == 0
