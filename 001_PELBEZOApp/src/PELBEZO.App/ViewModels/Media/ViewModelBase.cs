@@ -1,38 +1,13 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using Pelbezo.Core.Util;
 
 namespace Pelbezo.App.ViewModels.Media;
 
 /// <summary>
-/// Plain change notification for the media picker and the component views. Each of them
-/// owns its own Dispose and language handling, so the base carries nothing else.
+/// Plain change notification for the media picker and the component views (Set, Raise, RaiseAll),
+/// the same as the settings views have. Each media view owns its own Dispose and language
+/// handling, so the base carries nothing else.
 /// </summary>
-public abstract class ViewModelBase : INotifyPropertyChanged
-{
-    public event PropertyChangedEventHandler? PropertyChanged;
-
-    /// <summary>Sets the field and raises only on a real change; returns whether it did.</summary>
-    protected bool Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
-    {
-        if (EqualityComparer<T>.Default.Equals(field, value)) return false;
-        field = value;
-        Raise(name);
-        return true;
-    }
-
-    protected void Raise([CallerMemberName] string? name = null)
-        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-
-    protected void Raise(params string[] names)
-    {
-        foreach (var name in names) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-    }
-
-    /// <summary>Every property at once, after a language switch.</summary>
-    protected void RaiseAll() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
-}
+public abstract class ViewModelBase : Settings.ViewModelBase { }
 
 /// <summary>
 /// Synchronous command. The media views call CommandManager.InvalidateRequerySuggested
@@ -67,19 +42,19 @@ public sealed class RelayCommand : ICommand
 }
 
 /// <summary>
-/// Asynchronous command, refused while its previous run is still going so a second click
-/// cannot start a second fetch or batch. <see cref="ExecuteAsync"/> lets a caller await the run.
+/// Asynchronous command, refused while its previous run is still going so a second click cannot
+/// start a second fetch or batch; <see cref="ExecuteAsync"/> lets a caller await the run. The run
+/// itself is the download dialogs' command; here its state changes go out through
+/// RequerySuggested, which is what the media views listen to.
 /// </summary>
 public sealed class AsyncRelayCommand : ICommand
 {
-    private readonly Func<object?, Task> _execute;
-    private readonly Func<object?, bool>? _canExecute;
-    private bool _running;
+    private readonly Downloads.AsyncRelayCommand _run;
 
     public AsyncRelayCommand(Func<object?, Task> execute, Func<object?, bool>? canExecute = null)
     {
-        _execute = execute;
-        _canExecute = canExecute;
+        _run = new Downloads.AsyncRelayCommand(execute, canExecute);
+        _run.CanExecuteChanged += (_, _) => CommandManager.InvalidateRequerySuggested();
     }
 
     public AsyncRelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
@@ -91,25 +66,11 @@ public sealed class AsyncRelayCommand : ICommand
         remove => CommandManager.RequerySuggested -= value;
     }
 
-    public bool IsRunning => _running;
+    public bool IsRunning => _run.IsRunning;
 
-    public bool CanExecute(object? parameter) => !_running && (_canExecute?.Invoke(parameter) ?? true);
+    public bool CanExecute(object? parameter) => _run.CanExecute(parameter);
 
-    public async void Execute(object? parameter) => await ExecuteAsync(parameter);
+    public void Execute(object? parameter) => _run.Execute(parameter);
 
-    public async Task ExecuteAsync(object? parameter = null)
-    {
-        if (!CanExecute(parameter)) return;
-        _running = true;
-        CommandManager.InvalidateRequerySuggested();
-        try { await _execute(parameter); }
-        // A closed window cancels its work; that is not a failure.
-        catch (OperationCanceledException) { }
-        catch (Exception ex) { Log.Error("A media action failed", ex); }
-        finally
-        {
-            _running = false;
-            CommandManager.InvalidateRequerySuggested();
-        }
-    }
+    public Task ExecuteAsync(object? parameter = null) => _run.ExecuteAsync(parameter);
 }
