@@ -79,17 +79,18 @@ public sealed partial class MainViewModel : Observable, IMainViewModel, IRowCont
         _selectedCategory = _categories[0];
         _selectedCategory.IsSelected = true;
 
-        var order = 0;
-        foreach (var item in services.Downloads.Items)
-            AddRow(item, order++);
-        UpdateCounts();
-        UpdateTotals();
-
         CreateCommands();
 
+        // Listening first: a download added meanwhile comes twice at most, never not at all (OnItemAdded skips it).
         services.Downloads.ItemAdded += OnItemAdded;
         services.Downloads.ItemRemoved += OnItemRemoved;
         services.Downloads.ItemChanged += OnItemChanged;
+        var order = 0;
+        foreach (var item in services.Downloads.Items)
+            if (!_byId.ContainsKey(item.Id)) AddRow(item, order++);
+        UpdateCounts();
+        UpdateTotals();
+
         services.Queues.QueueStarted += OnQueueStateChanged;
         services.Queues.QueueStopped += OnQueueStateChanged;
         services.Queues.QueueCompleted += OnQueueCompleted;
