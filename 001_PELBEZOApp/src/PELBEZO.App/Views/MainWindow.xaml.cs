@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -20,10 +21,15 @@ public partial class MainWindow : PelbezoWindow
     private readonly ToolbarLayoutManager _toolbar;
     private IMainViewModel? _vm;
 
+    // The panes' sizes while they are hidden (their grid track is then collapsed to nothing).
+    private GridLength _categoriesWidth, _detailsHeight;
+
     public MainWindow()
     {
         InitializeComponent();
         LocalizationManager.ApplyToWindow(this);
+        _categoriesWidth = CategoriesColumn.Width;
+        _detailsHeight = DetailsRow.Height;
 
         _columns = new GridViewColumnManager(List, ListGrid);
         _columns.LayoutChanged += (_, _) => OnLayoutChanged();
@@ -59,9 +65,10 @@ public partial class MainWindow : PelbezoWindow
         if (settings.Toolbar is { Count: > 0 } toolbar)
             _toolbar.ApplyLayout(toolbar);
         if (settings.CategoriesWidth > 0)
-            CategoriesColumn.Width = new GridLength(settings.CategoriesWidth);
+            _categoriesWidth = new GridLength(settings.CategoriesWidth);
         if (settings.DetailsHeight > 0)
-            DetailsRow.Height = new GridLength(settings.DetailsHeight);
+            _detailsHeight = new GridLength(settings.DetailsHeight);
+        ApplyPanes();
     }
 
     /// <summary>Writes the columns, the toolbar (nothing when it is the designed one) and the pane sizes.</summary>
@@ -73,14 +80,43 @@ public partial class MainWindow : PelbezoWindow
             .ToList();
         var toolbar = _toolbar.GetLayout();
         settings.Toolbar = toolbar.SequenceEqual(_toolbar.DefaultLayout) ? null : toolbar.ToList();
-        if (CategoriesColumn.ActualWidth > 0) settings.CategoriesWidth = Math.Round(CategoriesColumn.ActualWidth);
-        if (DetailsRow.ActualHeight > 0) settings.DetailsHeight = Math.Round(DetailsRow.ActualHeight);
+        KeepPaneSizes();
+        settings.CategoriesWidth = Math.Round(_categoriesWidth.Value);
+        settings.DetailsHeight = Math.Round(_detailsHeight.Value);
     }
 
     private void Attach(IMainViewModel? vm)
     {
+        if (_vm is not null) _vm.PropertyChanged -= OnVmPropertyChanged;
         _vm = vm;
-        if (vm is not null) _columns.Attach(vm);
+        if (vm is null) return;
+        _columns.Attach(vm);
+        vm.PropertyChanged += OnVmPropertyChanged;
+        ApplyPanes();
+    }
+
+    private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(IMainViewModel.IsCategoriesVisible) or nameof(IMainViewModel.IsDetailsVisible) or null or "")
+        {
+            KeepPaneSizes();
+            ApplyPanes();
+        }
+    }
+
+    /// <summary>Remembers the sizes the splitters left, while the panes are shown.</summary>
+    private void KeepPaneSizes()
+    {
+        if (CategoriesColumn.ActualWidth > 0) _categoriesWidth = new GridLength(CategoriesColumn.ActualWidth);
+        if (DetailsRow.ActualHeight > 0) _detailsHeight = new GridLength(DetailsRow.ActualHeight);
+    }
+
+    /// <summary>A hidden pane gives its room to the list.</summary>
+    private void ApplyPanes()
+    {
+        CategoriesColumn.MinWidth = _vm?.IsCategoriesVisible != false ? 140 : 0;
+        CategoriesColumn.Width = _vm?.IsCategoriesVisible != false ? _categoriesWidth : new GridLength(0);
+        DetailsRow.Height = _vm?.IsDetailsVisible != false ? _detailsHeight : new GridLength(0);
     }
 
     private void OnLayoutChanged() => LayoutChanged?.Invoke(this, EventArgs.Empty);
