@@ -208,18 +208,8 @@ public sealed partial class MainViewModel
         var deleteFiles = false;
         if (_services.Settings.Current.General.ConfirmDelete)
         {
-            var answer = _shell.ShowMessage(new MessageDialogOptions
-            {
-                Title = Loc.Get("S.Main.Delete.Title"),
-                Message = rows.Length == 1
-                    ? Loc.Format("S.Main.Delete.One", rows[0].FileName)
-                    : Loc.Format("S.Main.Delete.Many", rows.Length),
-                Kind = MessageKind.Question,
-                Buttons = MessageButtons.OkCancel,
-                PrimaryText = Loc.Get("S.Common.Delete"),
-                CheckBoxText = rows.Any(r => r.Status == DownloadStatus.Completed) ? Loc.Get("S.Main.Delete.Files") : null,
-                DangerWhenChecked = true,
-            });
+            var answer = Ask("S.Main.Delete.Title", OneOrMany(rows, "S.Main.Delete.One", "S.Main.Delete.Many"), MessageButtons.OkCancel,
+                Loc.Get("S.Common.Delete"), rows.Any(r => r.Status == DownloadStatus.Completed) ? Loc.Get("S.Main.Delete.Files") : null);
             if (!answer.IsPositive) return;
             deleteFiles = answer.IsChecked;
         }
@@ -230,14 +220,9 @@ public sealed partial class MainViewModel
     private void DeleteCompleted()
     {
         var count = _rows.Count(r => r.Status == DownloadStatus.Completed);
-        if (_services.Settings.Current.General.ConfirmDelete && !_shell.ShowMessage(new MessageDialogOptions
-            {
-                Title = Loc.Get("S.Main.Delete.Title"),
-                Message = Loc.Format("S.Main.DeleteCompleted.Message", count),
-                Kind = MessageKind.Question,
-                Buttons = MessageButtons.OkCancel,
-                PrimaryText = Loc.Get("S.Common.Delete"),
-            }).IsPositive)
+        if (_services.Settings.Current.General.ConfirmDelete
+            && !Ask("S.Main.Delete.Title", Loc.Format("S.Main.DeleteCompleted.Message", count), MessageButtons.OkCancel,
+                Loc.Get("S.Common.Delete")).IsPositive)
             return;
         Try(DownloadManager.RemoveCompleted, "Deleting the finished downloads");
     }
@@ -245,19 +230,29 @@ public sealed partial class MainViewModel
     private void RedownloadSelected()
     {
         var rows = _selection.ToArray();
-        var answer = _shell.ShowMessage(new MessageDialogOptions
-        {
-            Title = Loc.Get("S.Main.Redownload.Title"),
-            Message = rows.Length == 1
-                ? Loc.Format("S.Main.Redownload.One", rows[0].FileName)
-                : Loc.Format("S.Main.Redownload.Many", rows.Length),
-            Kind = MessageKind.Question,
-            Buttons = MessageButtons.YesNo,
-        });
-        if (!answer.IsPositive) return;
+        if (!Ask("S.Main.Redownload.Title", OneOrMany(rows, "S.Main.Redownload.One", "S.Main.Redownload.Many"), MessageButtons.YesNo).IsPositive)
+            return;
         foreach (var row in rows)
             Try(() => DownloadManager.Redownload(row.Id), "Downloading " + row.FileName + " again");
     }
+
+    private static string OneOrMany(DownloadRowViewModel[] rows, string oneKey, string manyKey) =>
+        rows.Length == 1 ? Loc.Format(oneKey, rows[0].FileName) : Loc.Format(manyKey, rows.Length);
+
+    /// <summary>A question about what the command is about to do; the check box, when there is one, turns the primary
+    /// button to danger.</summary>
+    private MessageResult Ask(string titleKey, string message, MessageButtons buttons, string? primaryText = null,
+        string? checkBoxText = null) =>
+        _shell.ShowMessage(new MessageDialogOptions
+        {
+            Title = Loc.Get(titleKey),
+            Message = message,
+            Kind = MessageKind.Question,
+            Buttons = buttons,
+            PrimaryText = primaryText,
+            CheckBoxText = checkBoxText,
+            DangerWhenChecked = checkBoxText is not null,
+        });
 
     /// <summary>A number in the parameter is the limit itself (a menu preset); otherwise the user is asked.</summary>
     private void SetSpeedLimit(object? parameter)
@@ -432,13 +427,7 @@ public sealed partial class MainViewModel
     /// <summary>Asks before quitting while downloads run; they stop and resume next time.</summary>
     public bool ConfirmExit()
     {
-        if (_activeCount == 0) return true;
-        return _shell.ShowMessage(new MessageDialogOptions
-        {
-            Title = Loc.Get("S.Main.Exit.Title"),
-            Message = Loc.Format("S.Main.Exit.Message", _activeCount),
-            Kind = MessageKind.Question,
-            Buttons = MessageButtons.YesNo,
-        }).IsPositive;
+        return _activeCount == 0
+               || Ask("S.Main.Exit.Title", Loc.Format("S.Main.Exit.Message", _activeCount), MessageButtons.YesNo).IsPositive;
     }
 }
