@@ -214,8 +214,8 @@ internal static class IntegrationSnapshots
         "Annual-Report-FY2026-Consolidated-Financial-Statements-and-Independent-Auditors-Report-for-Shareholders-Final-Signed.pdf";
 
     private static UpdateViewModel NewUpdateViewModel() => new(
-        startCheck: () => { }, download: () => { }, retry: () => { }, apply: () => { }, applyRestart: () => { },
-        clock: new FrozenClock(SampleNow), log: _ => { });
+        download: () => { }, install: () => { }, skip: () => { }, close: () => { }, retry: () => { },
+        time: new FrozenClock(SampleNow), open: _ => { });
 
     private static void Update(string name, Action<UpdateViewModel> setup) =>
         SnapshotRegistry.Register(name, () =>

@@ -80,6 +80,9 @@ internal sealed partial class PathField : Control
     {
         private PathField _owner;
 
+        public PathFieldPeer(PathField owner)
+            : base(owner) => _owner = owner;
+
         protected override AutomationControlType GetAutomationControlTypeCore() =>
             AutomationControlType.Edit;
 

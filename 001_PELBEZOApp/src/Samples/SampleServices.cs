@@ -47,7 +47,7 @@ public sealed class InMemoryQueueManager : IQueueManager
 
     public QueueDefinition CreateQueue(string name)
     {
-        var queue = new QueueDefinition { Name = name };
+        var queue = new QueueDefinition { Id = "q" + Guid.NewGuid().ToString("N")[..8], Name = name };
         _queues.Add(queue);
         return queue;
     }

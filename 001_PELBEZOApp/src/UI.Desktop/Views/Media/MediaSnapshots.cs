@@ -287,7 +287,7 @@ internal static class MediaSnapshots
                         : Task.FromResult(SampleMedia.Video()),
                     cookies: (_, _) => Task.FromResult<IReadOnlyList<NetscapeCookie>>([
                         new NetscapeCookie { Domain = ".youtube.com", Name = "SID", Value = "sample" },
-                    ]));
+                    ]))();
                 backend.Media.UseBrowserCookies = false;
                 return backend;
             },
@@ -362,9 +362,7 @@ internal static class MediaSnapshots
         PickerServices? services = null)
         => (name, () =>
         {
-            var request = new MediaPickerRequest { PageUrl = url, Streams = streams };
-            request.Title = title?.Invoke();
-            request.Source = "browser";
+            var request = new MediaPickerRequest { PageUrl = url, Streams = streams, Title = title?.Invoke(), Source = "browser" };
             services ??= new PickerServices { EnsureComponentsAsync = _ => Task.FromResult(components) };
             var vm = new MediaPickerViewModel(request, backend(), new SampleThumbnailLoader(), services);
             vm.StartAsync();
@@ -557,7 +555,7 @@ internal static class MediaSnapshots
             };
         }
 
-        var vm = new ComponentsSetupViewModel(manager, [ComponentKind.YtDlp, ComponentKind.FfProbe, ComponentKind.FfMpeg]);
+        var vm = new ComponentsSetupViewModel(manager, [ComponentKind.YtDlp, ComponentKind.FfProbe, ComponentKind.FfMpeg], offerDeno: false);
         var rows = vm.Rows.ToDictionary(r => r.Kind);
         switch (phase)
         {

@@ -20,6 +20,12 @@ public sealed partial class InMemoryDownloadManager : IDownloadManager
             _items.AddRange(items);
     }
 
+    /// <summary>Every operation asked of the list, oldest first, as "Name argument".</summary>
+    public List<string> Operations { get; }
+
+    /// <summary>Thrown, once, by the next operation on a download: how a fixture shows a refused command.</summary>
+    public Exception? FailNext { get; set; }
+
     public IReadOnlyList<DownloadItem> Items
     {
         get
@@ -177,6 +183,62 @@ public sealed partial class InMemoryDownloadManager : IDownloadManager
 
         return done;
     }
+
+    public bool SetSaveDirectory(Guid id, string directory)
+    {
+        bool done = false;
+        Change(id, $"SetSaveDirectory {directory}", i =>
+        {
+            if (i.IsActive || string.IsNullOrWhiteSpace(directory))
+                return false;
+
+            i.SaveDirectory = directory.Trim();
+            done = true;
+            return true;
+        });
+
+        return done;
+    }
+
+    /// <summary>The Properties window's edits, as the real list takes them: null keeps a value, "" clears it.</summary>
+    public void UpdateDetails(Guid id, DownloadDetailsChange change)
+    {
+        if (change.FileName is { } name)
+            Rename(id, name);
+        if (change.SaveDirectory is { } folder)
+            SetSaveDirectory(id, folder);
+
+        Change(id, "UpdateDetails", i =>
+        {
+            i.Description = Apply(change.Description, i.Description);
+            i.Referrer = Apply(change.Referrer, i.Referrer);
+            i.UserAgent = Apply(change.UserAgent, i.UserAgent);
+            i.Cookies = Apply(change.Cookies, i.Cookies);
+            i.ExpectedChecksum = Apply(change.ExpectedChecksum, i.ExpectedChecksum);
+            if (change.Headers is not null || change.Username is not null)
+            {
+                var headers = new Dictionary<string, string>(change.Headers ?? i.Headers ?? [], StringComparer.OrdinalIgnoreCase);
+                if (change.Username is { Length: 0 })
+                    headers.Remove("Authorization");
+                else if (change.Username is { } user)
+                    headers["Authorization"] = "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(user + ":" + change.Password));
+                i.Headers = headers.Count == 0 ? null : headers;
+            }
+            return true;
+        });
+    }
+
+    private static string? Apply(string? change, string? current) =>
+        change is null ? current : change.Length == 0 ? null : change;
+
+    public void SetMediaCookies(Guid id, string? cookiesFile) => Change(id, "SetMediaCookies", i =>
+    {
+        if (i.Media is null)
+            return false;
+
+        i.Media.CookiesFile = cookiesFile;
+        return true;
+    });
 
     public void MoveToQueue(Guid id, string? queueId)
         => Change(id, $"MoveToQueue {queueId ?? "-"}", i => { i.QueueId = queueId; return true; });

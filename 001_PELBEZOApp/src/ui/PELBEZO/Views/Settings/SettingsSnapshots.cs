@@ -244,7 +244,7 @@ internal static class SettingsSnapshots
                 PageTitle = "Releases · Example Downloads",
                 Links = SampleGrabberBackend.PageLinks.Take(12)
                     .Select(l => "https://download.example.org/releases/2026/"
-                                 + Uri.EscapeDataString(l.Url).Replace("%2F", "/")).ToList()
+                                 + Uri.EscapeDataString(l.Href).Replace("%2F", "/")).ToList()
             })), 1020, 700);
     }
 
@@ -454,7 +454,7 @@ internal static class SettingsSnapshots
     {
         SampleOptionsBackend backend = new()
         {
-            Extension = new ExtensionStatus(ExtensionConnectionState.NotInstalled),
+            Extension = new ExtensionStatus(ExtensionConnectionState.NotInstalled, null, null),
             Registered = false,
             License = new LicenseInfo { State = LicenseState.Expired }
         };

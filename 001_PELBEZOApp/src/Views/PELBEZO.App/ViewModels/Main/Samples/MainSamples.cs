@@ -43,7 +43,7 @@ public static class MainSamples
         if (mainQueueRunning) queue.StartQueue(QueueDefinition.MainQueueId);
         var appState = new AppState { ExtensionState = extension };
         return new MainServices(new InMemoryDownloadManager(items, settings.Current.Categories), queue, settings,
-            new FixedLicenseService(23), appState);
+            FixedLicenseService.Trial(23), appState);
     }
 
     public const string NightQueueId = "night";
