@@ -2,6 +2,7 @@ using System.Text.Json;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Engine;
 using Pelbezo.Core.Licensing;
+using Pelbezo.Core.Media;
 using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
 using Pelbezo.Core.Util;
@@ -39,6 +40,12 @@ public sealed class CoreServices : IAsyncDisposable
 
     public IQueueManager Queues => _queues;
 
+    /// <summary>Media pages through yt-dlp: formats, playlists, and the runner of Kind Media downloads.</summary>
+    public MediaService Media { get; private init; } = null!;
+
+    /// <summary>yt-dlp, FFmpeg and Deno, installed on demand into the data folder.</summary>
+    public ComponentManager Components { get; private init; } = null!;
+
     /// <summary>The licence and the trial, counted from this data folder's first run.</summary>
     public ILicenseService License { get; }
 
@@ -61,10 +68,13 @@ public sealed class CoreServices : IAsyncDisposable
         }
 
         var engine = new HttpEngine(settings);
-        var downloads = new DownloadManager(settings, engine, paths);
+        var components = new ComponentManager(paths, settings);
+        var media = new MediaService(components, settings);
+        var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
         var queues = new QueueManager(downloads, settings, clock);
-        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths, clock));
+        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths, clock))
+            { Media = media, Components = components };
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
@@ -75,5 +85,6 @@ public sealed class CoreServices : IAsyncDisposable
         _queues.Dispose();
         await _downloads.DisposeAsync().ConfigureAwait(false);
         _engine.Dispose();
+        Components.Dispose();
     }
 }
