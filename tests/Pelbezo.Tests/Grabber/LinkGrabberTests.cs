@@ -29,7 +29,7 @@ public sealed class LinkGrabberTests
         var reports = new List<GrabberProgress>();
 
         var result = await LinkGrabber.ScanAsync(http, new Uri(server.BaseUrl + "releases/"),
-            new GrabberOptions { Depth = 1, ProbeSizes = true }, Categories, new SyncProgress(reports.Add), CancellationToken.None);
+            new GrabberOptions { Depth = 1, ProbeSizes = true }, Categories, new SyncProgress<GrabberProgress>(reports.Add), CancellationToken.None);
 
         Assert.Equal("Releases & notes", result.Title);
         Assert.Equal(2, result.PagesScanned);
@@ -85,10 +85,5 @@ public sealed class LinkGrabberTests
 
         Assert.Equal(["https://site.example/watch/movie.bin", "https://cdn.example/x.flac?sig=1"], result.Links.Select(l => l.Url));
         Assert.Equal([GrabbedLinkKind.Video, GrabbedLinkKind.Audio], result.Links.Select(l => l.Kind));
-    }
-
-    private sealed class SyncProgress(Action<GrabberProgress> report) : IProgress<GrabberProgress>
-    {
-        public void Report(GrabberProgress value) => report(value);
     }
 }
