@@ -22,9 +22,12 @@ public static class DownloadUrl
         if (value.Length == 0 || value.Any(char.IsWhiteSpace)) return false;
         if (!value.Contains("://", StringComparison.Ordinal))
         {
-            // A bare host needs a dot (or to be this machine) to be taken for one.
+            // A bare host needs a dot (or to be this machine) to be taken for one; "name:" other than a port
+            // is a scheme of its own (mailto:, file:), which is not a download.
             string host = value.Split('/', '?', '#')[0];
             if (!host.Contains('.') && !host.StartsWith("localhost", StringComparison.OrdinalIgnoreCase)) return false;
+            int colon = host.IndexOf(':');
+            if (colon >= 0 && (colon == host.Length - 1 || !host[(colon + 1)..].All(char.IsAsciiDigit))) return false;
             value = "http://" + value;
         }
         if (!Uri.TryCreate(value, UriKind.Absolute, out Uri? parsed) || parsed.Host.Length == 0
@@ -35,6 +38,9 @@ public static class DownloadUrl
     }
 
     public static bool IsValid(string? text) => TryNormalize(text, out _);
+
+    /// <summary>The address <paramref name="text"/> makes, or null.</summary>
+    public static Uri? ToUri(string? text) => TryNormalize(text, out Uri? uri) ? uri : null;
 
     /// <summary>A page address (a referrer): http or https only, typed in full.</summary>
     public static bool IsValidPage(string? text) =>
@@ -96,6 +102,20 @@ public static class DownloadUrl
         string info = uri.UserInfo;
         string masked = info[..info.IndexOf(':')] + ":***";
         return url.Replace(info + "@", masked + "@", StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// The address a field showing <see cref="MaskPassword"/>'s form stands for: while the field
+    /// still shows the same user with "***", the real password from <paramref name="original"/>
+    /// goes back in; a field typed anew is taken as it is.
+    /// </summary>
+    public static string UnmaskPassword(string shown, string original)
+    {
+        if (string.Equals(shown, MaskPassword(original), StringComparison.Ordinal)) return original;
+        if (!Uri.TryCreate(original, UriKind.Absolute, out Uri? source) || !source.UserInfo.Contains(':')) return shown;
+        string user = source.UserInfo[..source.UserInfo.IndexOf(':')];
+        int at = shown.IndexOf(user + ":***@", StringComparison.Ordinal);
+        return at < 0 ? shown : shown.Remove(at, user.Length + 5).Insert(at, source.UserInfo + "@");
     }
 
     /// <summary>The Authorization header of HTTP basic sign-in.</summary>
