@@ -6,7 +6,7 @@ public static class DownloadFlow
 {
     private static DownloadFlowCore? _core;
 
-    internal static void Initialize(DownloadFlowCore core) => _core = core;
+    internal static void Initialize(DownloadFlowCore? core) => _core = core;
 
     private static DownloadFlowCore Core =>
         _core ?? throw new InvalidOperationException("DownloadFlow was used before the app finished starting.");
