@@ -55,8 +55,10 @@ public static class DownloadText
         if (total <= 0) return bytes;
         double scale = Math.Pow(10, Math.Clamp(decimals, 0, 4));
         double percent = Math.Floor(Math.Clamp((double)downloaded / total, 0, 1) * 100 * scale) / scale;
-        return Loc.Format("S.Details.DownloadedValue", bytes,
-            percent.ToString("0." + new string('#', Math.Clamp(decimals, 0, 4)), System.Globalization.CultureInfo.InvariantCulture) + "%");
+        var style = Loc.NumberStyle;
+        string number = percent.ToString("0." + new string('#', Math.Clamp(decimals, 0, 4)), System.Globalization.CultureInfo.InvariantCulture)
+            .Replace(".", style.DecimalSeparator, StringComparison.Ordinal);
+        return Loc.Format("S.Details.DownloadedValue", bytes, string.Format(System.Globalization.CultureInfo.InvariantCulture, style.PercentFormat, number));
     }
 
     /// <summary>A whole percentage ("42%"), rounded down, isolated for a right-to-left sentence.</summary>

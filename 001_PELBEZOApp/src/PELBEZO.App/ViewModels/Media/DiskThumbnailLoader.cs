@@ -43,7 +43,7 @@ public sealed class DiskThumbnailLoader : IThumbnailLoader
         {
             if (File.Exists(file)) bytes = await File.ReadAllBytesAsync(file, ct);
         }
-        catch (IOException ex) { Log.Warn("A cached thumbnail could not be read", ex); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log.Warn("A cached thumbnail could not be read", ex); }
 
         bool fetched = bytes is null;
         if (bytes is null)
@@ -59,7 +59,7 @@ public sealed class DiskThumbnailLoader : IThumbnailLoader
                 bytes = await response.Content.ReadAsByteArrayAsync(timeout.Token);
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return null; }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException or IOException)
             {
                 Log.Warn("A thumbnail could not be fetched from " + uri.Host, ex);
                 return null;
@@ -75,7 +75,8 @@ public sealed class DiskThumbnailLoader : IThumbnailLoader
         }
         if (fetched)
         {
-            try { await File.WriteAllBytesAsync(file, bytes, ct); }
+            // The image is in hand: a closing picker does not stop it from being kept.
+            try { await File.WriteAllBytesAsync(file, bytes, CancellationToken.None); }
             catch (IOException ex) { Log.Warn("A thumbnail could not be cached", ex); }
             catch (UnauthorizedAccessException ex) { Log.Warn("A thumbnail could not be cached", ex); }
         }
