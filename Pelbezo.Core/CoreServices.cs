@@ -73,7 +73,8 @@ public sealed class CoreServices : IAsyncDisposable
         var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
         var queues = new QueueManager(downloads, settings, clock);
-        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths, clock)) { Media = media, Components = components };
+        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths, clock))
+            { Media = media, Components = components };
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
