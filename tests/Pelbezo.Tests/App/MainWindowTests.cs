@@ -2,6 +2,7 @@ using Pelbezo.App.Services;
 using Pelbezo.App.ViewModels.Main;
 using Pelbezo.App.ViewModels.Main.Samples;
 using Pelbezo.App.ViewModels.Settings;
+using Pelbezo.App.Views.Common;
 using Pelbezo.Core;
 using Pelbezo.Core.Grabber;
 using Pelbezo.Core.Models;
@@ -91,6 +92,54 @@ public sealed class MainWindowTests : IAsyncLifetime
 
         Assert.False(_core.Queues.IsRunning(QueueDefinition.MainQueueId));
         await Until(() => !main.IsRunning, "the queue list still shows the main queue running");
+    }
+
+    [Theory]
+    [InlineData(MessageChoice.Yes)]
+    [InlineData(MessageChoice.No)]
+    [InlineData(MessageChoice.Cancel)]
+    public async Task A_finished_file_that_is_gone_is_downloaded_again_or_taken_off_the_list_as_answered(MessageChoice answer)
+    {
+        _server.Serve("gone.bin", RangeFileServer.RandomBytes(50_000));
+        var item = _core.Downloads.Add(new NewDownloadRequest { Url = _server.Url("gone.bin") }, start: true);
+        await Until(() => _core.Downloads.Find(item.Id)?.Status == DownloadStatus.Completed, "the download never completed");
+        File.Delete(item.FullPath);
+
+        MainViewModel.ResolveMissingFile(new MessageResult(answer, false), item.Id, _core.Downloads);
+
+        switch (answer)
+        {
+            case MessageChoice.Yes:
+                await Until(() => _core.Downloads.Find(item.Id)?.Status == DownloadStatus.Completed && File.Exists(item.FullPath),
+                    "the file was not downloaded again");
+                break;
+            case MessageChoice.No:
+                Assert.Null(_core.Downloads.Find(item.Id));
+                break;
+            default:
+                Assert.Equal(DownloadStatus.Completed, _core.Downloads.Find(item.Id)?.Status);
+                Assert.False(File.Exists(item.FullPath));
+                break;
+        }
+    }
+
+    [Theory]
+    [InlineData("all", "", false)]
+    [InlineData("all/Documents", "", false)]
+    [InlineData("all/Documents", "zip", true)]
+    [InlineData("all/Compressed", "ZIP", false)]
+    [InlineData("finished", "", true)]
+    [InlineData("queue/main", "", true)]
+    public async Task The_list_shows_what_the_category_and_the_search_hold(string nodeKey, string search, bool empty)
+    {
+        _core.Downloads.Add(new NewDownloadRequest { Url = _server.Url("setup.zip") }, start: false);
+        _core.Downloads.Add(new NewDownloadRequest { Url = _server.Url("guide.pdf") }, start: false);
+        await Until(() => _vm.Rows.Count == 2, "the rows never came");
+
+        _vm.SelectedCategory = _vm.Categories.Cast<CategoryNodeViewModel>().SelectMany(c => c.SelfAndDescendants()).Single(n => n.Key == nodeKey);
+        _vm.SearchText = search;
+
+        Assert.Equal(empty, _vm.IsListEmpty);
     }
 
     [Fact]
