@@ -201,8 +201,16 @@ public sealed class ComponentsSetupViewModel : ViewModelBase, IDisposable
         try
         {
             await _components.EnsureAsync(row.Kind, progress, cts.Token);
+            row.Refresh(_components);
         }
         catch (OperationCanceledException) { row.Refresh(_components); }
+        catch (Exception ex) when (ex is Pelbezo.Core.Engine.DownloadException or System.Net.Http.HttpRequestException
+            or System.IO.IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            // The row shows the failure and the window offers Retry (Finish sees a row not installed).
+            Log.Warn($"Installing {row.Name} failed", ex);
+            row.SetFailure(ex);
+        }
         finally
         {
             lock (_running) { _running.Remove(row); }

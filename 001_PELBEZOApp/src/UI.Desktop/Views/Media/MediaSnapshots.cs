@@ -562,8 +562,12 @@ internal static class MediaSnapshots
             case SetupPhase.Progress:
                 rows[ComponentKind.YtDlp].SetState(ComponentRowState.Downloading, 11_534_336, 18_087_041);
                 rows[ComponentKind.FfMpeg].SetState(ComponentRowState.Downloading, 14_155_776, 77_222_939);
-                rows[ComponentKind.FfProbe].SetState(ComponentRowState.Installed, 2_151_363, 2_151_363);
-                rows[ComponentKind.FfProbe].Version = "0.17.0";
+                // FFprobe comes inside FFmpeg's download: the catalog gives it no row of its own.
+                if (rows.TryGetValue(ComponentKind.FfProbe, out var probe))
+                {
+                    probe.SetState(ComponentRowState.Installed, 2_151_363, 2_151_363);
+                    probe.Version = "0.17.0";
+                }
                 vm.ShowSampleRate(6_501_171);
                 break;
             case SetupPhase.Done or SetupPhase.Error or SetupPhase.ErrorDetails:

@@ -4,8 +4,8 @@ namespace Pelbezo.App.ViewModels.Media.Design;
 
 /// <summary>
 /// The media components for the snapshots, held in memory: which are installed and at what version, and an
-/// install that either runs a script or fills its progress bar and marks the component installed. Nothing is
-/// downloaded and no file is written.
+/// install that runs the sample's script, or without one starts and waits. Nothing is downloaded and no file is
+/// written.
 /// </summary>
 public sealed class ScriptedComponentManager : IComponentManager
 {
@@ -60,19 +60,13 @@ public sealed class ScriptedComponentManager : IComponentManager
             return;
         }
 
-        // The progress a download of the catalog's size reports, in ten steps, then the checks.
-        var total = ComponentCatalog.DownloadBytes(kind);
-        for (var step = 1; step <= 10; step++)
-        {
-            ct.ThrowIfCancellationRequested();
-            progress?.Report(new ComponentProgress { Stage = "download", Received = total * step / 10, Total = total });
-            await Task.Delay(40, ct);
-        }
-        progress?.Report(new ComponentProgress { Stage = "verify", Received = total, Total = total });
-        MarkInstalled(kind, null);
+        // Unscripted, the download starts and gets no answer, as one waiting on a slow server: the rows stay where
+        // the sample put them until the window closes and cancels it.
+        progress?.Report(new ComponentProgress { Stage = "download", Received = 0, Total = ComponentCatalog.DownloadBytes(kind) });
+        await Task.Delay(Timeout.Infinite, ct);
     }
 
-    /// <summary>Nothing newer exists in memory: an installed yt-dlp is current, a missing one is installed.</summary>
+    /// <summary>Nothing newer exists in memory: an installed yt-dlp is current, a missing one is installed as any other.</summary>
     public async Task<string?> UpdateYtDlpAsync(IProgress<ComponentProgress>? progress, CancellationToken ct)
     {
         if (GetPath(ComponentKind.YtDlp) is not null) return null;
