@@ -15,6 +15,8 @@ using Pelbezo.App.Views.Shell;
 using Pelbezo.Core.Models;
 using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
+// The media views' command asks again through RequerySuggested, which this model raises whenever the samples change.
+using DesignCommand = Pelbezo.App.ViewModels.Media.RelayCommand;
 
 namespace Pelbezo.App.ViewModels.Design;
 
