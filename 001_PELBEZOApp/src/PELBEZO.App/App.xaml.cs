@@ -52,6 +52,9 @@ public partial class App : Application
             return;
         }
 
+        // Warms WPF's rendering on a thread of its own while the core starts; AppRuntime ends it at the first frame.
+        if (!launch.Headless)
+            RenderWarmup.Start();
         var runtime = new AppRuntime(launch, paths, instance, stopwatch);
         Exit += (_, _) => runtime.OnApplicationExit();
         SessionEnding += (_, args) => runtime.OnSessionEnding(args.ReasonSessionEnding);
