@@ -1,7 +1,9 @@
 using System.Text.Json.Nodes;
 using Pelbezo.App.Services.Integration;
 using Pelbezo.Core.Integration;
+using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
+using Pelbezo.Tests.Support;
 
 namespace Pelbezo.Tests.Integration;
 
@@ -82,5 +84,27 @@ public sealed class InstanceAndRegistrationTests : IDisposable
         Assert.False(File.Exists(registration.ChromiumManifest));
         Assert.False(File.Exists(registration.FirefoxManifest));
         Assert.True(registration.EnsureRegistered(exeDir));
+    }
+
+    [Fact]
+    public async Task The_first_start_without_Setups_startup_entry_turns_Start_with_Windows_off_and_repairs_the_host()
+    {
+        var paths = new AppPaths(Path.Combine(_dir, "data"));
+        var settings = new SettingsService(paths);
+        settings.Load();
+        Assert.True(settings.Current.General.RunAtStartup);
+        var exeDir = Directory.CreateDirectory(Path.Combine(_dir, "app")).FullName;
+        File.WriteAllText(BrowserRegistration.HostExePath(exeDir), "");
+        var ui = new InlineUiDispatcher();
+
+        using (var sync = new RegistrationSync(settings, new BrowserRegistration(paths), new StartupRegistration(),
+            new ProtocolRegistration(), Path.Combine(exeDir, "PELBEZO.exe"), ui))
+            sync.SyncAll(firstRun: true);
+        await ui.DrainAsync();
+
+        var next = new SettingsService(paths);
+        next.Load();
+        Assert.False(next.Current.General.RunAtStartup);
+        Assert.True(new BrowserRegistration(paths).IsRegistered(exeDir));
     }
 }

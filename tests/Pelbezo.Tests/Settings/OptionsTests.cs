@@ -1,0 +1,73 @@
+using Pelbezo.App.Services;
+using Pelbezo.App.ViewModels.Settings;
+using Pelbezo.Core;
+using Pelbezo.Core.Integration;
+using Pelbezo.Core.Licensing;
+using Pelbezo.Core.Settings;
+using Pelbezo.Core.Storage;
+using Pelbezo.Tests.Support;
+
+namespace Pelbezo.Tests.Settings;
+
+/// <summary>
+/// The Options and registration windows' jobs through their view models over a real CoreServices on a temp
+/// folder, with the back ends Dialogs gives them (CoreOptionsBackend, CoreLicenseBackend).
+/// </summary>
+public sealed class OptionsTests : IAsyncLifetime
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "pelbezo-options-" + Guid.NewGuid().ToString("N"));
+    private CoreServices _core = null!;
+
+    public async Task InitializeAsync() => _core = await CoreServices.CreateAsync(new AppPaths(_dir));
+
+    public async Task DisposeAsync()
+    {
+        await _core.DisposeAsync();
+        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public void OK_saves_the_pages_edits_for_the_next_start_and_an_invalid_page_keeps_the_dialog_open()
+    {
+        using var backend = new CoreOptionsBackend(_core, new AppState(), new StartupRegistration(), applyLook: false);
+        using var vm = new OptionsViewModel(backend, new TestSettingsShell());
+        bool? closed = null;
+        vm.CloseRequested += ok => closed = ok;
+
+        vm.General.CloseToTray = false;
+        vm.Appearance.Theme = "dark";
+        vm.Proxy.Mode = "http";
+        vm.Proxy.Host = "";
+        vm.OkCommand.Execute(null);
+
+        Assert.Null(closed);
+        Assert.Contains(vm.Proxy, vm.InvalidPages);
+        Assert.True(_core.Settings.Current.General.CloseToTray);
+
+        vm.Proxy.Host = "127.0.0.1";
+        vm.Proxy.Port = 3128;
+        vm.OkCommand.Execute(null);
+
+        Assert.True(closed);
+        var next = new SettingsService(new AppPaths(_dir));
+        next.Load();
+        Assert.False(next.Current.General.CloseToTray);
+        Assert.Equal("dark", next.Current.General.Theme);
+        Assert.Equal(("http", "127.0.0.1", 3128), (next.Current.Proxy.Mode, next.Current.Proxy.Host, next.Current.Proxy.Port));
+    }
+
+    [Fact]
+    public void A_key_typed_on_the_registration_page_is_refused_and_the_trial_goes_on()
+    {
+        using var vm = new RegistrationViewModel(new CoreLicenseBackend(_core.License), new TestSettingsShell());
+        Assert.True(vm.IsTrial);
+
+        vm.Key = LicenseKeyCheck.Prefix + "eyJOYW1lIjoiQSJ9.AAAA";
+        vm.ActivateCommand.Execute(null);
+
+        Assert.True(vm.HasMessage);
+        Assert.True(vm.IsTrial);
+        Assert.Equal(LicenseState.Trial, _core.License.Current.State);
+        Assert.True(_core.License.CanDownload);
+    }
+}
