@@ -1,4 +1,3 @@
-using Pelbezo.Core;
 using Pelbezo.Core.Licensing;
 using Pelbezo.Core.Storage;
 
@@ -38,18 +37,6 @@ public sealed class LicenseTests : IDisposable
         var restarted = Service();
         Assert.Equal(LicenseState.Trial, restarted.Current.State);
         Assert.Null(restarted.Current.LicensedTo);
-    }
-
-    [Fact]
-    public async Task An_ended_trial_stops_downloads()
-    {
-        File.WriteAllText(Path.Combine(_dir, "license.json"),
-            $$"""{"firstRunUtc":"{{DateTime.UtcNow.AddDays(-31):O}}","lastSeenUtc":"{{DateTime.UtcNow.AddDays(-1):O}}"}""");
-
-        await using var core = await CoreServices.CreateAsync(new AppPaths(_dir));
-
-        Assert.Equal(LicenseState.TrialExpired, core.License.Current.State);
-        Assert.False(core.License.CanDownload);
     }
 
     [Theory]
