@@ -26,6 +26,11 @@ public interface IDownloadManager
     /// ArgumentException for an address or folder that cannot be used, ObjectDisposedException once closing.</summary>
     DownloadItem Add(NewDownloadRequest request, bool start, bool overwrite = false);
 
+    /// <summary>Lists a file another program has already downloaded (its address, folder, name and size) as Completed;
+    /// null when the same address and file are listed already or the file no longer exists. Throws ArgumentException
+    /// for an address that is not a web address.</summary>
+    DownloadItem? AddCompleted(NewDownloadRequest finished);
+
     /// <summary>Starts a download, or queues it while the settings' number of downloads is already running.</summary>
     void Start(Guid id);
 

@@ -93,7 +93,7 @@ public static class ShellHost
 
         _core = core;
         _exiting = _shutDown = false;
-        var interactions = new ShellInteractions(() => _window, () => _dropTarget?.Toggle(), RequestExit);
+        var interactions = new ShellInteractions(() => _window, () => _dropTarget?.Toggle(), RequestExit, core.Downloads);
 
         var vm = new MainViewModel(MainServices.FromCore(core, AppHost.State), interactions);
         var window = _prepared ?? new MainWindow();

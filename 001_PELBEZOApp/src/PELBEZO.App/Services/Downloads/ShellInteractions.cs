@@ -6,6 +6,7 @@ using Pelbezo.App.Services.Integration;
 using Pelbezo.App.ViewModels.Main;
 using Pelbezo.App.Views.Common;
 using Pelbezo.App.Views.Dialogs;
+using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Models;
 using Pelbezo.Core.Util;
 
@@ -14,9 +15,11 @@ namespace Pelbezo.App.Services.Downloads;
 /// <summary>
 /// The main window's way out to the rest of the program: its dialogs through <see cref="Dialogs"/>, new downloads
 /// through <see cref="DownloadFlow"/>, the file pickers, the clipboard and the shell. ShellHost builds it with the
-/// main window (while there is one), the drop target's toggle and the exit sequence.
+/// main window (while there is one), the drop target's toggle, the exit sequence and the download list (which the
+/// import from the browsers fills).
 /// </summary>
-public sealed class ShellInteractions(Func<Window?> owner, Action toggleDropTarget, Action exit) : IShellInteractions
+public sealed class ShellInteractions(Func<Window?> owner, Action toggleDropTarget, Action exit, IDownloadManager downloads)
+    : IShellInteractions
 {
     public Window? Owner => owner();
 
@@ -131,12 +134,11 @@ public sealed class ShellInteractions(Func<Window?> owner, Action toggleDropTarg
     public Task WriteAllLinesAsync(string path, IEnumerable<string> lines, CancellationToken ct) =>
         File.WriteAllLinesAsync(path, lines, ct);
 
-    /// <summary>No reader of other programs' download records is built into this program yet, so there is nothing to
-    /// import; the command says so instead of pretending.</summary>
-    public bool CanImportExternalDownloads => false;
+    /// <summary>A scan while downloads run would miss what they are about to finish.</summary>
+    public bool CanImportExternalDownloads => downloads.ActiveCount == 0;
 
     public Task<ExternalDownloadImportResult> ImportExternalDownloadsAsync(CancellationToken ct) =>
-        Task.FromResult(new ExternalDownloadImportResult());
+        Task.Run(() => new BrowserDownloadHistory().Import(downloads, ct), ct);
 
     public void ToggleDropTarget() => toggleDropTarget();
 

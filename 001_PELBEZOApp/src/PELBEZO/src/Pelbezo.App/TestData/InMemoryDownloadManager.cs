@@ -81,6 +81,29 @@ public sealed partial class InMemoryDownloadManager : IDownloadManager
         return item;
     }
 
+    public DownloadItem? AddCompleted(NewDownloadRequest finished)
+    {
+        string path = Path.Combine(finished.SaveDirectory ?? "", finished.FileName ?? "");
+        lock (_gate)
+        {
+            if (!File.Exists(path) || _items.Any(i => i.Url == finished.Url && i.FullPath == path))
+                return null;
+        }
+
+        var item = new DownloadItem
+        {
+            Url = finished.Url,
+            FileName = Path.GetFileName(path),
+            Category = ResolveCategory(path),
+            SaveDirectory = Path.GetDirectoryName(path) ?? "",
+            TotalBytes = new FileInfo(path).Length,
+            Status = DownloadStatus.Completed
+        };
+        AddExisting(item);
+        Log($"AddCompleted {finished.Url}");
+        return item;
+    }
+
     public void AddExisting(DownloadItem item)
     {
         lock (_gate)
