@@ -5,7 +5,7 @@ using Pelbezo.Core.Models;
 
 namespace Pelbezo.Tests.App;
 
-/// <summary>The App's start where it touches no WPF type: the launch switches and the headless UI.</summary>
+/// <summary>The App's start and end where they touch no WPF type: the launch switches, the headless UI and the cookie sweep.</summary>
 public sealed class StartPathTests : IDisposable
 {
     private HeadlessAppUi? _ui;
@@ -52,5 +52,34 @@ public sealed class StartPathTests : IDisposable
         Assert.Equal(["AskClipboardUrl", "ConfirmPowerAction", "ShowToastFailed"], lines.Select(l => (string)l["request"]!));
         Assert.Equal("https://a.example/f.zip", (string)lines[0]["url"]!);
         Assert.Equal(("Shutdown", false), ((string)lines[1]["action"]!, (bool)lines[1]["answer"]!));
+    }
+
+    private string WriteCookies(string name, DateTime writtenUtc)
+    {
+        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "cookies")).FullName, name);
+        File.WriteAllText(path, "# Netscape HTTP Cookie File");
+        File.SetLastWriteTimeUtc(path, writtenUtc);
+        return path;
+    }
+
+    // The cookie sweep AppRuntime runs after start-up and again at shutdown.
+    [Fact]
+    public void The_sweep_keeps_the_cookie_files_a_download_uses_and_those_written_after_the_start()
+    {
+        var started = DateTime.UtcNow.AddMinutes(-1);
+        var old = started.AddHours(-1);
+        var used = WriteCookies("cookies-picker-used.txt", old);
+        var usedTmp = WriteCookies("cookies-picker-used.txt.tmp", old);
+        WriteCookies("cookies-page-orphan.txt", old);
+        var fresh = WriteCookies("cookies-picker-fresh.txt", started.AddSeconds(30));
+        var other = WriteCookies("notes.txt", old);
+        var items = new[] { new DownloadItem { Media = new MediaRequest { CookiesFile = used } } };
+
+        Assert.Equal(1, PickerCookieFiles.Sweep(Path.Combine(_dir, "cookies"), items, started));
+        Assert.Equal(new[] { fresh, other, used, usedTmp }.Order(), Directory.GetFiles(Path.Combine(_dir, "cookies")).Order());
+
+        // At shutdown there is no cutoff: only what a download still uses stays.
+        Assert.Equal(1, PickerCookieFiles.Sweep(Path.Combine(_dir, "cookies"), items));
+        Assert.Equal(new[] { other, used, usedTmp }.Order(), Directory.GetFiles(Path.Combine(_dir, "cookies")).Order());
     }
 }

@@ -10,8 +10,8 @@ using Pelbezo.Tests.Support;
 namespace Pelbezo.Tests.Settings;
 
 /// <summary>
-/// The Options and registration windows' jobs through their view models over a real CoreServices on a temp
-/// folder, with the back ends Dialogs gives them (CoreOptionsBackend, CoreLicenseBackend).
+/// The Options, registration and notices windows' jobs through their view models over a real CoreServices on a
+/// temp folder, with the back ends Dialogs gives them (CoreOptionsBackend, CoreLicenseBackend, FolderNoticesSource).
 /// </summary>
 public sealed class OptionsTests : IAsyncLifetime
 {
@@ -69,5 +69,27 @@ public sealed class OptionsTests : IAsyncLifetime
         Assert.True(vm.IsTrial);
         Assert.Equal(LicenseState.Trial, _core.License.Current.State);
         Assert.True(_core.License.CanDownload);
+    }
+
+    [Fact]
+    public void The_overview_comes_first_each_text_reads_when_selected_and_a_vanished_file_reads_as_nothing()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "licenses")).FullName;
+        File.WriteAllText(Path.Combine(folder, "THIRD-PARTY-NOTICES.txt"), "overview");
+        File.WriteAllText(Path.Combine(folder, "Inno-Setup-LICENSE.txt"), "inno");
+        File.WriteAllText(Path.Combine(folder, "yt-dlp.md"), "unlicense");
+        File.WriteAllText(Path.Combine(folder, "logo.png"), "");
+
+        var vm = new ThirdPartyNoticesViewModel(new FolderNoticesSource(folder), new TestSettingsShell());
+
+        Assert.Equal(["THIRD-PARTY-NOTICES.txt", "Inno-Setup-LICENSE.txt", "yt-dlp.md"], vm.Files.Select(f => f.FileName));
+        Assert.Equal("Inno Setup", vm.Files[1].Title);
+        Assert.Equal("overview", vm.Text);
+        vm.SelectedFile = vm.Files[2];
+        Assert.Equal("unlicense", vm.Text);
+
+        File.Delete(Path.Combine(folder, "Inno-Setup-LICENSE.txt"));
+        vm.SelectedFile = vm.Files[1];
+        Assert.Equal("", vm.Text);
     }
 }
