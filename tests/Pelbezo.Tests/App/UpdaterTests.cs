@@ -71,6 +71,31 @@ public sealed class UpdaterTests : IAsyncLifetime
         Assert.Empty(_server.Requests);
     }
 
+    /// <summary>The daily look BackgroundServices takes: a check is due a day after the last one app-state.json
+    /// records (or at once when none is, or the clock went back), and only while "Check for updates" is on.</summary>
+    [Theory]
+    [InlineData(true, null, true)]
+    [InlineData(true, -2.0, false)]
+    [InlineData(true, -25.0, true)]
+    [InlineData(true, 3.0, true)]
+    [InlineData(false, null, false)]
+    public async Task The_background_update_check_runs_once_a_day_while_it_is_on(bool on, double? lastCheckOffsetHours, bool runs)
+    {
+        var clock = new Microsoft.Extensions.Time.Testing.FakeTimeProvider(new DateTimeOffset(2026, 12, 10, 12, 0, 0, TimeSpan.Zero));
+        var store = new AppStateStore(_dataDir);
+        if (lastCheckOffsetHours is { } hours)
+            store.Update(s => s.LastUpdateCheck = clock.GetUtcNow().UtcDateTime.AddHours(hours));
+        _core.Settings.Current.General.CheckForUpdates = on;
+        _core.Settings.Current.Media.AutoUpdateYtDlp = false;
+        var checks = 0;
+        await using var background = new BackgroundServices(_core.Settings, store,
+            () => { checks++; return Task.CompletedTask; }, _ => Task.CompletedTask, clock);
+
+        await background.RunDueAsync(CancellationToken.None);
+
+        Assert.Equal(runs ? 1 : 0, checks);
+    }
+
     public async Task DisposeAsync()
     {
         await _core.DisposeAsync();
