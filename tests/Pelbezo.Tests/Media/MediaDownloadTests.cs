@@ -116,6 +116,24 @@ public sealed class MediaDownloadTests : DownloadTestBase, IDisposable
     }
 
     [Fact]
+    public async Task TheBrowsersQualityMenuGetsThePagesOptionsAndAskingAgainIsAnsweredFromTheCache()
+    {
+        var page = Server.Url("watch.html");
+        var formats = new MediaFormatsService(Core.Media, Core.Paths, Core.Settings);
+
+        var answer = await formats.GetAsync(page, [], CancellationToken.None);
+        var reads = Server.Gets("watch.html");
+        var again = await formats.GetAsync(page, [], CancellationToken.None);
+
+        Assert.Equal("Test clip", (string?)answer["title"]);
+        var options = answer["options"]!.AsArray();
+        Assert.Single(options, o => (string?)o!["kind"] == "video" && !string.IsNullOrEmpty((string?)o["videoFormatId"]));
+        Assert.Contains(options, o => (string?)o!["kind"] == "audio");
+        Assert.Equal(answer.ToJsonString(), again.ToJsonString());
+        Assert.Equal(reads, Server.Gets("watch.html"));
+    }
+
+    [Fact]
     public async Task ADownloadThatNeedsASignInIsRetriedOnceWithTheBrowserCookies()
     {
         var page = StartMembersPage();
