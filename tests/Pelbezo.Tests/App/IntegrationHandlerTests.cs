@@ -22,6 +22,7 @@ public sealed class IntegrationHandlerTests : DownloadTestBase
     private readonly string _pipe = "PELBEZO.Test." + Guid.NewGuid().ToString("N");
     private readonly InlineUiDispatcher _dispatcher = new();
     private readonly List<AppCommandLine> _commandLines = [];
+    private readonly AppState _state = new();
 
     private string HeadlessFile => Path.Combine(DataDir, "logs", "headless-ui.jsonl");
 
@@ -29,7 +30,7 @@ public sealed class IntegrationHandlerTests : DownloadTestBase
     private (IpcServer Server, DownloadFlowCore Flow) Serve(CoreServices core)
     {
         var ui = new HeadlessAppUi(HeadlessFile);
-        var state = new AppState();
+        var state = _state;
         var flow = new DownloadFlowCore(core.Downloads, core.Queues, core.License, core.Media, core.Settings, ui,
             core.Paths, () => state.CookieProvider);
         var handler = new IntegrationHandler(core.Settings, core.License, core.Paths, state,
@@ -94,6 +95,31 @@ public sealed class IntegrationHandlerTests : DownloadTestBase
             var forwarded = Assert.Single(line.Downloads);
             Assert.Equal("https://a.example/f.zip", forwarded.Url);
             Assert.False(forwarded.RequiresConfirmation);
+        }
+        finally
+        {
+            await server.StopAsync();
+        }
+    }
+
+    [Fact]
+    public async Task A_window_waiting_for_a_fresh_address_takes_the_browsers_download_instead_of_the_list()
+    {
+        var (server, _) = Serve(Core);
+        try
+        {
+            using var cancel = new CancellationTokenSource(Wait);
+            var waiting = _state.WaitForBrowserDownloadAsync(r => r.Url.EndsWith("/movie.mkv", StringComparison.Ordinal), cancel.Token);
+            await using var browser = await ConnectAsync();
+
+            var other = await AskAsync(browser, "download", new JsonObject { ["url"] = "https://a.example/other.zip", ["silent"] = true });
+            var fresh = await AskAsync(browser, "download", new JsonObject { ["url"] = "https://cdn.example/t=2/movie.mkv", ["silent"] = true });
+            await _dispatcher.DrainAsync();
+
+            Assert.True((bool)other["data"]!["accepted"]! && (bool)fresh["data"]!["accepted"]!);
+            Assert.Equal("https://cdn.example/t=2/movie.mkv", (await waiting)?.Url);
+            // Only the other link went on to the add procedure.
+            Assert.Single(_dispatcher.Posted);
         }
         finally
         {
