@@ -18,6 +18,8 @@ public partial class PropertiesWindow
         InitializeComponent();
         DataContext = vm;
         vm.Interaction = new WindowInteraction(this, services);
+        // The stored sign-in's password is shown in its box, which doesn't bind.
+        PasswordBox.Password = vm.Password;
         Closed += (_, _) => vm.Dispose();
     }
 
