@@ -33,9 +33,10 @@ namespace Pelbezo.App.Localization
     public static bool Has(string key)
       => FindString(key) is string;
 
-    /// <summary>Whether WPF is there at all: view models run in the tests on the bare .NET runtime, where every key
-    /// reads as itself.</summary>
-    private static readonly bool HasWpf = Type.GetType("System.Windows.Application, PresentationFramework") is not null;
+    /// <summary>Whether WPF can run at all: view models run in the tests on the bare .NET runtime off Windows, where
+    /// every key reads as itself (WPF's assemblies may be there, but its Application cannot start).</summary>
+    private static readonly bool HasWpf = OperatingSystem.IsWindows()
+      && Type.GetType("System.Windows.Application, PresentationFramework") is not null;
 
     private static string? FindString(string key) => HasWpf ? FindInApplication(key) : null;
 
