@@ -4,8 +4,8 @@ namespace Pelbezo.Tests.App;
 
 /// <summary>
 /// The design tools' command line (PELBEZO.exe --snapshot ...): what SnapshotOptions makes of the switches, and the
-/// usage errors it raises, which DesignToolsHost writes to its error file with exit code 64. (The host itself names
-/// the App, a WPF type, so it does not run here.)
+/// usage errors it raises, which DesignToolsHost writes to its error file with exit code 64. (The host itself starts
+/// the App to draw, which WPF cannot do here.)
 /// </summary>
 public sealed class DesignToolsTests
 {

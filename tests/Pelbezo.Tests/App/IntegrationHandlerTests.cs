@@ -73,12 +73,14 @@ public sealed class IntegrationHandlerTests : DownloadTestBase
             Assert.Equal(Product.Version, (string)ping["data"]!["version"]!);
             Assert.NotNull(ping["data"]!["config"]);
 
-            // Accepted, and the add posted to the UI thread. The download flow's own members take an owner window,
-            // a WPF type this runtime cannot load, so the add itself is not followed here.
-            var download = await AskAsync(browser, "download", new JsonObject { ["url"] = "https://a.example/page.bin", ["silent"] = true });
+            // Accepted, and added on the UI thread by the download flow, which fetches the file from the server.
+            var body = RangeFileServer.RandomBytes(100_000);
+            Server.Serve("/page.bin", body);
+            var download = await AskAsync(browser, "download", new JsonObject { ["url"] = Server.Url("page.bin"), ["silent"] = true });
             Assert.True((bool)download["data"]!["accepted"]!);
             await _dispatcher.DrainAsync();
-            Assert.Single(_dispatcher.Posted);
+            var added = await WaitForEndAsync(Core, Assert.Single(Core.Downloads.Items).Id);
+            Assert.Equal(body, await File.ReadAllBytesAsync(added.FullPath));
 
             // The page's session spoke as the browser: it may not raise the window through a command line.
             var refused = await AskAsync(browser, "args", new JsonObject { ["args"] = new JsonArray("--tray") });

@@ -1,20 +1,20 @@
 using System.Text.Json.Nodes;
 using Pelbezo.App.Services.Integration;
 using Pelbezo.Core;
+using Pelbezo.Core.Integration;
 using Pelbezo.Core.Models;
+using Pelbezo.Tests.Downloads;
+using Pelbezo.Tests.Support;
 
 namespace Pelbezo.Tests.App;
 
-/// <summary>The App's start where it touches no WPF type: the launch switches and the headless UI.</summary>
-public sealed class StartPathTests : IDisposable
+/// <summary>The App's start where nothing is drawn: the launch switches, the headless UI and a command line's
+/// downloads.</summary>
+public sealed class StartPathTests : DownloadTestBase
 {
     private HeadlessAppUi? _ui;
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("pelbezo-start-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
-    private string HeadlessFile => Path.Combine(_dir, "logs", "headless-ui.jsonl");
+    private string HeadlessFile => Path.Combine(DataDir, "logs", "headless-ui.jsonl");
 
     // As AppRuntime names it under PELBEZO_HEADLESS.
     private HeadlessAppUi Ui => _ui ??= new HeadlessAppUi(HeadlessFile);
@@ -52,5 +52,23 @@ public sealed class StartPathTests : IDisposable
         Assert.Equal(["AskClipboardUrl", "ConfirmPowerAction", "ShowToastFailed"], lines.Select(l => (string)l["request"]!));
         Assert.Equal("https://a.example/f.zip", (string)lines[0]["url"]!);
         Assert.Equal(("Shutdown", false), ((string)lines[1]["action"]!, (bool)lines[1]["answer"]!));
+    }
+
+    [Fact]
+    public async Task A_download_left_on_the_command_line_is_added_without_asking_and_downloads()
+    {
+        var body = RangeFileServer.RandomBytes(100_000);
+        Server.Serve("/f.bin", body);
+        var launch = LaunchOptions.Parse(["--test-pipe=PELBEZO.Test.cli", "/d", Server.Url("f.bin"), "/n"], _ => null);
+        var d = Assert.Single(AppCommandLine.Parse(launch.Arguments).Downloads);
+
+        // As AppRuntime.HandleCommandLine's AddCommandLineDownloadAsync hands it to the download flow.
+        var flow = new DownloadFlowCore(Core.Downloads, Core.Queues, Core.License, Core.Media, Core.Settings, Ui,
+            Core.Paths, () => null);
+        var item = await flow.AddAsync(d.ToRequest(), Ui.MainWindow, !d.RequiresConfirmation, d.FromProtocol);
+
+        var done = await WaitForEndAsync(Core, item!.Id);
+        Assert.Equal(body, await File.ReadAllBytesAsync(done.FullPath));
+        Assert.Equal(["ShowProgress"], HeadlessLines().Select(l => (string)l["request"]!));
     }
 }
