@@ -1,20 +1,20 @@
 using System.Text.Json.Nodes;
 using Pelbezo.App.Services.Integration;
 using Pelbezo.Core;
+using Pelbezo.Core.Integration;
 using Pelbezo.Core.Models;
+using Pelbezo.Tests.Downloads;
+using Pelbezo.Tests.Support;
 
 namespace Pelbezo.Tests.App;
 
-/// <summary>The App's start and end where they touch no WPF type: the launch switches, the headless UI and the cookie sweep.</summary>
-public sealed class StartPathTests : IDisposable
+/// <summary>The App's start where nothing is drawn: the launch switches, the headless UI, a command line's
+/// downloads and the cookie sweep.</summary>
+public sealed class StartPathTests : DownloadTestBase
 {
     private HeadlessAppUi? _ui;
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("pelbezo-start-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
-    private string HeadlessFile => Path.Combine(_dir, "logs", "headless-ui.jsonl");
+    private string HeadlessFile => Path.Combine(DataDir, "logs", "headless-ui.jsonl");
 
     // As AppRuntime names it under PELBEZO_HEADLESS.
     private HeadlessAppUi Ui => _ui ??= new HeadlessAppUi(HeadlessFile);
@@ -56,7 +56,7 @@ public sealed class StartPathTests : IDisposable
 
     private string WriteCookies(string name, DateTime writtenUtc)
     {
-        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "cookies")).FullName, name);
+        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(DataDir, "cookies")).FullName, name);
         File.WriteAllText(path, "# Netscape HTTP Cookie File");
         File.SetLastWriteTimeUtc(path, writtenUtc);
         return path;
@@ -75,11 +75,29 @@ public sealed class StartPathTests : IDisposable
         var other = WriteCookies("notes.txt", old);
         var items = new[] { new DownloadItem { Media = new MediaRequest { CookiesFile = used } } };
 
-        Assert.Equal(1, PickerCookieFiles.Sweep(Path.Combine(_dir, "cookies"), items, started));
-        Assert.Equal(new[] { fresh, other, used, usedTmp }.Order(), Directory.GetFiles(Path.Combine(_dir, "cookies")).Order());
+        Assert.Equal(1, PickerCookieFiles.Sweep(Path.Combine(DataDir, "cookies"), items, started));
+        Assert.Equal(new[] { fresh, other, used, usedTmp }.Order(), Directory.GetFiles(Path.Combine(DataDir, "cookies")).Order());
 
         // At shutdown there is no cutoff: only what a download still uses stays.
-        Assert.Equal(1, PickerCookieFiles.Sweep(Path.Combine(_dir, "cookies"), items));
-        Assert.Equal(new[] { other, used, usedTmp }.Order(), Directory.GetFiles(Path.Combine(_dir, "cookies")).Order());
+        Assert.Equal(1, PickerCookieFiles.Sweep(Path.Combine(DataDir, "cookies"), items));
+        Assert.Equal(new[] { other, used, usedTmp }.Order(), Directory.GetFiles(Path.Combine(DataDir, "cookies")).Order());
+    }
+
+    [Fact]
+    public async Task A_download_left_on_the_command_line_is_added_without_asking_and_downloads()
+    {
+        var body = RangeFileServer.RandomBytes(100_000);
+        Server.Serve("/f.bin", body);
+        var launch = LaunchOptions.Parse(["--test-pipe=PELBEZO.Test.cli", "/d", Server.Url("f.bin"), "/n"], _ => null);
+        var d = Assert.Single(AppCommandLine.Parse(launch.Arguments).Downloads);
+
+        // As AppRuntime.HandleCommandLine's AddCommandLineDownloadAsync hands it to the download flow.
+        var flow = new DownloadFlowCore(Core.Downloads, Core.Queues, Core.License, Core.Media, Core.Settings, Ui,
+            Core.Paths, () => null);
+        var item = await flow.AddAsync(d.ToRequest(), Ui.MainWindow, !d.RequiresConfirmation, d.FromProtocol);
+
+        var done = await WaitForEndAsync(Core, item!.Id);
+        Assert.Equal(body, await File.ReadAllBytesAsync(done.FullPath));
+        Assert.Equal(["ShowProgress"], HeadlessLines().Select(l => (string)l["request"]!));
     }
 }
