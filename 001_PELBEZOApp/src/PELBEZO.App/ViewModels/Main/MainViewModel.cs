@@ -351,14 +351,11 @@ public sealed partial class MainViewModel : Observable, IMainViewModel, IRowCont
     {
         if (Interlocked.Exchange(ref _freeSpaceReading, 1) == 1) return;
         var folder = _services.Settings.Current.Save.DefaultFolder;
+        // GetFreeSpace answers null for a drive it cannot read, and logs why.
         _ = Task.Run(() =>
         {
-            DriveSpace? space = null;
+            DriveSpace? space;
             try { space = _shell.GetFreeSpace(folder); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
-            {
-                Log.Warn("Reading the free space of " + folder + " failed", ex);
-            }
             finally { Volatile.Write(ref _freeSpaceReading, 0); }
             _ui.Run(() => ShowFreeSpace(space));
         });
