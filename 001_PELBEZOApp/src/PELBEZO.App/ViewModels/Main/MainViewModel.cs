@@ -134,9 +134,7 @@ public sealed partial class MainViewModel : Observable, IMainViewModel, IRowCont
 
     public IDownloadRow? SelectedDownload => _selectedDownload;
 
-    /// <summary>The rows selected in the list, the first one first; the window's SelectionChanged hands them over.</summary>
-    public IReadOnlyList<DownloadRowViewModel> Selection => _selection;
-
+    /// <summary>Takes the rows selected in the list, the first one first; the window's SelectionChanged hands them over.</summary>
     public void SetSelection(IReadOnlyList<IDownloadRow> rows)
     {
         _selection = rows.OfType<DownloadRowViewModel>().ToArray();

@@ -83,7 +83,6 @@ public sealed class PlaylistRowViewModel : ViewModelBase
     public string Title => string.IsNullOrWhiteSpace(Entry.Title) ? Entry.Url : Entry.Title!;
     public string? Channel => Entry.Channel;
     public string DurationText => MediaText.Duration(Entry.Duration);
-    public string ViewsText => MediaText.Views(Entry.ViewCount);
 
     private bool _isChecked = true;
     public bool IsChecked { get => _isChecked; set => Set(ref _isChecked, value); }
