@@ -13,7 +13,8 @@ namespace Pelbezo.App.ViewModels.Media;
 /// <summary>
 /// The picker's thumbnails: fetched once over HTTP through the user's proxy, kept in the data
 /// folder's thumbnail cache under a hash of their address, and decoded no wider than the rows
-/// show them, so a long playlist neither downloads nor holds full-size images twice.
+/// show them, so a long playlist neither downloads nor holds full-size images twice. The reading, the
+/// fetching and the decoding stay off the caller's (UI) thread; the image comes back frozen, usable on any.
 /// </summary>
 public sealed class DiskThumbnailLoader : IThumbnailLoader
 {
@@ -41,7 +42,7 @@ public sealed class DiskThumbnailLoader : IThumbnailLoader
         byte[]? bytes = null;
         try
         {
-            if (File.Exists(file)) bytes = await File.ReadAllBytesAsync(file, ct);
+            if (File.Exists(file)) bytes = await File.ReadAllBytesAsync(file, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log.Warn("A cached thumbnail could not be read", ex); }
 
@@ -54,9 +55,9 @@ public sealed class DiskThumbnailLoader : IThumbnailLoader
                 timeout.CancelAfter(FetchTimeout);
                 using var request = new HttpRequestMessage(HttpMethod.Get, uri);
                 request.Headers.TryAddWithoutValidation("User-Agent", _settings().Connection.UserAgent);
-                using var response = await Client().SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+                using var response = await Client().SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode) return null;
-                bytes = await response.Content.ReadAsByteArrayAsync(timeout.Token);
+                bytes = await response.Content.ReadAsByteArrayAsync(timeout.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return null; }
             catch (Exception ex) when (ex is HttpRequestException or IOException)
@@ -76,7 +77,7 @@ public sealed class DiskThumbnailLoader : IThumbnailLoader
         if (fetched)
         {
             // The image is in hand: a closing picker does not stop it from being kept.
-            try { await File.WriteAllBytesAsync(file, bytes, CancellationToken.None); }
+            try { await File.WriteAllBytesAsync(file, bytes, CancellationToken.None).ConfigureAwait(false); }
             catch (IOException ex) { Log.Warn("A thumbnail could not be cached", ex); }
             catch (UnauthorizedAccessException ex) { Log.Warn("A thumbnail could not be cached", ex); }
         }
