@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Pelbezo.Core.Util;
 
 namespace Pelbezo.Core.Grabber;
 
@@ -16,8 +17,7 @@ public static partial class ClipboardUrlParser
         foreach (Match match in UrlRegex().Matches(line))
         {
             var url = Trim(match.Value);
-            if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Host.Length > 0 &&
-                uri.Scheme is "http" or "https" or "ftp" && !found.Contains(url, StringComparer.Ordinal))
+            if (WebAddresses.TryParse(url, out _) && !found.Contains(url, StringComparer.Ordinal))
                 found.Add(url);
         }
         return found;

@@ -1,4 +1,5 @@
 using System.Web;
+using Pelbezo.Core.Util;
 
 namespace Pelbezo.Core.Integration;
 
@@ -116,7 +117,7 @@ public sealed class AppCommandLine
 
         void AddUrl(string value)
         {
-            if (!IsWebUrl(value))
+            if (!WebAddresses.TryParse(value, out _))
             {
                 errors.Add(Path.IsPathRooted(value)
                     ? $"'{Short(value)}' is a local path, not a web address; /p names the folder to save to"
@@ -139,20 +140,17 @@ public sealed class AppCommandLine
         {
             var query = HttpUtility.ParseQueryString(rest[(q + 1)..]);
             url = query["url"];
-            referrer = IsWebUrl(query["referrer"]) ? query["referrer"] : null;
+            referrer = WebAddresses.TryParse(query["referrer"], out _) ? query["referrer"] : null;
         }
-        else url = IsWebUrl(rest) ? rest : Uri.UnescapeDataString(rest);
+        else url = WebAddresses.TryParse(rest, out _) ? rest : Uri.UnescapeDataString(rest);
 
-        if (!IsWebUrl(url))
+        if (!WebAddresses.TryParse(url, out _))
         {
             error = $"The pelbezo: link '{Short(link)}' holds no web address";
             return null;
         }
         return new CommandLineDownload { Url = url!, Referrer = referrer, FromProtocol = true, RequiresConfirmation = true };
     }
-
-    private static bool IsWebUrl(string? value) =>
-        Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https" or "ftp" && uri.Host.Length > 0;
 
     private static bool IsSwitch(string arg, string name)
     {

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Pelbezo.Core.Models;
+using Pelbezo.Core.Util;
 
 namespace Pelbezo.Core.Integration;
 
@@ -230,7 +231,5 @@ public static class IntegrationRequests
         node is JsonValue v && v.GetValueKind() is JsonValueKind.True or JsonValueKind.False ? v.GetValue<bool>() : null;
 
     private static string? WebUrl(string? url) =>
-        url is not null && Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https" or "ftp" && uri.Host.Length > 0
-            ? uri.AbsoluteUri
-            : null;
+        WebAddresses.TryParse(url, out var uri) ? uri.AbsoluteUri : null;
 }
