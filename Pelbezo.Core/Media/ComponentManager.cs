@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Pelbezo.Core.Engine;
 using Pelbezo.Core.Settings;
@@ -162,7 +161,7 @@ public sealed partial class ComponentManager : IComponentManager, IDisposable
         {
             var file = Path.Combine(staging, source.FileName);
             await DownloadAsync(new Uri(_base, source.FilePath), file, progress, ct).ConfigureAwait(false);
-            var actual = await Sha256Async(file, ct).ConfigureAwait(false);
+            var actual = await Checksum.ComputeAsync(file, "sha256", null, ct).ConfigureAwait(false);
             if (!string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
             {
                 Log.Warn($"The {name} download was refused: its SHA-256 is {actual}, the published one {expected}");
@@ -320,12 +319,6 @@ public sealed partial class ComponentManager : IComponentManager, IDisposable
             "The component could not be downloaded: " + ex.Message, null);
     }
 
-    private static async Task<string> Sha256Async(string file, CancellationToken ct)
-    {
-        await using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
-        return Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false));
-    }
-
     /// <summary>Runs the program for its version: the proof that the download works on this machine. Null when it does not run.</summary>
     private static async Task<string?> ReadVersionAsync(ComponentKind kind, string exe, CancellationToken ct)
     {
@@ -399,9 +392,6 @@ public sealed partial class ComponentManager : IComponentManager, IDisposable
             return null;
         }
     }
-
-    private static bool PathsEqual(string a, string b) =>
-        string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
 
     private static InstalledComponent Rebase(InstalledComponent entry, string from, string to) => new()
     {
