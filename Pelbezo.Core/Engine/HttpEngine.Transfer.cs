@@ -70,8 +70,7 @@ public sealed partial class HttpEngine
 
     private async Task RunAsync(DownloadItem item, bool preallocate, Action<DownloadItem>? changed, CancellationToken ct)
     {
-        if (!Uri.TryCreate(item.Url, UriKind.Absolute, out Uri? url) || url.Scheme is not ("http" or "https"))
-            throw new DownloadException(DownloadErrorKind.Unknown, "The address is not an http(s) address.");
+        Uri url = HttpAddress(item.Url);
         var info = new RequestInfo(item.UserAgent, item.Referrer, item.Cookies, item.Headers);
         item.Status = DownloadStatus.Connecting;
         item.StatusDetail = "Connecting…";

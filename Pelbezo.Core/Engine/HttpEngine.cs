@@ -5,6 +5,7 @@ using System.Security.Authentication;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Models;
 using Pelbezo.Core.Settings;
+using Pelbezo.Core.Util;
 
 namespace Pelbezo.Core.Engine;
 
@@ -39,9 +40,7 @@ public sealed partial class HttpEngine : IHttpEngine, IDisposable
     public async Task<ProbeResult> ProbeAsync(NewDownloadRequest request, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (!Uri.TryCreate(request.Url?.Trim(), UriKind.Absolute, out Uri? url) || url.Scheme is not ("http" or "https"))
-            throw new DownloadException(DownloadErrorKind.Unknown, "The address is not an http(s) address.");
-        return await ProbeCoreAsync(url, new RequestInfo(request.UserAgent, request.Referrer, request.Cookies, request.Headers), ct)
+        return await ProbeCoreAsync(HttpAddress(request.Url?.Trim()), new RequestInfo(request.UserAgent, request.Referrer, request.Cookies, request.Headers), ct)
             .ConfigureAwait(false);
     }
 
@@ -77,6 +76,10 @@ public sealed partial class HttpEngine : IHttpEngine, IDisposable
             throw Classify(ex);
         }
     }
+
+    private static Uri HttpAddress(string? text) => WebAddresses.TryParseHttp(text, out Uri? url)
+        ? url
+        : throw new DownloadException(DownloadErrorKind.Unknown, "The address is not an http(s) address.");
 
     private static ProbeResult ResultOf(HttpResponseMessage response, Uri finalUrl)
     {

@@ -1,4 +1,6 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
+using Pelbezo.Core.Util;
 
 namespace Pelbezo.Core.Media;
 
@@ -47,16 +49,7 @@ public static partial class MediaUrlClassifier
         return path.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".mpd", StringComparison.OrdinalIgnoreCase);
     }
 
-    internal static bool TryParse(string? url, out Uri uri)
-    {
-        if (Uri.TryCreate(url?.Trim(), UriKind.Absolute, out var parsed) && parsed.Scheme is "http" or "https")
-        {
-            uri = parsed;
-            return true;
-        }
-        uri = null!;
-        return false;
-    }
+    internal static bool TryParse(string? url, [NotNullWhen(true)] out Uri? uri) => WebAddresses.TryParseHttp(url?.Trim(), out uri);
 
     internal static bool IsYouTube(string host)
     {
