@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using Pelbezo.Core.Models;
+using Pelbezo.Core.Util;
 
 namespace Pelbezo.Core.Media;
 
@@ -11,10 +12,6 @@ namespace Pelbezo.Core.Media;
 public static class MediaFileNames
 {
     private const int MaxNameLength = 180;
-
-    private static readonly HashSet<string> ReservedNames = new(
-        ["CON", "PRN", "AUX", "NUL", "COM1", "COM2", "COM3", "COM4", "COM5", "COM6", "COM7", "COM8", "COM9",
-         "LPT1", "LPT2", "LPT3", "LPT4", "LPT5", "LPT6", "LPT7", "LPT8", "LPT9"], StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// The file name for a media download. A template may use <c>%(title)s</c>, <c>%(uploader)s</c>,
@@ -65,7 +62,7 @@ public static class MediaFileNames
             if (char.IsHighSurrogate(result[^1])) result = result[..^1];
             result = result.TrimEnd('.', ' ');
         }
-        if (ReservedNames.Contains(result.Split('.')[0])) result = "_" + result;
+        if (FileNameHelper.ReservedNames.Contains(result.Split('.')[0])) result = "_" + result;
         return result.Length == 0 ? fallback : result;
     }
 }
