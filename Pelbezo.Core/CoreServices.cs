@@ -20,7 +20,7 @@ public sealed class CoreServices : IAsyncDisposable
     private readonly QueueManager _queues;
 
     private CoreServices(AppPaths paths, SettingsService settings, HttpEngine engine, DownloadManager downloads,
-        QueueManager queues, ILicenseService license)
+        QueueManager queues, MediaService media, ComponentManager components, ILicenseService license)
     {
         Paths = paths;
         Settings = settings;
@@ -28,6 +28,8 @@ public sealed class CoreServices : IAsyncDisposable
         _engine = engine;
         _downloads = downloads;
         _queues = queues;
+        Media = media;
+        Components = components;
     }
 
     public AppPaths Paths { get; }
@@ -41,10 +43,10 @@ public sealed class CoreServices : IAsyncDisposable
     public IQueueManager Queues => _queues;
 
     /// <summary>Media pages through yt-dlp: formats, playlists, and the runner of Kind Media downloads.</summary>
-    public MediaService Media { get; private init; } = null!;
+    public MediaService Media { get; }
 
     /// <summary>yt-dlp, FFmpeg and Deno, installed on demand into the data folder.</summary>
-    public ComponentManager Components { get; private init; } = null!;
+    public ComponentManager Components { get; }
 
     /// <summary>The licence and the trial, counted from this data folder's first run.</summary>
     public ILicenseService License { get; }
@@ -73,8 +75,7 @@ public sealed class CoreServices : IAsyncDisposable
         var downloads = new DownloadManager(settings, engine, paths, media);
         await downloads.LoadAsync().ConfigureAwait(false);
         var queues = new QueueManager(downloads, settings, clock);
-        return new CoreServices(paths, settings, engine, downloads, queues, new LicenseService(paths, clock))
-            { Media = media, Components = components };
+        return new CoreServices(paths, settings, engine, downloads, queues, media, components, new LicenseService(paths, clock));
     }
 
     /// <summary>Stops the downloads and writes the list; the settings are written whenever they change.</summary>
