@@ -412,7 +412,7 @@ public sealed partial class ComponentManager : IComponentManager, IDisposable
         var file = Path.Combine(_paths.ComponentsDir, ManifestName);
         lock (_manifestGate)
         {
-            return File.Exists(file) ? JsonStore.Load<Dictionary<string, InstalledComponent>>(file) ?? [] : [];
+            return JsonStore.Load<Dictionary<string, InstalledComponent>>(file) ?? [];
         }
     }
 
