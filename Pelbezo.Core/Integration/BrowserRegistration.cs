@@ -49,7 +49,7 @@ public sealed class BrowserRegistration
     {
         Directory.CreateDirectory(_folder);
         foreach (var (file, manifest) in Manifests(exeDir))
-            File.WriteAllText(file, manifest.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(file, manifest.ToJsonString(JsonStore.Options));
         if (OperatingSystem.IsWindows()) WriteKeys();
     }
 
