@@ -55,24 +55,9 @@ public sealed class DownloadListStore
         }
     }
 
-    /// <summary>Writes the list atomically. Rows change on engine threads while this runs, so a copy that meets a
-    /// collection being changed is retried. Throws IOException or UnauthorizedAccessException when the folder
-    /// cannot be written.</summary>
-    public void Save(IEnumerable<DownloadItem> items)
-    {
-        ArgumentNullException.ThrowIfNull(items);
-        _writeLock.Wait();
-        try
-        {
-            Write(items);
-        }
-        finally
-        {
-            _writeLock.Release();
-        }
-    }
-
-    /// <summary><see cref="Save"/> off the caller's thread; flushes queue one after another.</summary>
+    /// <summary>Writes the list atomically, off the caller's thread; flushes queue one after another. Rows change on
+    /// engine threads while this runs, so a copy that meets a collection being changed is retried. Throws IOException
+    /// or UnauthorizedAccessException when the folder cannot be written.</summary>
     public async Task SaveAsync(IEnumerable<DownloadItem> items, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(items);
