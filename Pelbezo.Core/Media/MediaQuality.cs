@@ -32,9 +32,8 @@ public static class MediaQuality
         if (audioOnly || string.Equals(preferredQuality?.Trim(), "audio", StringComparison.OrdinalIgnoreCase))
             return container == "mp4" ? "bestaudio[ext=m4a]/bestaudio/best" : "bestaudio/best";
 
-        var digits = new string((preferredQuality ?? "").Where(char.IsAsciiDigit).ToArray());
-        var limit = int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out var h) && h > 0
-            ? $"[height<={h.ToString(CultureInfo.InvariantCulture)}]" : "";
+        var h = PreferredHeight(preferredQuality);
+        var limit = h > 0 ? $"[height<={h.ToString(CultureInfo.InvariantCulture)}]" : "";
         string[] steps = container switch
         {
             "mp4" => [$"bestvideo{limit}[vcodec^=avc1]+bestaudio[ext=m4a]", $"best{limit}[ext=mp4]", $"bestvideo{limit}+bestaudio", $"best{limit}", "best"],
@@ -51,13 +50,20 @@ public static class MediaQuality
     public static QualityOption? PickPreferred(IReadOnlyList<QualityOption> options, string preference)
     {
         if (options.Count == 0) return null;
-        var digits = new string((preference ?? "").Where(char.IsAsciiDigit).ToArray());
-        if (!int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out var wanted) || wanted <= 0)
+        var wanted = PreferredHeight(preference);
+        if (wanted == 0)
             return options[0];
         return options.Where(o => o.Height > 0 && o.Height <= wanted)
                    .OrderByDescending(o => o.Height).ThenBy(o => o.IsHdr).ThenByDescending(o => o.Fps).FirstOrDefault()
                ?? options.Where(o => o.Height > 0).OrderBy(o => o.Height).FirstOrDefault()
                ?? options[0];
+    }
+
+    /// <summary>The height a preference names by its digits ("1080", "720p"); 0 for "best", "audio" or nothing.</summary>
+    private static int PreferredHeight(string? preference)
+    {
+        var digits = new string((preference ?? "").Where(char.IsAsciiDigit).ToArray());
+        return int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out var height) && height > 0 ? height : 0;
     }
 
     /// <summary>A codec's common name ("H.264", "VP9", "AAC", "Opus"…), or null when unknown or absent.</summary>
