@@ -23,6 +23,7 @@ public sealed class LicenseService : ILicenseService
     private LicenseFile _state;
     private LicensePayload? _licence;
     private LicenseState? _lastState;
+    private DateTime _savedSeenUtc;
 
     public LicenseService(AppPaths paths, TimeProvider? time = null)
     {
@@ -33,6 +34,7 @@ public sealed class LicenseService : ILicenseService
         var fresh = _state.FirstRunUtc is null;
         _state.FirstRunUtc ??= now;
         _state.LastSeenUtc ??= now;
+        _savedSeenUtc = _state.LastSeenUtc.Value;
 
         if (_state.Key is { } key)
         {
@@ -150,13 +152,18 @@ public sealed class LicenseService : ILicenseService
         var seen = _state.LastSeenUtc ?? now;
         if (now <= seen) return seen;
         _state.LastSeenUtc = now;
-        if (now - seen >= SaveEvery) Save();
+        // Measured from the time last written, so frequent checks still get it written.
+        if (now - _savedSeenUtc >= SaveEvery) Save();
         return now;
     }
 
     private void Save()
     {
-        try { JsonStore.Save(_file, _state); }
+        try
+        {
+            JsonStore.Save(_file, _state);
+            _savedSeenUtc = _state.LastSeenUtc ?? _savedSeenUtc;
+        }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Log.Warn("Saving the licence state failed", ex);

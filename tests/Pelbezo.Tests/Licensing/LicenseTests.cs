@@ -71,6 +71,15 @@ public sealed class LicenseTests : IDisposable
         // A restart with the clock still wrong remembers the latest time it saw.
         Assert.Equal(20, Service(clock).Current.TrialDaysLeft);
 
+        // Checked every few minutes, the latest time seen is still written down for the next start.
+        for (var t = start.AddDays(10); t <= start.AddDays(12); t = t.AddMinutes(5))
+        {
+            clock.Now = t;
+            _ = license.Current;
+        }
+        clock.Now = start;
+        Assert.Equal(18, Service(clock).Current.TrialDaysLeft);
+
         clock.Now = start.AddDays(29.5);
         Assert.Equal(1, license.Current.TrialDaysLeft);
         Assert.True(license.CanDownload);
