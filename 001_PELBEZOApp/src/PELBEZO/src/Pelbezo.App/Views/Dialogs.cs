@@ -67,7 +67,8 @@ public static class Dialogs
     /// The coordinator, built on first use, since it posts to the UI thread.
     /// </summary>
     private static CompletionCoordinator Completion =>
-        CompletionCoordinator.Current ??= new CompletionCoordinator(DownloadServices, new AppCompletionUi());
+        CompletionCoordinator.HasCurrent ? CompletionCoordinator.Current
+            : CompletionCoordinator.Current = new CompletionCoordinator(DownloadServices, new AppCompletionUi());
 
     /// <summary>
     /// Wires the core's completion handling to this UI.
