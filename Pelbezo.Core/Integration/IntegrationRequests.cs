@@ -104,7 +104,7 @@ public static class IntegrationRequests
     public static bool TryGetMedia(JsonObject? data, out BrowserMedia media, out string? error)
     {
         media = null!;
-        var page = WebUrl(Str(data, "pageUrl", MaxUrlLength)) ?? WebUrl(Str(data, "url", MaxUrlLength));
+        var page = HttpUrl(Str(data, "pageUrl", MaxUrlLength)) ?? HttpUrl(Str(data, "url", MaxUrlLength));
         if (page is null)
         {
             error = "bad_url";
@@ -232,4 +232,8 @@ public static class IntegrationRequests
 
     private static string? WebUrl(string? url) =>
         WebAddresses.TryParse(url, out var uri) ? uri.AbsoluteUri : null;
+
+    /// <summary>A media page: http or https only.</summary>
+    private static string? HttpUrl(string? url) =>
+        WebAddresses.TryParseHttp(url, out var uri) ? uri.AbsoluteUri : null;
 }

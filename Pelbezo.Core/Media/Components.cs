@@ -10,7 +10,6 @@ public enum ComponentKind
     Deno,
     DenoRuntime = Deno,
     QuickJs,
-    Aria2,
 }
 
 /// <summary>Whether a component is on disk, where, and which version (null when it could not be read).</summary>

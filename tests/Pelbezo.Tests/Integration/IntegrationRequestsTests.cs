@@ -84,7 +84,8 @@ public sealed class IntegrationRequestsTests
         Assert.Equal(("https://video.example/watch?v=1", "137+140", "/cookies/page.txt", "Clip"),
             (request.Media!.PageUrl, request.Media.FormatSelector, request.Media.CookiesFile, request.Media.Title));
 
-        Assert.False(IntegrationRequests.TryGetMedia(Json("""{"pageUrl":"chrome://settings"}"""), out _, out var error));
+        // A media page is http(s) only, so an ftp page is refused before yt-dlp runs.
+        Assert.False(IntegrationRequests.TryGetMedia(Json("""{"pageUrl":"ftp://127.0.0.1/x"}"""), out _, out var error));
         Assert.Equal("bad_url", error);
     }
 }

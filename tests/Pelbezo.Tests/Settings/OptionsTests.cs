@@ -3,6 +3,7 @@ using Pelbezo.App.ViewModels.Settings;
 using Pelbezo.Core;
 using Pelbezo.Core.Integration;
 using Pelbezo.Core.Licensing;
+using Pelbezo.Core.Media;
 using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
 using Pelbezo.Tests.Support;
@@ -54,6 +55,25 @@ public sealed class OptionsTests : IAsyncLifetime
         Assert.False(next.Current.General.CloseToTray);
         Assert.Equal("dark", next.Current.General.Theme);
         Assert.Equal(("http", "127.0.0.1", 3128), (next.Current.Proxy.Mode, next.Current.Proxy.Host, next.Current.Proxy.Port));
+    }
+
+    [Fact]
+    public void The_components_page_lists_what_core_installs_and_nothing_required_is_missing_once_yt_dlp_and_ffmpeg_are_there()
+    {
+        using var backend = new CoreOptionsBackend(_core, new AppState(), new StartupRegistration(), applyLook: false);
+        using var vm = new OptionsViewModel(backend, new TestSettingsShell());
+        Assert.True(vm.Components.HasMissingRequired);
+
+        // Put into the components folder by hand, which the manager takes as installed; Deno is optional.
+        foreach (var (kind, program) in new[] { (ComponentKind.YtDlp, "/usr/bin/yt-dlp"), (ComponentKind.Ffmpeg, "/usr/bin/ffmpeg") })
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(_core.Paths.ComponentsDir, ComponentCatalog.Folder(kind))).FullName;
+            File.CreateSymbolicLink(Path.Combine(folder, ComponentCatalog.Executable(kind)), program);
+        }
+        vm.SelectedPage = vm.Components;
+
+        Assert.Equal([ComponentKind.YtDlp, ComponentKind.Ffmpeg, ComponentKind.Deno], vm.Components.Rows.Select(r => r.Kind));
+        Assert.False(vm.Components.HasMissingRequired);
     }
 
     [Fact]

@@ -29,7 +29,6 @@ public sealed class ComponentsPage : OptionsPage
         ComponentKind.YtDlp,
         ComponentKind.FfMpeg,
         ComponentKind.DenoRuntime,
-        ComponentKind.Aria2,
     ];
 
     public ComponentsPage(OptionsViewModel owner)

@@ -529,7 +529,7 @@ internal sealed partial class DownloadFlowCore
     private ListedAddress ResolveListedAddress(NewDownloadRequest request, Window? owner, out DownloadItem? existing,
         Action<DownloadItem>? beforeStart, bool showProgressWindow)
     {
-        existing = _downloads.Items.FirstOrDefault(i => string.Equals(i.Url, request.Url, StringComparison.Ordinal));
+        existing = FindListed(request.Url);
         if (existing is null) return ListedAddress.NotListed;
         bool completed = existing.Status == DownloadStatus.Completed;
         var answer = _ui.ShowMessage(owner,
