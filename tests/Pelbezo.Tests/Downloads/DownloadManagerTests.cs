@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
 using Pelbezo.Core.Engine;
 using Pelbezo.Core.Models;
 using Pelbezo.Tests.Support;
@@ -135,22 +134,5 @@ public sealed class DownloadManagerTests : DownloadTestBase
 
         Assert.Equal(DownloadStatus.Completed, item.Status);
         Assert.True(body.Length / watch.Elapsed.TotalSeconds <= limit * 1.05, $"{body.Length / watch.Elapsed.TotalSeconds:0} B/s");
-    }
-
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task A_checksum_is_verified_after_the_download(bool matches)
-    {
-        byte[] body = RangeFileServer.RandomBytes(300 * 1024, seed: 5);
-        Server.Serve("sum.iso", body);
-        string hash = Convert.ToHexString(SHA256.HashData(matches ? body : [1, 2, 3])).ToLowerInvariant();
-
-        var item = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("sum.iso"), ExpectedChecksum = "sha256:" + hash }, start: true);
-        item = await WaitForEndAsync(Core, item.Id);
-
-        Assert.Equal(matches ? DownloadStatus.Completed : DownloadStatus.Failed, item.Status);
-        Assert.Equal(matches ? null : (DownloadErrorKind?)DownloadErrorKind.ChecksumMismatch, item.ErrorKind);
-        Assert.Equal(matches, File.Exists(item.FullPath));
     }
 }

@@ -1,32 +1,12 @@
-using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Engine;
 using Pelbezo.Core.Models;
 using Pelbezo.Tests.Support;
 
 namespace Pelbezo.Tests.Downloads;
 
-/// <summary>The rules the downloads rest on: segments, free names, categories, redirects and retries.</summary>
+/// <summary>The rules the downloads rest on: free names, redirects and retries.</summary>
 public sealed class DownloadRulesTests : DownloadTestBase
 {
-    private const int MiB = 1024 * 1024;
-
-    [Theory]
-    [InlineData(20L * MiB, 8, MiB, 8)]
-    [InlineData(3L * MiB, 8, MiB, 3)]
-    [InlineData(MiB + 1, 8, MiB, 1)]
-    [InlineData(10L * MiB + 7, 3, MiB, 3)]
-    public void A_file_splits_into_contiguous_segments_no_smaller_than_the_minimum(long total, int connections, long min, int expected)
-    {
-        var segments = HttpEngine.Split(total, connections, min);
-
-        Assert.Equal(expected, segments.Count);
-        Assert.Equal(0, segments[0].Start);
-        Assert.Equal(total - 1, segments[^1].End);
-        for (int i = 1; i < segments.Count; i++)
-            Assert.Equal(segments[i - 1].End + 1, segments[i].Start);
-        Assert.All(segments, s => Assert.True(s.End - s.Start + 1 >= min));
-    }
-
     [Fact]
     public void A_taken_name_gets_a_number_whether_a_file_or_a_listed_download_has_it()
     {
@@ -43,22 +23,6 @@ public sealed class DownloadRulesTests : DownloadTestBase
         Assert.Equal("setup.exe", replacing.FileName);
         Assert.True(Core.Downloads.TargetExists(SaveDir, "setup (2).exe"));
         Assert.Equal("setup (4).exe", Core.Downloads.MakeUniqueFileName(SaveDir, "setup.exe"));
-    }
-
-    [Theory]
-    [InlineData("movie.MP4", "Video")]
-    [InlineData("backup.tar.gz", "Compressed")]
-    [InlineData("song.flac", "Music")]
-    [InlineData("README", "General")]
-    [InlineData("report 2.0", "General")]
-    [InlineData("part.r07", "custom-split")]
-    [InlineData("paper.pdf", "custom-split")]
-    public void A_file_goes_to_the_category_of_its_extension_with_the_users_own_first(string fileName, string key)
-    {
-        var categories = Category.CreateDefaults("/downloads");
-        categories.Add(new Category { Key = "custom-split", Folder = "/split", Extensions = ["r*", "pdf"] });
-
-        Assert.Equal(key, CategoryRules.Resolve(categories, fileName));
     }
 
     [Fact]

@@ -11,34 +11,6 @@ public sealed class LicenseTests : IDisposable
 
     private LicenseService Service(TimeProvider? clock = null) => new(new AppPaths(_dir), clock);
 
-    [Fact]
-    public void A_well_formed_key_with_a_wrong_signature_is_refused_and_the_trial_still_counts()
-    {
-        var license = Service();
-        Assert.Equal(LicenseState.Trial, license.Current.State);
-        Assert.Equal(30, license.Current.TrialDaysLeft);
-
-        // The payload says who it is for; the signature is one the vendor's key never made.
-        const string key = "PELBEZO-eyJuIjoiQWhtYWQgQWxpIiwicCI6IlBybyJ9.MEUCIQDkVmZr3b4L0cE2a1fQxk8wT2b9yHn3sVqO0gR4bJ7YjAIgQ0lq";
-        Assert.Equal(LicenseKeyError.InvalidSignature, LicenseKeyCheck.Verify(key).Error);
-
-        var changes = 0;
-        license.Changed += _ => changes++;
-        Assert.NotNull(license.Activate(key));
-
-        Assert.Equal(0, changes);
-        Assert.Equal(LicenseState.Trial, license.Current.State);
-        Assert.Null(license.Current.LicensedTo);
-        Assert.True(license.CanDownload);
-
-        // Nor does the key pass when it is written into license.json by hand.
-        var file = Path.Combine(_dir, "license.json");
-        File.WriteAllText(file, File.ReadAllText(file).Replace("\"firstRunUtc\"", $"\"key\": \"{key}\", \"firstRunUtc\""));
-        var restarted = Service();
-        Assert.Equal(LicenseState.Trial, restarted.Current.State);
-        Assert.Null(restarted.Current.LicensedTo);
-    }
-
     [Theory]
     [InlineData("", LicenseKeyError.Empty)]
     [InlineData("   ", LicenseKeyError.Empty)]

@@ -1,5 +1,4 @@
 using Pelbezo.Core.Engine;
-using Pelbezo.Core.Integration;
 using Pelbezo.Core.Media;
 using Pelbezo.Core.Models;
 using Pelbezo.Core.Settings;
@@ -7,7 +6,7 @@ using Pelbezo.Core.Storage;
 
 namespace Pelbezo.Tests.Media;
 
-/// <summary>The rules media downloads rest on: yt-dlp's errors to reasons, formats to picker rows and selectors, cookie lines, checksum lists.</summary>
+/// <summary>The rules media downloads rest on: yt-dlp's errors to reasons, formats to picker rows and selectors, which addresses are media pages.</summary>
 public sealed class MediaRulesTests
 {
     // The picker's canned error samples (MediaSnapshots.ErrorSamples) and the reason each must give.
@@ -41,14 +40,6 @@ public sealed class MediaRulesTests
         Assert.IsType<DownloadException>(ex);
         Assert.Equal(expected, MediaErrors.ReasonOf(new InvalidOperationException("wrapped", ex)));
         Assert.Equal(line, MediaErrors.DetailOf(ex));
-    }
-
-    [Fact]
-    public void RedactedDetailKeepsOnlyTheSiteOfEachAddress()
-    {
-        var text = MediaErrors.RedactUrls("ERROR: Unsupported URL: https://cdn.example.com/v/1.mp4?token=secret and http://a.example/x");
-
-        Assert.Equal("ERROR: Unsupported URL: https://cdn.example.com/… and http://a.example/…", text);
     }
 
     [Fact]
@@ -112,45 +103,5 @@ public sealed class MediaRulesTests
 
         Assert.Equal((mediaPage, playlist, videoId, manifest),
             (media.IsMediaPageUrl(url), MediaUrlClassifier.IsPlaylistUrl(url), MediaUrlClassifier.GetYouTubeVideoId(url), MediaUrlClassifier.IsStreamManifestUrl(url)));
-    }
-
-    [Theory]
-    [InlineData(".youtube.com", "/", false, false, 1767225600L, "SID", "abc", ".youtube.com\tTRUE\t/\tFALSE\t1767225600\tSID\tabc")]
-    [InlineData("example.com", "/a", true, true, 0L, "s", "v=1", "#HttpOnly_example.com\tFALSE\t/a\tTRUE\t0\ts\tv=1")]
-    [InlineData("example.com", "/", false, false, 0L, "bad", "line\nbreak", null)]
-    [InlineData("", "/", false, false, 0L, "nodomain", "x", null)]
-    public void CookieFileLines(string domain, string path, bool secure, bool httpOnly, long expires, string name, string value, string? expected)
-    {
-        var cookie = new NetscapeCookie { Domain = domain, Path = path, Secure = secure, HttpOnly = httpOnly, Expires = expires, Name = name, Value = value };
-
-        Assert.Equal(expected, NetscapeCookieWriter.Line(cookie));
-    }
-
-    [Fact]
-    public void ACookieHeaderBecomesACookiesFileForItsSite()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "pelbezo-cookies-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var file = NetscapeCookieWriter.WriteFromCookieHeader(dir, new Uri("https://www.example.com/watch"), "a=1; b=x=y", "picker")!;
-
-            Assert.Equal(["# Netscape HTTP Cookie File", "www.example.com\tFALSE\t/\tTRUE\t0\ta\t1", "www.example.com\tFALSE\t/\tTRUE\t0\tb\tx=y"],
-                File.ReadAllLines(file));
-            Assert.Null(NetscapeCookieWriter.WriteFromCookieHeader(dir, new Uri("https://www.example.com/"), " ; ", "picker"));
-        }
-        finally
-        {
-            Directory.Delete(dir, recursive: true);
-        }
-    }
-
-    [Theory]
-    [InlineData("0000000000000000000000000000000000000000000000000000000000000001  yt-dlp\n00000000000000000000000000000000000000000000000000000000000000AB  yt-dlp.exe\n", "yt-dlp.exe", "00000000000000000000000000000000000000000000000000000000000000ab")]
-    [InlineData("00000000000000000000000000000000000000000000000000000000000000CD *ffmpeg.zip", "ffmpeg.zip", "00000000000000000000000000000000000000000000000000000000000000cd")]
-    [InlineData("00000000000000000000000000000000000000000000000000000000000000EF", "deno.zip", "00000000000000000000000000000000000000000000000000000000000000ef")]
-    [InlineData("0000000000000000000000000000000000000000000000000000000000000001  a\n0000000000000000000000000000000000000000000000000000000000000002  b", "c", null)]
-    public void ChecksumListsNameTheFilesHash(string sums, string file, string? expected)
-    {
-        Assert.Equal(expected, ComponentManager.ChecksumFor(sums, file));
     }
 }

@@ -16,10 +16,14 @@ public sealed class QueueManagerTests : DownloadTestBase
 
     private IQueueManager Queues => Core.Queues;
 
+    /// <summary>A Central-European winter zone made here, so the test does not depend on the machine's tz data.</summary>
+    private static readonly TimeZoneInfo Europe =
+        TimeZoneInfo.CreateCustomTimeZone("Test/Europe", TimeSpan.FromHours(1), "Test Europe", "Test Europe");
+
     private static FakeTimeProvider NewClock()
     {
         var clock = new FakeTimeProvider(new DateTimeOffset(2026, 3, 10, 8, 0, 0, TimeSpan.Zero));
-        clock.SetLocalTimeZone(QueueScheduleTests.Europe);
+        clock.SetLocalTimeZone(Europe);
         return clock;
     }
 
@@ -99,7 +103,7 @@ public sealed class QueueManagerTests : DownloadTestBase
     [Fact]
     public void A_start_time_a_minute_ahead_starts_the_queue_by_itself_once()
     {
-        var wall = TimeZoneInfo.ConvertTime(_clock.GetUtcNow(), QueueScheduleTests.Europe);
+        var wall = TimeZoneInfo.ConvertTime(_clock.GetUtcNow(), Europe);
         var queue = NewQueue(schedule: new ScheduleDefinition
         {
             StartEnabled = true,

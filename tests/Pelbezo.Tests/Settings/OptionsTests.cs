@@ -1,12 +1,12 @@
 using Pelbezo.App.Services;
 using Pelbezo.App.ViewModels.Settings;
+using Pelbezo.App.ViewModels.Settings.Samples;
 using Pelbezo.Core;
 using Pelbezo.Core.Integration;
 using Pelbezo.Core.Licensing;
 using Pelbezo.Core.Media;
 using Pelbezo.Core.Settings;
 using Pelbezo.Core.Storage;
-using Pelbezo.Tests.Support;
 
 namespace Pelbezo.Tests.Settings;
 
@@ -31,7 +31,7 @@ public sealed class OptionsTests : IAsyncLifetime
     public void OK_saves_the_pages_edits_for_the_next_start_and_an_invalid_page_keeps_the_dialog_open()
     {
         using var backend = new CoreOptionsBackend(_core, new AppState(), new StartupRegistration(), applyLook: false);
-        using var vm = new OptionsViewModel(backend, new TestSettingsShell());
+        using var vm = new OptionsViewModel(backend, new SampleShell());
         bool? closed = null;
         vm.CloseRequested += ok => closed = ok;
 
@@ -61,7 +61,7 @@ public sealed class OptionsTests : IAsyncLifetime
     public void The_components_page_lists_what_core_installs_and_nothing_required_is_missing_once_yt_dlp_and_ffmpeg_are_there()
     {
         using var backend = new CoreOptionsBackend(_core, new AppState(), new StartupRegistration(), applyLook: false);
-        using var vm = new OptionsViewModel(backend, new TestSettingsShell());
+        using var vm = new OptionsViewModel(backend, new SampleShell());
         Assert.True(vm.Components.HasMissingRequired);
 
         // Put into the components folder by hand, which the manager takes as installed; Deno is optional.
@@ -79,16 +79,23 @@ public sealed class OptionsTests : IAsyncLifetime
     [Fact]
     public void A_key_typed_on_the_registration_page_is_refused_and_the_trial_goes_on()
     {
-        using var vm = new RegistrationViewModel(new CoreLicenseBackend(_core.License), new TestSettingsShell());
+        using var vm = new RegistrationViewModel(new CoreLicenseBackend(_core.License), new SampleShell());
         Assert.True(vm.IsTrial);
 
-        vm.Key = LicenseKeyCheck.Prefix + "eyJOYW1lIjoiQSJ9.AAAA";
+        const string key = LicenseKeyCheck.Prefix + "eyJOYW1lIjoiQSJ9.AAAA";
+        vm.Key = key;
         vm.ActivateCommand.Execute(null);
 
         Assert.True(vm.HasMessage);
         Assert.True(vm.IsTrial);
         Assert.Equal(LicenseState.Trial, _core.License.Current.State);
         Assert.True(_core.License.CanDownload);
+
+        // Nor does the key pass when it is written into license.json by hand.
+        var file = Path.Combine(_dir, "license.json");
+        File.WriteAllText(file, File.ReadAllText(file).Replace("\"firstRunUtc\"", $"\"key\": \"{key}\", \"firstRunUtc\""));
+        var restarted = new LicenseService(new AppPaths(_dir)).Current;
+        Assert.Equal((LicenseState.Trial, (string?)null), (restarted.State, restarted.LicensedTo));
     }
 
     [Fact]
@@ -100,7 +107,7 @@ public sealed class OptionsTests : IAsyncLifetime
         File.WriteAllText(Path.Combine(folder, "yt-dlp.md"), "unlicense");
         File.WriteAllText(Path.Combine(folder, "logo.png"), "");
 
-        var vm = new ThirdPartyNoticesViewModel(new FolderNoticesSource(folder), new TestSettingsShell());
+        var vm = new ThirdPartyNoticesViewModel(new FolderNoticesSource(folder), new SampleShell());
 
         Assert.Equal(["THIRD-PARTY-NOTICES.txt", "Inno-Setup-LICENSE.txt", "yt-dlp.md"], vm.Files.Select(f => f.FileName));
         Assert.Equal("Inno Setup", vm.Files[1].Title);
