@@ -29,7 +29,7 @@ internal static class AfterExit
             .Append("$p = Start-Process -FilePath ").Append(Literal(program));
 
         if (arguments.Count > 0)
-            script.Append(" -ArgumentList ").Append(string.Join(',', arguments.Select(Literal)));
+            script.Append(" -ArgumentList ").Append(Literal(string.Join(' ', arguments.Select(Quoted))));
 
         if (thenStart is null)
             return script.Append(" -PassThru").ToString();
@@ -83,6 +83,31 @@ internal static class AfterExit
             Log.Info("PELBEZO starts again once this instance has closed");
 
         return ok;
+    }
+
+    /// <summary>One argument as the started program's command line reads it back: quoted,
+    /// with the backslashes before a quote doubled, when it is empty or holds a space or a quote.</summary>
+    private static string Quoted(string arg)
+    {
+        if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+            return arg;
+
+        var quoted = new StringBuilder(arg.Length + 2).Append('"');
+        var backslashes = 0;
+        foreach (var c in arg)
+        {
+            if (c == '\\')
+            {
+                backslashes++;
+                continue;
+            }
+
+            quoted.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+            backslashes = 0;
+            quoted.Append(c);
+        }
+
+        return quoted.Append('\\', backslashes * 2).Append('"').ToString();
     }
 
     /// <summary>A PowerShell string literal — every character PowerShell takes for a
