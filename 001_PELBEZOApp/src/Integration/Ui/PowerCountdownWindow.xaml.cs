@@ -148,6 +148,7 @@ public partial class PowerCountdownWindow : Controls.PelbezoWindow
     {
         _timer.Stop();
         LocalizationManager.LanguageChanged -= OnLanguageChanged;
+        if (_vm is not null) _vm.Finished -= OnFinished;
         _vm?.Finish(false);
     }
 
