@@ -45,6 +45,23 @@ public sealed class DownloadDialogsTests : DownloadTestBase
         Assert.False(File.Exists(oldPath));
     }
 
+    [Fact]
+    public async Task Move_rename_still_offers_the_default_folder_after_downloads_to_many_other_folders()
+    {
+        DownloadItem item = null!;
+        for (var i = 0; i < 10; i++)
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(DataDir, "recent" + i)).FullName;
+            item = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url($"f{i}.bin"), SaveDirectory = folder }, start: false);
+        }
+        var vm = new MoveRenameViewModel(Services(), item);
+
+        await vm.RecentFoldersTask;
+
+        Assert.Contains(SaveDir, vm.RecentFolders);
+        Assert.Contains(Path.Combine(DataDir, "recent9"), vm.RecentFolders);
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

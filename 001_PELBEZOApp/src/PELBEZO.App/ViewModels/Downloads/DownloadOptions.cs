@@ -105,8 +105,17 @@ public static class DownloadOptions
                 result.Add(key);
         }
 
+        var fixedKeys = fixedFolders.Where(f => !string.IsNullOrWhiteSpace(f))
+                                    .Select(f => Path.TrimEndingDirectorySeparator(f.Trim()))
+                                    .Where(k => k.Length > 0)
+                                    .Distinct(StringComparer.OrdinalIgnoreCase)
+                                    .ToList();
         foreach (var folder in recent)
+        {
+            if (result.Count + fixedKeys.Count(k => !seen.Contains(k)) >= max)
+                break;
             Add(folder, mustExist: true);
+        }
         // the settings' own folders need no check, and an old stored value must not be able
         // to push a current one out of the list
         foreach (var folder in fixedFolders)
