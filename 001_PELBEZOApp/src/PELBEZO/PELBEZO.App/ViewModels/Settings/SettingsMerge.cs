@@ -42,8 +42,8 @@ internal static class SettingsMerge
                 continue;
             }
 
-            if (after is null) live.Remove(key);
-            else live[key] = after.DeepClone();
+            if (after is null && !edited.ContainsKey(key)) live.Remove(key);
+            else live[key] = after?.DeepClone();
         }
     }
 }
