@@ -198,6 +198,7 @@ public sealed class ComponentsSetupViewModel : ViewModelBase, IDisposable
         });
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         lock (_running) { _running[row] = cts; }
+        _runRows.Add(row);
         try
         {
             await _components.EnsureAsync(row.Kind, progress, cts.Token);
