@@ -190,7 +190,15 @@ public static partial class LinkGrabber
                 throw new GrabberException($"The address is not a web page: the server sent {type}.");
             if (response.Content.Headers.ContentLength > MaxPageChars * 2L)
                 throw new GrabberException("The page is too large to scan.");
-            var html = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            string html;
+            try
+            {
+                html = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or IOException)
+            {
+                throw new GrabberException($"The page could not be read: {ex.Message}", ex);
+            }
             return (html.Length > MaxPageChars ? html[..MaxPageChars] : html, response.RequestMessage?.RequestUri ?? url);
         }
     }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Pelbezo.Core.Grabber;
 using Pelbezo.Core.Models;
 using Pelbezo.Tests.Support;
@@ -72,6 +74,31 @@ public sealed class LinkGrabberTests
         var error = await Assert.ThrowsAsync<GrabberException>(() => LinkGrabber.ScanAsync(http,
             new Uri(server.BaseUrl + "secret"), new GrabberOptions(), Categories, null, CancellationToken.None));
         Assert.Contains("HTTP 403", error.Message);
+    }
+
+    [Fact]
+    public async Task A_deeper_page_whose_connection_drops_is_listed_as_an_error_and_the_scan_goes_on()
+    {
+        // A server that sends the headers and part of the page, then hangs up.
+        using var dropping = new TcpListener(IPAddress.Loopback, 0);
+        dropping.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await dropping.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: 1000\r\n\r\n<a href="u8.ToArray());
+        });
+        var broken = $"http://127.0.0.1:{((IPEndPoint)dropping.LocalEndpoint).Port}/broken/";
+        using var server = new LocalHttpServer().Map("page", $"""<a href="a.zip">a</a><a href="{broken}">b</a>""");
+        using var http = new HttpClient();
+
+        var result = await LinkGrabber.ScanAsync(http, new Uri(server.BaseUrl + "page"),
+            new GrabberOptions { Depth = 1 }, Categories, null, CancellationToken.None);
+
+        Assert.Equal(2, result.PagesScanned);
+        Assert.StartsWith(broken, Assert.Single(result.Errors));
+        Assert.Contains(result.Links, l => l.FileName == "a.zip");
     }
 
     [Fact]
