@@ -10,7 +10,7 @@ namespace Pelbezo.App.Services.Integration.Ui;
 /// <summary>
 /// The programmatic model behind the power countdown window. It is separated
 /// from the window so the last-second race between Cancel and the timer is
-/// deterministic under test. G-O37.
+/// deterministic under test.
 /// </summary>
 internal sealed class PowerCountdownViewModel : ViewModelBase
 {
@@ -108,7 +108,7 @@ internal sealed class PowerCountdownViewModel : ViewModelBase
 /// <summary>
 /// The countdown shown before a power action, so the person can cancel it.
 /// Unlike a message box this appears wherever the work is (where the user is
-/// watching the progress), and it is safe to leave. G-O37.
+/// watching the progress), and it is safe to leave.
 /// </summary>
 public partial class PowerCountdownWindow : Controls.PelbezoWindow
 {

@@ -14,14 +14,14 @@ namespace Pelbezo.App.Services.Integration.Ui;
 /// <summary>
 /// A release-notes line after it has been read. Bullets lose their mark here
 /// because the row draws its own; the flag comes back so the style still
-/// knows a dash was there. G-O38.
+/// knows a dash was there.
 /// </summary>
 internal sealed record ReleaseNoteLine(string Text, bool IsBullet);
 
 /// <summary>
 /// The window's state. Every decision the window makes lives here so it can
 /// be tested without a window, and re-checking is allowed down every dead
-/// end. G-O38.
+/// end.
 /// </summary>
 internal sealed class UpdateViewModel : ViewModelBase
 {
@@ -70,7 +70,7 @@ internal sealed class UpdateViewModel : ViewModelBase
     /// The same installer the site offers. After an update has failed this is
     /// the other way to get one: the failure may well be the updater itself
     /// failing, in which case updating again cannot help but installing the
-    /// package directly still can. G-O38.
+    /// package directly still can.
     /// </summary>
     public static string WebsiteInstallerUrl => "https://www.product.example/download/PELBEZO-Setup-x64.exe";
 
@@ -96,7 +96,7 @@ internal sealed class UpdateViewModel : ViewModelBase
     /// <summary>
     /// The task bar treatment. It is distinct from <see cref="IsBusy"/>
     /// because the byte count already says most of what the bar says, so a
-    /// second bar would repeat it. G-O38.
+    /// second bar would repeat it.
     /// </summary>
     public bool ShowsBusyBar => _stage is UpdateStage.Checking or UpdateStage.Verifying;
 
@@ -115,7 +115,7 @@ internal sealed class UpdateViewModel : ViewModelBase
     /// <summary>
     /// A download that failed is not the end of it: the person can still get
     /// the same installer from the site, which is the normal first-run
-    /// download and which does not involve the updater at all. G-O38.
+    /// download and which does not involve the updater at all.
     /// </summary>
     public bool ShowsWebsiteLink => _stage == UpdateStage.Failed;
 
@@ -145,7 +145,7 @@ internal sealed class UpdateViewModel : ViewModelBase
         _ => Loc.Get("S.AppUpdate.Error." + _failure),
     };
 
-    /// <summary>Where you are and, when the release says, what it is. G-O38.</summary>
+    /// <summary>Where you are and, when the release says, what it is.</summary>
     private string VersionLine => _size is { } size && size > 0
         ? Loc.Format("S.AppUpdate.CurrentVersionAndSize", _currentVersion, Format.Bytes(_size.Value))
         : Loc.Format("S.AppUpdate.CurrentVersion", _currentVersion);
@@ -158,7 +158,7 @@ internal sealed class UpdateViewModel : ViewModelBase
 
             // A stored instant means nothing on its own; it has to be looked
             // at in the zone it was lived in, and the clock has to be the
-            // fake one in tests. G-O38.
+            // fake one in tests.
             var when = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(checkedAtUtc, DateTimeKind.Utc), _time.LocalTimeZone);
             var today = _time.GetLocalNow().Date;
             return when.Date == today
@@ -167,11 +167,11 @@ internal sealed class UpdateViewModel : ViewModelBase
         }
     }
 
-    /// <summary>One row per release-note line, so bullets and wrapping work. G-O38.</summary>
+    /// <summary>One row per release-note line, so bullets and wrapping work.</summary>
     public IReadOnlyList<ReleaseNoteLine> NoteLines => _noteLines;
 
     /// <summary>
-    /// The reading direction is decided for the notes as a whole. G-O38.
+    /// The reading direction is decided for the notes as a whole.
     /// </summary>
     public FlowDirection NotesDirection =>
         Controls.Ui.DetectDirection(string.Join(" ", NoteLines.Select(l => l.Text)));
@@ -207,7 +207,7 @@ internal sealed class UpdateViewModel : ViewModelBase
         }
     }
 
-    /// <summary>The row's badge tone. G-O38.</summary>
+    /// <summary>The row's badge tone.</summary>
     public string Badge => _stage switch { UpdateStage.UpToDate or UpdateStage.Ready => "Success", UpdateStage.Failed => "Danger", _ => "" };
 
     public bool ShowsPercent => _stage == UpdateStage.Downloading && _progress.Total > 0;
@@ -224,7 +224,7 @@ internal sealed class UpdateViewModel : ViewModelBase
     {
         _currentVersion = currentVersion;
         // Kept so the pane can say when this was actually checked instead of
-        // leaving it to a timestamp nobody sees. G-O38.
+        // leaving it to a timestamp nobody sees.
         _checkedAtUtc = checkedAtUtc;
         Move(UpdateStage.UpToDate);
     }
@@ -250,7 +250,7 @@ internal sealed class UpdateViewModel : ViewModelBase
         if (_stage != UpdateStage.Downloading) return;
 
         // The release may not have said how big it is. The transfer knows, so
-        // the bar can still be definite. G-O38.
+        // the bar can still be definite.
         if (progress.Total <= 0 && _size is > 0) progress = progress with { Total = _size.Value };
 
         _progress = progress;
@@ -272,13 +272,13 @@ internal sealed class UpdateViewModel : ViewModelBase
         Move(UpdateStage.Failed);
     }
 
-    /// <summary>The display is localized, so it follows a language switch. G-O38.</summary>
+    /// <summary>The display is localized, so it follows a language switch.</summary>
     public void Refresh() => RaiseAll();
 
     /// <summary>
     /// Opens the site in the default browser. One seam, so a dead end on a PC
     /// that has no browser registered as the default says something instead of
-    /// nothing. G-O38.
+    /// nothing.
     /// </summary>
     private static void OpenInBrowser(string url)
     {
@@ -301,7 +301,7 @@ internal sealed class UpdateViewModel : ViewModelBase
     /// <summary>
     /// One row per meaningful line, with the bullet's mark gone so the row
     /// can draw its own. Blank lines are dropped rather than drawn as gaps,
-    /// which is how a release note ever ends up in a box half empty. G-O38.
+    /// which is how a release note ever ends up in a box half empty.
     /// </summary>
     internal static IReadOnlyList<ReleaseNoteLine> ParseNotes(string? notes)
     {
@@ -316,7 +316,7 @@ internal sealed class UpdateViewModel : ViewModelBase
             // A bullet that then hangs: stripping here and letting the row
             // hang the remainder of a long line produced a second bullet on
             // the continuation lines. The mark is what makes it a bullet; the
-            // hanging comes from a margin. G-O38.
+            // hanging comes from a margin.
             if (Array.IndexOf(BulletMarks, line[0]) >= 0 && (line.Length == 1 || char.IsWhiteSpace(line[1])))
             {
                 var rest = line[1..].Trim();
