@@ -1,181 +1,384 @@
-using System;
-using System.IO;
-using System.Windows.Input;
-using Pelbezo.App.Localization;
 using Pelbezo.Core.Media;
-using Pelbezo.Core.Storage;
 using Pelbezo.Core.Util;
-using IOPath = System.IO.Path;
+using System.Linq;
+using Pelbezo.Core.Settings;
+using Pelbezo.App.Controls;
+using Pelbezo.App.Localization;
 
 namespace Pelbezo.App.ViewModels.Settings;
 
-/// <summary>One tool in the components list: its status, which build, where it lives, and the
-///   install / cancel controls with their progress.</summary>
-public sealed class ComponentRow : ViewModelBase
+/// <summary>
+/// Page-local state and commands of the components settings page.
+/// </summary>
+public sealed class ComponentsPage : OptionsPage
 {
-    readonly ComponentsPage _page;
-    ComponentStatus _status;
-    bool _isBusy;
-    string? _progressText;
-    RelayCommand? _install, _cancel;
-    double _progress = -1;
+    private readonly UiContext _ui = new();
+    private CancellationTokenSource? _operation;
+    private string? _messageTitle;
+    private string? _messageText;
+    private InfoBarSeverity _messageSeverity;
+    private int _busy;
+    private bool _disposed;
+    private AsyncCommand? _update;
+    private AsyncCommand? _rollback;
+    private AsyncCommand? _installMissing;
+    private string _appliedChannel = "nightly";
+    /// <summary>Display order of the rows.</summary>
+    private static readonly ComponentKind[] Order =
+    [
+        ComponentKind.YtDlp,
+        ComponentKind.FfMpeg,
+        ComponentKind.DenoRuntime,
+    ];
 
-    internal ComponentRow(ComponentsPage page, ComponentKind kind, ComponentStatus status)
+    public ComponentsPage(OptionsViewModel owner)
+        : base(owner, "components", "S.Options.Nav.Components", "I.Puzzle", "tools", "ytdlp")
     {
-        _page = page;
-        Kind = kind;
-        _status = status;
+        IComponentsBackend backend = owner.Backend.Components;
+        Rows = [.. Order.Select(kind => new ComponentRow(this, kind, SafeStatus(kind)))];
+        backend.StatusChanged += OnStatusChanged;
     }
 
-    public ComponentKind Kind { get; }
+    private IComponentsBackend Backend => Owner.Backend.Components;
 
-    public string Name => Loc.Get(Kind switch
-    {
-        ComponentKind.YtDlp => "S.Options.ComponentYtDlp",
-        ComponentKind.Ffmpeg => "S.Options.ComponentFfmpeg",
-        ComponentKind.QuickJs => "S.Options.ComponentQuickJs",
-        _ => "S.Options.ComponentDeno"
-    });
+    public IReadOnlyList<ComponentRow> Rows { get; }
 
-    public string Purpose => Loc.Get(Kind switch
-    {
-        ComponentKind.YtDlp => "S.Options.Components.YtDlpPurpose",
-        ComponentKind.Ffmpeg => "S.Options.Components.FfmpegPurpose",
-        ComponentKind.QuickJs => "S.Options.Components.QuickJsPurpose",
-        _ => "S.Options.Components.DenoPurpose"
-    });
-
-    public string GlyphKey => Kind switch
-    {
-        ComponentKind.YtDlp => "I.Film",
-        ComponentKind.Ffmpeg => "I.Merge",
-        ComponentKind.QuickJs => "I.Box",
-        _ => "I.Puzzle"
-    };
-
-    public bool IsOptional => Kind == ComponentKind.Deno;
-
-    public bool IsInstalled => _status.Installed;
-
-    public string? Path => _status.Path;
-
-    public bool HasPath => !string.IsNullOrEmpty(_status.Path);
-
-    public string StatusText
+    /// <summary>Channel string read on disk, or <c>null</c> when it cannot be read.</summary>
+    internal string? InstalledChannel
     {
         get
         {
-            if (!_status.Installed)
-                return Loc.Get(IsOptional ? "S.Options.Components.Optional" : "S.Options.ComponentNotInstalled");
-
-            var (version, bundled) = SplitBundled(_status);
-            return Loc.Format(bundled ? "S.Options.Components.BundledVersion" : "S.Options.ComponentInstalled",
-                version ?? Loc.Get("S.Common.Unknown"));
-        }
-    }
-
-    /// <summary>Splits a "(bundled)" suffix off the version, or detects a tool that lives inside
-    ///   the bundled tools folder.</summary>
-    internal static (string? Version, bool Bundled) SplitBundled(ComponentStatus status)
-    {
-        const string suffix = "(bundled)";
-        var version = status.Version?.Trim();
-        var bundled = false;
-        if (version is not null && version.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
-        {
-            version = version[..^suffix.Length].TrimEnd();
-            bundled = true;
-        }
-
-        if (!bundled && !string.IsNullOrWhiteSpace(status.Path))
-        {
             try
             {
-                var root = IOPath.TrimEndingDirectorySeparator(IOPath.GetFullPath(AppPaths.BundledToolsDir))
-                           + IOPath.DirectorySeparatorChar;
-                bundled = IOPath.GetFullPath(status.Path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+                return Backend.InstalledYtDlpChannel;
             }
-            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+            catch (Exception ex)
             {
-                bundled = false;
-            }
-        }
-
-        return (string.IsNullOrWhiteSpace(version) ? null : version, bundled);
-    }
-
-    public string? ChannelText =>
-        Kind == ComponentKind.YtDlp && _status.Installed && _page.InstalledChannel is { } channel
-            ? Loc.Get(channel == "stable" ? "S.Options.Components.ChannelStable" : "S.Options.Components.ChannelNightly")
-            : null;
-
-    public bool IsBusy
-    {
-        get => _isBusy;
-        internal set
-        {
-            if (!Set(ref _isBusy, value)) return;
-            _install?.RaiseCanExecuteChanged();
-            _cancel?.RaiseCanExecuteChanged();
-            if (!value)
-            {
-                Progress = -1;
-                ProgressText = null;
+                Log.Debug($"Reading the yt-dlp channel failed: {ex.Message}");
+                return null;
             }
         }
     }
 
-    public double Progress
+    public bool IsAnyBusy => _busy > 0;
+
+    /// <summary>Whether any component the app needs is absent.</summary>
+    public bool HasMissingRequired => Rows.Any(r => !r.IsOptional && !r.IsInstalled);
+
+    /// <summary>True while the channel combo differs from the applied channel.</summary>
+    public bool IsChannelPending =>
+        !string.Equals(Owner.Video?.Channel?.Value ?? _appliedChannel, _appliedChannel, StringComparison.OrdinalIgnoreCase);
+
+    public AsyncCommand UpdateYtDlpCommand =>
+        _update ??= new AsyncCommand(UpdateYtDlpAsync, () => !IsAnyBusy && !IsChannelPending);
+
+    public AsyncCommand RollbackYtDlpCommand =>
+        _rollback ??= new AsyncCommand(RollbackAsync, () => !IsAnyBusy && Row(ComponentKind.YtDlp).IsInstalled);
+
+    /// <summary>Installs every required component that is missing.</summary>
+    public AsyncCommand InstallMissingCommand =>
+        _installMissing ??= new AsyncCommand(
+            InstallMissingAsync,
+            () => !IsAnyBusy && HasMissingRequired && (!IsChannelPending || Row(ComponentKind.YtDlp).IsInstalled));
+
+    public string? MessageTitle
     {
-        get => _progress;
+        get => _messageTitle;
         private set
         {
-            if (Set(ref _progress, value)) Raise(nameof(IsIndeterminate), nameof(ProgressPercent));
+            if (Set(ref _messageTitle, value))
+                Raise(nameof(HasMessage));
         }
     }
 
-    public bool IsIndeterminate => _progress < 0;
-
-    public double ProgressPercent => Math.Max(0, _progress) * 100;
-
-    public string? ProgressText
+    public string? MessageText
     {
-        get => _progressText;
-        private set => Set(ref _progressText, value);
+        get => _messageText;
+        private set => Set(ref _messageText, value);
     }
 
-    public ICommand InstallCommand => _install ??= new RelayCommand(
-        () => _page.InstallAsync(this),
-        () => !IsInstalled && !IsBusy && !_page.IsAnyBusy && (Kind != ComponentKind.YtDlp || !_page.IsChannelPending));
-
-    public ICommand CancelCommand => _cancel ??= new RelayCommand(_page.CancelRunning, () => IsBusy);
-
-    internal void Report(ComponentProgress p)
+    public InfoBarSeverity MessageSeverity
     {
-        Progress = p.Total > 0 ? Math.Clamp((double)p.Received / p.Total, 0, 1) : -1;
-        ProgressText = p.Stage switch
+        get => _messageSeverity;
+        private set => Set(ref _messageSeverity, value);
+    }
+
+    public bool HasMessage => _messageTitle is not null;
+
+    public void DismissMessage() => MessageTitle = null;
+
+    private ComponentRow Row(ComponentKind kind) => Rows.First(r => r.Kind == kind);
+
+    private ComponentStatus SafeStatus(ComponentKind kind)
+    {
+        try
         {
-            "extract" => Loc.Get("S.Options.Components.Extracting"),
-            "verify" => Loc.Get("S.Options.Components.Verifying"),
-            _ when p.Total <= 0 => Loc.Format("S.Options.ComponentDownloading", Format.Bytes(p.Received)),
-            _ => Loc.Format("S.Options.ComponentDownloading", Format.Bytes(p.Received) + " / " + Format.Bytes(p.Total))
-        };
+            return Owner.Backend.Components.GetStatus(kind);
+        }
+        catch (Exception ex)
+        {
+            Log.Warn($"Reading the {kind} status failed", ex);
+            return new ComponentStatus { Kind = kind };
+        }
     }
 
-    internal void Update(ComponentStatus status)
+    private void Show(InfoBarSeverity severity, string? title, string? text = null)
     {
-        _status = status;
-        Refresh();
-        _install?.RaiseCanExecuteChanged();
+        if (_disposed)
+            return;
+        MessageSeverity = severity;
+        MessageTitle = title;
+        MessageText = text;
     }
 
-    public void Refresh() => Raise(
-        nameof(Name), nameof(Purpose), nameof(IsInstalled), nameof(Path), nameof(HasPath),
-        nameof(StatusText), nameof(ChannelText));
+    /// <summary>Stops the running operation.</summary>
+    internal void CancelRunning() => _operation?.Cancel();
 
-    internal void RaiseCommands()
+    private static bool WasCancelled(Exception ex, CancellationTokenSource operation) =>
+        ex is OperationCanceledException && operation.IsCancellationRequested;
+
+    /// <summary>Runs work for one row: busy state, progress, and the refreshed status after.</summary>
+    private async Task RunAsync(
+        ComponentRow row,
+        CancellationTokenSource operation,
+        Func<IProgress<ComponentProgress>, CancellationToken, Task> work)
     {
-        _install?.RaiseCanExecuteChanged();
-        _cancel?.RaiseCanExecuteChanged();
+        SetBusy(1);
+        row.IsBusy = true;
+        try
+        {
+            Progress<ComponentProgress> progress = new(p =>
+            {
+                if (!_disposed)
+                    row.Report(p);
+            });
+            await work(progress, operation.Token);
+        }
+        finally
+        {
+            row.IsBusy = false;
+            row.Update(SafeStatus(row.Kind));
+            SetBusy(-1);
+        }
+    }
+
+    private CancellationTokenSource BeginOperation()
+    {
+        CancellationTokenSource operation = new();
+        _operation = operation;
+        return operation;
+    }
+
+    private void EndOperation(CancellationTokenSource operation)
+    {
+        if (ReferenceEquals(_operation, operation))
+            _operation = null;
+        operation.Dispose();
+    }
+
+    private void SetBusy(int delta)
+    {
+        _busy += delta;
+        if (_disposed)
+            return;
+        Raise(nameof(IsAnyBusy), nameof(HasMissingRequired));
+        RaiseCommands();
+    }
+
+    private void RaiseCommands()
+    {
+        _update?.RaiseCanExecuteChanged();
+        _rollback?.RaiseCanExecuteChanged();
+        _installMissing?.RaiseCanExecuteChanged();
+        foreach (ComponentRow row in Rows)
+            row.RaiseCommands();
+    }
+
+    private async Task UpdateYtDlpAsync()
+    {
+        ComponentRow row = Row(ComponentKind.YtDlp);
+        DismissMessage();
+
+        CancellationTokenSource operation = BeginOperation();
+        try
+        {
+            string? version = null;
+            await RunAsync(row, operation, async (progress, ct) =>
+                version = await Backend.UpdateYtDlpAsync(progress, ct));
+
+            if (version is null)
+                Show(InfoBarSeverity.Success, Loc.Get("S.Options.Components.UpToDate"), row.StatusText);
+            else
+                Show(InfoBarSeverity.Success, Loc.Format("S.Options.Components.Updated", version));
+        }
+        catch (Exception ex) when (WasCancelled(ex, operation))
+        {
+            Show(InfoBarSeverity.Informational, Loc.Get("S.Options.Components.UpdateStopped"));
+        }
+        catch (Exception ex)
+        {
+            Log.Warn("Updating yt-dlp failed", ex);
+            Show(InfoBarSeverity.Error, Loc.Get("S.Options.Components.UpdateFailed"), Loc.Get("S.Options.Components.FailedBody"));
+        }
+        finally
+        {
+            EndOperation(operation);
+        }
+    }
+
+    private async Task RollbackAsync()
+    {
+        ComponentRow row = Row(ComponentKind.YtDlp);
+        DismissMessage();
+
+        CancellationTokenSource operation = BeginOperation();
+        try
+        {
+            bool done = false;
+            await RunAsync(row, operation, async (_, ct) => done = await Backend.RollbackYtDlpAsync(ct));
+            if (done)
+                Show(InfoBarSeverity.Success, Loc.Format("S.Options.Components.RolledBack", row.StatusText));
+            else
+                Show(InfoBarSeverity.Warning, Loc.Get("S.Options.Components.NoPrevious"));
+        }
+        catch (Exception ex) when (WasCancelled(ex, operation))
+        {
+            Show(InfoBarSeverity.Informational, Loc.Get("S.Options.Components.UpdateStopped"));
+        }
+        catch (Exception ex)
+        {
+            Log.Warn("Rolling yt-dlp back failed", ex);
+            Show(InfoBarSeverity.Error, Loc.Get("S.Options.Components.RollbackFailed"), Loc.Get("S.Options.Components.FailedBody"));
+        }
+        finally
+        {
+            EndOperation(operation);
+        }
+    }
+
+    /// <summary>Installs one component, wiring its buttons to live progress.</summary>
+    internal async Task InstallAsync(ComponentRow row)
+    {
+        DismissMessage();
+        CancellationTokenSource operation = BeginOperation();
+        try
+        {
+            await RunAsync(row, operation, (progress, ct) => Backend.InstallAsync(row.Kind, progress, ct));
+            Show(InfoBarSeverity.Success, Loc.Format("S.Options.Components.InstalledOne", row.Name));
+        }
+        catch (Exception ex) when (WasCancelled(ex, operation))
+        {
+            Show(InfoBarSeverity.Informational, Loc.Format("S.Options.Components.InstallStopped", row.Name));
+        }
+        catch (Exception ex)
+        {
+            Log.Warn($"Installing {row.Kind} failed", ex);
+            Show(InfoBarSeverity.Error, Loc.Format("S.Options.Components.InstallFailed", row.Name), Loc.Get("S.Options.Components.FailedBody"));
+        }
+        finally
+        {
+            EndOperation(operation);
+        }
+    }
+
+    /// <summary>Installs every missing required component, one after the other.</summary>
+    private async Task InstallMissingAsync()
+    {
+        DismissMessage();
+        List<ComponentRow> missing = [.. Rows.Where(r => !r.IsOptional && !r.IsInstalled)];
+
+        List<string> failed = [];
+        CancellationTokenSource operation = BeginOperation();
+        try
+        {
+            foreach (ComponentRow row in missing)
+            {
+                try
+                {
+                    await RunAsync(row, operation, (progress, ct) => Backend.InstallAsync(row.Kind, progress, ct));
+                }
+                catch (Exception ex) when (WasCancelled(ex, operation))
+                {
+                    Show(InfoBarSeverity.Informational, Loc.Format("S.Options.Components.InstallStopped", row.Name));
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    Log.Warn($"Installing {row.Kind} failed", ex);
+                    failed.Add(row.Name);
+                }
+            }
+        }
+        finally
+        {
+            EndOperation(operation);
+        }
+
+        if (failed.Count == 0)
+            Show(InfoBarSeverity.Success, Loc.Get("S.Options.Components.AllInstalled"));
+        else
+            Show(InfoBarSeverity.Error, Loc.Format("S.Options.Components.InstallFailed", string.Join(", ", failed)), Loc.Get("S.Options.Components.FailedBody"));
+    }
+
+    /// <summary>Status updates can arrive from other parts of the app while this is open.</summary>
+    private void OnStatusChanged(ComponentStatus status)
+    {
+        _ui.Run(() =>
+        {
+            if (_disposed)
+                return;
+            ComponentRow? row = Rows.FirstOrDefault(r => r.Kind == status.Kind);
+            if (row is null || row.IsBusy)
+                return;
+            row.Update(status);
+            Raise(nameof(HasMissingRequired));
+            _installMissing?.RaiseCanExecuteChanged();
+            _rollback?.RaiseCanExecuteChanged();
+        });
+    }
+
+    internal void OnDraftChanged()
+    {
+        Raise(nameof(IsChannelPending));
+        RaiseCommands();
+    }
+
+    internal override void OnShown()
+    {
+        foreach (ComponentRow row in Rows.Where(r => !r.IsBusy))
+            row.Update(SafeStatus(row.Kind));
+        Raise(nameof(HasMissingRequired), nameof(IsChannelPending));
+    }
+
+    internal override void RefreshTexts()
+    {
+        base.RefreshTexts();
+        foreach (ComponentRow row in Rows)
+            row.Refresh();
+        DismissMessage();
+    }
+
+    protected override void OnLoad(AppSettings s)
+    {
+        _appliedChannel = NormalizeChannel(s.Media.YtDlpChannel);
+    }
+
+    public override void WriteTo(AppSettings s)
+    {
+    }
+
+    internal override void OnApplied(AppSettings committed)
+    {
+        _appliedChannel = NormalizeChannel(committed.Media.YtDlpChannel);
+        OnDraftChanged();
+    }
+
+    private static string NormalizeChannel(string? channel) =>
+        string.Equals(channel, "stable", StringComparison.OrdinalIgnoreCase) ? "stable" : "nightly";
+
+    public override void Dispose()
+    {
+        _disposed = true;
+        Backend.StatusChanged -= OnStatusChanged;
     }
 }
