@@ -8,9 +8,8 @@ using Pelbezo.Core.Util;
 namespace Pelbezo.App.Services.Integration;
 
 /// <summary>
-/// The --register-host / --unregister-host command (browser-integration.md §installer
-/// contract): the app is its own native registration helper, so the installer (or a
-/// source-built install) can register the native messaging host without compiling a
+/// The --register-host / --unregister-host command: the app is its own native
+/// registration helper, so the installer (or a source-built install) can register the native messaging host without compiling a
 /// second binary.
 /// </summary>
 internal static class HostRegistrationCommand {

@@ -96,8 +96,8 @@ public static class MainWindowLayout
         foreach (var area in areas)
         {
             var common = Rect.Intersect(saved, area);
-            var area0 = common.IsEmpty ? 0 : common.Width * common.Height;
-            if (area0 > overlap) { overlap = area0; target = area; }
+            var commonArea = common.IsEmpty ? 0 : common.Width * common.Height;
+            if (commonArea > overlap) { overlap = commonArea; target = area; }
         }
         var screen = target ?? areas[0];
 

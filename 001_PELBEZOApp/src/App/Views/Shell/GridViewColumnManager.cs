@@ -187,17 +187,17 @@ public sealed class GridViewColumnManager
         _viewport = viewport > 0 && double.IsFinite(viewport) ? viewport : double.PositiveInfinity;
         var target = new Dictionary<string, double>(StringComparer.Ordinal);
         List<GridViewColumn> visible = _view.Columns.ToList();
-        int status = visible.FindIndex(c => Ui.GetColumnKey(c) == "Status");
-        if (status >= 0 && double.IsFinite(_viewport))
+        int statusIndex = visible.FindIndex(c => Ui.GetColumnKey(c) == "Status");
+        if (statusIndex >= 0 && double.IsFinite(_viewport))
         {
-            double deficit = visible.Take(status + 1).Sum(PreferredWidth) - _viewport;
+            double deficit = visible.Take(statusIndex + 1).Sum(PreferredWidth) - _viewport;
             foreach (string key in FitShrinkOrder)
             {
                 if (deficit <= 0.5)
                     break;
                 int i = visible.FindIndex(c => Ui.GetColumnKey(c) == key);
                 // Only columns up to and including Status take part.
-                if (i < 0 || i > status)
+                if (i < 0 || i > statusIndex)
                     continue;
                 double current = PreferredWidth(visible[i]);
                 double take = Math.Min(deficit, Math.Max(0, current - FitMinWidth(key)));

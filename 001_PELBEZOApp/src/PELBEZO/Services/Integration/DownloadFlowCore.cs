@@ -118,10 +118,10 @@ internal sealed partial class DownloadFlowCore
         bool mediaPage = request.Kind is DownloadKind.Media || _media.IsMediaPageUrl(request.Url);
         if (mediaPage)
         {
-            var direct = _settings.Current;
-            if (!direct.Media.AlwaysAskQuality && !forceConfirmation)
+            var currentSettings = _settings.Current;
+            if (!currentSettings.Media.AlwaysAskQuality && !forceConfirmation)
             {
-                var chosen = AsDefaultMedia(request, direct);
+                var chosen = AsDefaultMedia(request, currentSettings);
                 chosen.Media!.CookiesFile = await BrowserCookiesFileAsync(request).ConfigureAwait(true);
                 return AddChosenMedia(chosen, owner, silent, beforeStart, showProgressWindow);
             }
@@ -129,7 +129,7 @@ internal sealed partial class DownloadFlowCore
             return null;
         }
 
-        bool proceed = true;
+        bool checkDuplicate = true;
         // Only a download the user is watching, or one that must be confirmed, is checked against the
         // addresses already listed.
         if (!silent || forceConfirmation)
@@ -139,7 +139,7 @@ internal sealed partial class DownloadFlowCore
                 case ListedAddress.UseListed: return existing;
                 case ListedAddress.Cancel: return null;
                 // Downloaded again as a second copy; the one already listed is kept as it is.
-                case ListedAddress.DownloadAgain: proceed = false; break;
+                case ListedAddress.DownloadAgain: checkDuplicate = false; break;
             }
         }
 
@@ -154,7 +154,7 @@ internal sealed partial class DownloadFlowCore
                 _ => null   // cancelled
             };
         }
-        var duplicateAnswer = proceed ? ResolveDuplicate(request, owner, silent) : false;
+        var duplicateAnswer = checkDuplicate ? ResolveDuplicate(request, owner, silent) : false;
         return duplicateAnswer is { } overwrite
             ? Add(request, start: request.QueueId is null, overwrite, owner, silent, beforeStart, showProgressWindow)
             : null;

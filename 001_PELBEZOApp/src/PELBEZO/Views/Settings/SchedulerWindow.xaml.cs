@@ -47,9 +47,9 @@ public partial class SchedulerWindow: Controls.PelbezoWindow {
 	/// <summary>Fits the Status column to the longest status in any language, then
 	/// reserves the file column's share.</summary>
 	private void FitFileColumns() {
-		double status = QueueFileRow.StatusWords().Max(word => SettingsLayout.TextWidth(this.FileList, word));
+		double statusWidth = QueueFileRow.StatusWords().Max(word => SettingsLayout.TextWidth(this.FileList, word));
 		this.StatusColumn.Width = System.Math.Ceiling(
-			System.Math.Max(status, SettingsLayout.TextWidth(this.FileList, Localization.Loc.Get("S.Column.Status"))) + 28);
+			System.Math.Max(statusWidth, SettingsLayout.TextWidth(this.FileList, Localization.Loc.Get("S.Column.Status"))) + 28);
 		SettingsLayout.FillColumn(this.FileList, 1);
 	}
 

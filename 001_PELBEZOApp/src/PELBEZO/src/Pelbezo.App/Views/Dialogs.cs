@@ -51,7 +51,7 @@ public static class Dialogs
 
         public Task<bool> ConfirmPowerActionAsync(CompletionAction action)
         {
-            var vm = new PowerCountdownViewModel(action, seconds: 30, skipCountdown: true);
+            var vm = new PowerCountdownViewModel(action, seconds: PowerCountdownViewModel.DefaultSeconds, skipCountdown: true);
             var window = new PowerCountdownWindow(vm);
 
             var answer = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -125,8 +125,7 @@ public static class Dialogs
         var tcs = new TaskCompletionSource<FileInfoResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         win.Closed += (_, _) =>
         {
-            var result = vm.Result;
-            tcs.TrySetResult(result);
+            tcs.TrySetResult(vm.Result);
 
             if (vm.MediaPickerRequested)
                 OpenMediaPicker(vm.CurrentRequest);

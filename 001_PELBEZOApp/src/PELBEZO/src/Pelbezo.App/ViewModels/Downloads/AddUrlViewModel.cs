@@ -34,8 +34,7 @@ public sealed class AddUrlViewModel : ViewModelBase, ISignInFields
         }
         else
         {
-            string? clip = services.GetClipboardText();
-            string? clipboardUrl = DownloadUrl.FromClipboard(clip);
+            string? clipboardUrl = DownloadUrl.FromClipboard(services.GetClipboardText());
             if (clipboardUrl is not null)
             {
                 _url = clipboardUrl;
