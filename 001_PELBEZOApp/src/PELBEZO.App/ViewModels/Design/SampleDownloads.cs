@@ -108,7 +108,7 @@ public static class SampleDownloads
     {
         var today = DateTime.Today;
         const string downloads = @"C:\Users\Alex\Downloads";
-        var rows = new List<DesignDownloadRow>
+        return new List<DesignDownloadRow>
         {
             Running(new DesignDownloadRow("ubuntu-24.04.3-desktop-amd64.iso", 6_345_887_744L, DownloadStatus.Downloading, 0.784)
             {
@@ -174,7 +174,6 @@ public static class SampleDownloads
             Done("wallpaper-4k-wadi-rum.jpg", 10_276_044L, "General", "https://images.example.com/4k/wadi-rum.jpg",
                 today.AddDays(-3).AddHours(7).AddMinutes(58)),
         };
-        return rows;
 
         DesignDownloadRow Done(string name, long size, string category, string url, DateTime when, string description = "") =>
             new(name, size, DownloadStatus.Completed, 1)

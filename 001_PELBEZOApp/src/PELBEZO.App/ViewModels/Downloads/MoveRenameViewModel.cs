@@ -276,13 +276,13 @@ public sealed class MoveRenameViewModel : ViewModelBase
 
             if (!_services.SetSaveDirectory(_id, folder))
             {
-                var forPart = new DownloadItem
+                var atNewFolder = new DownloadItem
                 {
                     FileName = item.FileName,
                     SaveDirectory = folder,
                     Status = item.Status,
                 };
-                await MoveFilesAsync(forPart, item.SaveDirectory, item.FileName);
+                await MoveFilesAsync(atNewFolder, item.SaveDirectory, item.FileName);
                 SetError(Pelbezo.App.Localization.Loc.Get("S.Dl.Move.BusyTitle"),
                          Pelbezo.App.Localization.Loc.Get("S.Dl.Move.Busy"));
                 return false;
@@ -300,8 +300,7 @@ public sealed class MoveRenameViewModel : ViewModelBase
         {
             if (resume)
             {
-                var fresh = _services.Find(_id);
-                if (fresh is { CanStart: true })
+                if (_services.Find(_id) is { CanStart: true })
                     _services.Start(_id);
             }
         }
@@ -320,7 +319,7 @@ public sealed class MoveRenameViewModel : ViewModelBase
         if (!exists)
             return;
 
-        await _services.MoveFileAsync(source, completed ? target : target + ".blbolpart", CancellationToken.None);
+        await _services.MoveFileAsync(source, completed ? target : target + DownloadItem.PartSuffix, CancellationToken.None);
     }
 
     private async Task<bool> TargetExistsAsync(string folder, string name)

@@ -178,8 +178,8 @@ public sealed class ComponentRowViewModel : ViewModelBase
     /// </summary>
     internal static string? FailureKey(Exception ex)
     {
-        var engine = (ex is DownloadException { Kind: DownloadErrorKind.Unknown } ? ex.InnerException : null) ?? ex;
-        return engine switch
+        var cause = (ex is DownloadException { Kind: DownloadErrorKind.Unknown } ? ex.InnerException : null) ?? ex;
+        return cause switch
         {
             // Where the library gave its own kind, that is what it determined; the others are read off
             // what is known about the failure.

@@ -394,14 +394,14 @@ public sealed partial class MediaPickerViewModel
                 PlaylistTitle.Trim().Length > 0 ? PlaylistTitle : SiteName, 80, "Playlist"));
 
         var requests = new List<PendingDownload>();
-        foreach (var entry in PlaylistRows.Where(r => r.IsChecked))
+        foreach (var row in PlaylistRows.Where(r => r.IsChecked))
         {
-            var e = entry.Entry;
+            var e = row.Entry;
             if (!Uri.TryCreate(e.Url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)) continue;
             var media = new MediaRequest
             {
                 PageUrl = e.Url,
-                Title = entry.Title,
+                Title = row.Title,
                 Uploader = e.Channel ?? (_playlistUploader.Length > 0 ? _playlistUploader : null),
                 ThumbnailUrl = e.ThumbnailUrl,
                 Extractor = _playlistExtractor,
@@ -424,9 +424,8 @@ public sealed partial class MediaPickerViewModel
                 EmbedMetadata = EmbedMetadata,
                 PlaylistId = _playlistId,
                 PlaylistTitle = PlaylistTitle,
-                PlaylistIndex = e.Index > 0 ? e.Index : entry.Position,
+                PlaylistIndex = e.Index > 0 ? e.Index : row.Position,
             };
-            var source = entry; // unselect only what this job actually queued
             requests.Add(new PendingDownload(new NewDownloadRequest
             {
                 Url = e.Url,
@@ -439,7 +438,7 @@ public sealed partial class MediaPickerViewModel
                 Media = media,
                 Source = _request.Source,
                 Headers = ReplayHeaders(),
-            }, () => source.IsChecked = false));
+            }, () => row.IsChecked = false)); // unselect only what this job actually queued
         }
         return requests;
     }

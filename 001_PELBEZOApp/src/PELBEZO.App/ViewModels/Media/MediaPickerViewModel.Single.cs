@@ -389,8 +389,7 @@ public sealed partial class MediaPickerViewModel
         }
         if (_fileNameEdited && !string.IsNullOrWhiteSpace(_fileName))
         {
-            string keep = _fileName, ext = Path.GetExtension(suggested);
-            suggested = Path.GetFileNameWithoutExtension(keep) + ext;
+            suggested = Path.GetFileNameWithoutExtension(_fileName) + Path.GetExtension(suggested);
         }
         _settingFileName = true;
         try { FileName = suggested; }
@@ -638,11 +637,11 @@ public sealed partial class MediaPickerViewModel
 
     private static List<SummaryPart> StreamSummary(StreamRowViewModel stream)
     {
-        var source = new List<SummaryPart> { new SummaryPart(stream.Kind, SummaryKind.Info) };
-        if (stream.Quality.Length > 0) source.Add(new SummaryPart(stream.Quality, SummaryKind.Quality));
-        if (stream.IsAdaptive) source.Add(new SummaryPart(Loc.Get("S.Media.Streams.AdaptiveShort"), SummaryKind.None));
-        if (stream.SizeText.Length > 0) source.Add(new SummaryPart(stream.SizeText, SummaryKind.Info));
-        return source;
+        var parts = new List<SummaryPart> { new SummaryPart(stream.Kind, SummaryKind.Info) };
+        if (stream.Quality.Length > 0) parts.Add(new SummaryPart(stream.Quality, SummaryKind.Quality));
+        if (stream.IsAdaptive) parts.Add(new SummaryPart(Loc.Get("S.Media.Streams.AdaptiveShort"), SummaryKind.None));
+        if (stream.SizeText.Length > 0) parts.Add(new SummaryPart(stream.SizeText, SummaryKind.Info));
+        return parts;
     }
 
     private IReadOnlyList<SummaryPart> EntriesSummary()

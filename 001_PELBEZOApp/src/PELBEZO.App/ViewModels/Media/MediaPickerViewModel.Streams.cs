@@ -269,7 +269,7 @@ public sealed partial class MediaPickerViewModel
         // batch and a queue are handed over silently.
         if (addStarted && result.Added.Count == 1 && _request.ShowProgressWindow && _backend.ShowProgressWindow)
         {
-            try { _services.ShowProgress(result.Added[0].Item2.Id); }
+            try { _services.ShowProgress(result.Added[0].Item.Id); }
             catch (InvalidOperationException ex) { Log.Warn("Could not open the progress window", ex); }
         }
         CloseRequested?.Invoke(this, EventArgs.Empty);

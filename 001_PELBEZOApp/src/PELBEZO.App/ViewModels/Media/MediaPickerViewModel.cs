@@ -78,7 +78,7 @@ public sealed partial class MediaPickerViewModel : ViewModelBase, IDisposable
 
         BrowseCommand = new RelayCommand(Browse);
         DownloadCommand = new AsyncRelayCommand(_ => DownloadAsync(start: true, queueId: null), _ => CanDownload);
-        DownloadLaterCommand = new AsyncRelayCommand(_ => DownloadAsync(start: false, queueId: _ as string ?? LaterQueueId()),
+        DownloadLaterCommand = new AsyncRelayCommand(parameter => DownloadAsync(start: false, queueId: parameter as string ?? LaterQueueId()),
             _ => CanDownload);
 
         OpenPlaylistCommand = new AsyncRelayCommand(OpenPlaylistAsync);

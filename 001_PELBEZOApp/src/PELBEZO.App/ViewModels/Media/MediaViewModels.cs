@@ -43,8 +43,8 @@ public sealed record PickerError(
                 _ => MediaErrorReason.Unknown
             };
 
-        var url = MediaErrors.DetailOf(ex) is { } u ? MediaErrors.RedactUrls(u) : ex is DownloadException ? ex.Message : null;
-        return From(reason, site, signedIn, hasStreams, url, signInTurnedOn);
+        var detail = MediaErrors.DetailOf(ex) is { } u ? MediaErrors.RedactUrls(u) : ex is DownloadException ? ex.Message : null;
+        return From(reason, site, signedIn, hasStreams, detail, signInTurnedOn);
     }
 
     public static PickerError From(MediaErrorReason reason, string site, bool signedIn, bool hasStreams = false,
@@ -233,9 +233,9 @@ public sealed class QualityRowViewModel : ViewModelBase
     {
         get
         {
-            var parts = new List<SummaryPart> { new(Label, 3) };
-            if (!IsAudio) parts.Add(new(Option.Container.ToUpperInvariant(), 1));
-            if (HasSize) parts.Add(new(SizeText, 2));
+            var parts = new List<SummaryPart> { new(Label, SummaryPart.Quality) };
+            if (!IsAudio) parts.Add(new(Option.Container.ToUpperInvariant(), SummaryPart.Detail));
+            if (HasSize) parts.Add(new(SizeText, SummaryPart.Size));
             return parts;
         }
     }

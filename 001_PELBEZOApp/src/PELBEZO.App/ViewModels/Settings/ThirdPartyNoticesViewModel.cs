@@ -100,15 +100,13 @@ public sealed class ThirdPartyNoticesViewModel : ViewModelBase
             return new(Resolve(known.Subject), fileName, Resolve(known.Kind), IsProse: false);
 
         // Generic pattern: <Name>-THIRD-PARTY-NOTICES and <Name>-LICENSE / -COPYING / -NOTICE.
-        string subject;
         const string notices = "-THIRD-PARTY-NOTICES";
         if (stem.EndsWith(notices, System.StringComparison.OrdinalIgnoreCase))
             return new(Readable(stem[..^notices.Length]), fileName, Loc.Get("S.About.RuntimeNotices"), IsProse: false);
         foreach (var suffix in new[] { "-LICENSE", "-LICENCE", "-COPYING", "-NOTICE", "_LICENSE" })
             if (stem.EndsWith(suffix, System.StringComparison.OrdinalIgnoreCase))
             {
-                subject = stem[..^suffix.Length];
-                return new(Readable(subject), fileName, null, IsProse: false);
+                return new(Readable(stem[..^suffix.Length]), fileName, null, IsProse: false);
             }
         return new(Readable(stem), fileName, null, IsProse: false);
     }

@@ -69,12 +69,11 @@ public sealed class SampleComponentsBackend : IComponentsBackend
     private void SetInstalled(ComponentKind kind, string? version)
     {
         var folder = Path.Combine(ComponentsFolder, kind.ToString().ToLowerInvariant());
-        var status = new ComponentStatus
+        _status[kind] = new ComponentStatus
         {
             Kind = kind, Installed = true, Version = version,
             Path = Path.Combine(folder, ComponentCatalog.Name(kind).ToLowerInvariant() + ".exe"),
         };
-        _status[kind] = status;
         StatusChanged?.Invoke(GetStatus(kind));
     }
 }
