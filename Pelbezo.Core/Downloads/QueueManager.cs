@@ -166,7 +166,7 @@ public sealed class QueueManager : IQueueManager, IDisposable
                 Id = current.Id,
                 Name = current.BuiltIn ? current.Name : queue.Name.Trim(),
                 BuiltIn = current.BuiltIn,
-                MaxConcurrent = Math.Clamp(queue.MaxConcurrent, 1, 32),
+                MaxConcurrent = Math.Clamp(queue.MaxConcurrent, 1, SettingsService.MaxConnections),
                 RetryFailed = Math.Clamp(queue.RetryFailed, 0, 100),
                 OnComplete = queue.OnComplete,
                 Running = current.Running,

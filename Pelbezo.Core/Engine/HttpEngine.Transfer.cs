@@ -4,6 +4,7 @@ using System.Net;
 using Microsoft.Win32.SafeHandles;
 using Pelbezo.Core.Downloads;
 using Pelbezo.Core.Models;
+using Pelbezo.Core.Settings;
 using Pelbezo.Core.Util;
 
 namespace Pelbezo.Core.Engine;
@@ -153,7 +154,7 @@ public sealed partial class HttpEngine
 
     private int Desired(DownloadItem item) =>
         item.Transfer.ResumeSupported || item.Transfer.Segments.Count == 0
-            ? Math.Clamp(item.Connections > 0 ? item.Connections : Connection.DefaultConnections, 1, 32)
+            ? Math.Clamp(item.Connections > 0 ? item.Connections : Connection.DefaultConnections, 1, SettingsService.MaxConnections)
             : 1;
 
     /// <summary>Bytes the segment still lacks; long.MaxValue while an open-ended one has not reached the end.</summary>

@@ -135,8 +135,8 @@ public sealed partial class ComponentManager : IComponentManager, IDisposable
             {
                 m.TryGetValue(folder, out var now);
                 m.TryGetValue(folder + PreviousSuffix, out var before);
-                Swap(m, folder, before is null ? null : Rebase(before, folder + PreviousSuffix, folder));
-                Swap(m, folder + PreviousSuffix, now is null ? null : Rebase(now, folder, folder + PreviousSuffix));
+                SetOrRemove(m, folder, before is null ? null : Rebase(before, folder + PreviousSuffix, folder));
+                SetOrRemove(m, folder + PreviousSuffix, now is null ? null : Rebase(now, folder, folder + PreviousSuffix));
             });
             Log.Info("yt-dlp was rolled back to the copy the last update replaced");
         }
@@ -401,7 +401,7 @@ public sealed partial class ComponentManager : IComponentManager, IDisposable
         Sha256 = entry.Sha256,
     };
 
-    private static void Swap(Dictionary<string, InstalledComponent> manifest, string key, InstalledComponent? value)
+    private static void SetOrRemove(Dictionary<string, InstalledComponent> manifest, string key, InstalledComponent? value)
     {
         if (value is null) manifest.Remove(key);
         else manifest[key] = value;

@@ -129,7 +129,7 @@ public sealed class RangeFileServer : IDisposable
                 return;
             }
 
-            long from = 0, to2 = route.Body.Length - 1;
+            long from = 0, last = route.Body.Length - 1;
             if (route.Ranges)
             {
                 response.Headers["Accept-Ranges"] = "bytes";
@@ -138,20 +138,20 @@ public sealed class RangeFileServer : IDisposable
                     string[] parts = range[6..].Split('-');
                     from = long.Parse(parts[0]);
                     if (parts[1].Length > 0)
-                        to2 = Math.Min(long.Parse(parts[1]), to2);
+                        last = Math.Min(long.Parse(parts[1]), last);
                     response.StatusCode = 206;
-                    response.Headers["Content-Range"] = $"bytes {from}-{to2}/{route.Body.Length}";
+                    response.Headers["Content-Range"] = $"bytes {from}-{last}/{route.Body.Length}";
                 }
             }
             response.ContentType = "application/octet-stream";
-            response.ContentLength64 = to2 - from + 1;
+            response.ContentLength64 = last - from + 1;
             if (request.HttpMethod == "HEAD")
                 return;
 
             const int chunk = 16 * 1024;
-            for (long at = from; at <= to2; at += chunk)
+            for (long at = from; at <= last; at += chunk)
             {
-                int count = (int)Math.Min(chunk, to2 - at + 1);
+                int count = (int)Math.Min(chunk, last - at + 1);
                 await response.OutputStream.WriteAsync(route.Body.AsMemory((int)at, count));
                 Interlocked.Add(ref _bytesSent, count);
                 if (route.BytesPerSecond > 0)
