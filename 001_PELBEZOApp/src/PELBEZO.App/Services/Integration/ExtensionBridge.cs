@@ -11,8 +11,8 @@ using Pelbezo.Core.Util;
 namespace Pelbezo.App.Services.Integration;
 
 /// <summary>
-/// App-lifetime authority for the browser extension's two cross-client capabilities
-/// (browser-integration.md): answering a cookies.request with the cookie jar, and
+/// App-lifetime authority for the browser extension's two cross-client capabilities:
+/// answering a cookies.request with the cookie jar, and
 /// re-pulling the forwarded configuration.
 /// 
 /// Requests are routed through the open IPC sessions of the browser. The extension may
@@ -27,7 +27,7 @@ internal sealed class ExtensionBridge {
     public static readonly TimeSpan RefreshTimeout = TimeSpan.FromSeconds(5);
 
     /// <summary>A connection already seen sends liveness at most this often
-    /// (browser-integration §connection detection: at most once per 30 s).</summary>
+    /// (at most once per 30 s).</summary>
     private static readonly TimeSpan ContactResolution = TimeSpan.FromSeconds(30);
 
     /// <summary>A malformed or inflated answer cannot become unbounded app memory.</summary>
@@ -47,7 +47,7 @@ internal sealed class ExtensionBridge {
         _time = time ?? TimeProvider.System;
         _cookieTimeout = cookieTimeout ?? CookieTimeout;
 
-        // Hydrate liveness: the connection-state machine (connection-state.md) distinguishes
+        // Hydrate liveness: the connection state distinguishes
         // a last-known-active install from one never seen, across app restarts.
         var snapshot = store.Snapshot();
         _state.ExtensionVersion = snapshot.ExtensionVersion;
@@ -167,8 +167,7 @@ internal sealed class ExtensionBridge {
     }
 
     /// <summary>Asks every open browser session to re-pull configuration. Fire-and-forget: a
-    /// missed push is healed on the extension's next worker wake by the version check
-    /// (browser-integration.md §configuration).</summary>
+    /// missed push is healed on the extension's next worker wake by the version check.</summary>
     public void RequestConfigRefresh() {
         foreach (var session in ActiveSessions())
             _ = Task.Run(async () => {

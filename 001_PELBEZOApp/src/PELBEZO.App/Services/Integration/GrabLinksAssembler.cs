@@ -7,7 +7,7 @@ namespace Pelbezo.App.Services.Integration;
 
 /// <summary>
 /// Assembles a grab.links transfer — chunks of one grab pass — back into a single
-/// result (protocol §6). Transfers are keyed by connection id and page URL, so that a
+/// result. Transfers are keyed by connection id and page URL, so that a
 /// restarted grab supersedes the old transfer with the new one, and an abandoned transfer
 /// lingers no longer than the maximum age.
 ///

@@ -11,7 +11,7 @@ using Pelbezo.Core.Util;
 namespace Pelbezo.App.Services.Integration;
 
 /// <summary>
-/// §8.7: serves the browser extension's ask for the page's video qualities,
+/// Serves the browser extension's ask for the page's video qualities,
 /// built from the same options the app's own dialog uses. Bounded (≤16 video
 /// options, ≤4 audio options, ≤512 KB), cached for five minutes and
 /// deduplicated per URL, because the extension may ask more than once and
@@ -132,7 +132,7 @@ internal sealed class MediaFormatsService
             .Concat(options.Where(o => o.Kind == "audio").Take(MaxAudioOptions))
             .ToList();
 
-        // §8.7 — the answer is bounded: past the cap, shed from the end until it fits.
+        // The answer is bounded: past the cap, shed from the end until it fits.
         while (true)
         {
             var list = new JsonArray();
@@ -171,8 +171,8 @@ internal sealed class MediaFormatsService
     private static bool IsWebUrl(string? url) => url is not null
         && Uri.TryCreate(url, UriKind.Absolute, out var u) && (u.Scheme is "http" or "https");
 
-    /// <summary>The extension's wire error codes (§8.7): the typed reason
-    /// decides, never a string the extension would show raw (§8.6).</summary>
+    /// <summary>The extension's wire error codes: the typed reason
+    /// decides, never a string the extension would show raw.</summary>
     internal static string ErrorCode(Exception ex)
         => ex is OperationCanceledException or TimeoutException ? "media_timeout"
          : ex is Pelbezo.Core.Engine.DownloadException
@@ -191,6 +191,6 @@ internal sealed class MediaFormatsService
     }
 
     /// <summary>The serialized size of <paramref name="node"/> — what the
-    /// 512 KB transport cap is checked against (§8.7).</summary>
+    /// 512 KB transport cap is checked against.</summary>
     internal static int ByteSize(JsonNode node) => Encoding.UTF8.GetByteCount(node.ToJsonString(new JsonSerializerOptions { WriteIndented = false }));
 }

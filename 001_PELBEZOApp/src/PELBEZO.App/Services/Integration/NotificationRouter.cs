@@ -7,7 +7,7 @@ namespace Pelbezo.App.Services.Integration;
 
 /// <summary>
 /// Routes a completed download to the in-app dialog or a toast and optional
-/// completion sound (§6.1, §13.2, §18.2). With the dialog shown, the sound goes
+/// completion sound. With the dialog shown, the sound goes
 /// with it; otherwise a toast is shown, or, with toasts off, the sound plays.
 /// Nothing here blocks the engine's event path; announcements are handed to
 /// the dispatcher.

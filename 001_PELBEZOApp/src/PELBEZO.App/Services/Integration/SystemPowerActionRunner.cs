@@ -5,7 +5,7 @@ using Pelbezo.Core.Util;
 namespace Pelbezo.App.Services.Integration;
 
 /// <summary>
-/// Real completion actions (§13.5). When the queue finishes, the download list
+/// Real completion actions. When the queue finishes, the download list
 /// is flushed first — turning off the computer must never cost the user
 /// anything — and then Windows is asked.
 /// </summary>
@@ -51,13 +51,13 @@ internal sealed class SystemPowerActionRunner : IPowerActionRunner
 }
 
 /// <summary>
-/// Bridges the queue engine and the UI layer (§13.5): when a queue finishes
+/// Bridges the queue engine and the UI layer: when a queue finishes
 /// with a completion action, the user confirms it in a countdown first;
 /// cancelling vetoes only that action.
 /// </summary>
 internal sealed class QueueCompletionHandler : IDisposable
 {
-    /// <summary>The 60-second countdown from §13.5.</summary>
+    /// <summary>The 60-second countdown.</summary>
     public static readonly TimeSpan Countdown = TimeSpan.FromSeconds(60);
 
     private readonly IQueueManager _queues;
@@ -90,7 +90,7 @@ internal sealed class QueueCompletionHandler : IDisposable
     internal async Task RunAsync(CompletionAction action, string queueName)
     {
         // Defence against a future caller with more than one finishing queue:
-        // two 60-second confirmations must never be on screen at once (§8.11).
+        // two 60-second confirmations must never be on screen at once.
         if (_busy)
         {
             Log.Info($"'{action}' for queue {queueName} skipped: another completion action is pending");
