@@ -11,10 +11,9 @@ public sealed class InMemoryQueueManager : IQueueManager
 
     public InMemoryQueueManager(IEnumerable<QueueDefinition>? queues = null)
     {
-        List<QueueDefinition> source = queues is null
+        _queues = queues is null
             ? [new() { Id = "main", BuiltIn = true }, new() { Id = "sync", BuiltIn = true }]
             : queues.ToList();
-        _queues = source;
     }
 
     public IReadOnlyList<QueueDefinition> Queues => _queues.ToArray();

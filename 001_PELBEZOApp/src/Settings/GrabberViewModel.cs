@@ -402,10 +402,9 @@ public sealed partial class GrabberViewModel : ViewModelBase, IDisposable
     private void LoadLinks(IReadOnlyList<string> links)
     {
         // پایهٔ پیوندهای نسبی خود صفحه است؛ اگر نشانی صفحه نبود، نخستین پیوند مطلق.
-        Uri? base_ = Uri.TryCreate(_request.PageUrl, UriKind.Absolute, out var own) ? own
+        Uri? start = Uri.TryCreate(_request.PageUrl, UriKind.Absolute, out var own) ? own
             : links.Select(l => Uri.TryCreate(l, UriKind.Absolute, out var u) ? u : null)
                 .FirstOrDefault(u => u != null);
-        var start = base_ as Uri;
         if (start is null)
             return;
 

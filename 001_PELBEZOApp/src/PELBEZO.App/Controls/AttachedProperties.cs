@@ -167,15 +167,15 @@ public static class Ui
     public static bool IsTextTrimmed(TextBlock text)
     {
         ArgumentNullException.ThrowIfNull(text);
-        if (string.IsNullOrEmpty(text.Text) || ((FrameworkElement)text).ActualWidth <= 0) return false;   // nothing drawn yet: no claim either way
+        if (string.IsNullOrEmpty(text.Text) || text.ActualWidth <= 0) return false;   // nothing drawn yet: no claim either way
 
         var probe = new TextBlock
         {
             Text = text.Text,
             FontFamily = text.FontFamily, FontSize = text.FontSize,
             FontStyle = text.FontStyle, FontWeight = text.FontWeight, FontStretch = text.FontStretch,
-            FlowDirection = ((FrameworkElement)text).FlowDirection,
-            Language = ((FrameworkElement)text).Language,
+            FlowDirection = text.FlowDirection,
+            Language = text.Language,
             Padding = text.Padding,
             TextWrapping = TextWrapping.NoWrap,
         };
@@ -188,7 +188,7 @@ public static class Ui
         VisualTreeHelper.SetRootDpi(probe, VisualTreeHelper.GetDpi(text));
 
         probe.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-        return probe.DesiredSize.Width > ((FrameworkElement)text).ActualWidth + 0.5;
+        return probe.DesiredSize.Width > text.ActualWidth + 0.5;
     }
 
     private static void OnTrimmedToolTipChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -305,11 +305,11 @@ public static class Ui
 
         menu.PlacementTarget = button;
         menu.Placement = PlacementMode.Bottom;
-        menu.FlowDirection = ((FrameworkElement)button).FlowDirection;
+        menu.FlowDirection = button.FlowDirection;
 
         // a menu without its own data context takes the button's
         if (menu.DataContext is null)
-            menu.DataContext = ((FrameworkElement)button).DataContext;
+            menu.DataContext = button.DataContext;
 
         menu.IsOpen = true;
     }

@@ -322,7 +322,7 @@ public sealed class NumericUpDown : Control
         {
         }
 
-        private NumericUpDown N => (NumericUpDown)Owner;
+        private NumericUpDown UpDown => (NumericUpDown)Owner;
 
         protected override string GetClassNameCore() => "NumericUpDown";
 
@@ -331,18 +331,18 @@ public sealed class NumericUpDown : Control
         public override object? GetPattern(PatternInterface patternInterface) =>
             patternInterface == PatternInterface.RangeValue ? this : base.GetPattern(patternInterface);
 
-        public double Value => N.Value;
+        public double Value => UpDown.Value;
 
-        public bool IsReadOnly => !N.IsEnabled;
+        public bool IsReadOnly => !UpDown.IsEnabled;
 
-        public double Maximum => N.Maximum;
+        public double Maximum => UpDown.Maximum;
 
-        public double Minimum => N.Minimum;
+        public double Minimum => UpDown.Minimum;
 
-        public double LargeChange => N.Increment * 10;
+        public double LargeChange => UpDown.Increment * 10;
 
-        public double SmallChange => N.Increment;
+        public double SmallChange => UpDown.Increment;
 
-        public void SetValue(double value) => N.Value = value;
+        public void SetValue(double value) => UpDown.Value = value;
     }
 }

@@ -58,7 +58,7 @@ public static class StripeClock
 
                 var stripe = Color.FromArgb(0x38, 0xFF, 0xFF, 0xFF);
 
-                var stripes = new LinearGradientBrush
+                _stripes = new LinearGradientBrush
                 {
                     MappingMode = BrushMappingMode.Absolute,
                     SpreadMethod = GradientSpreadMethod.Repeat,
@@ -73,7 +73,6 @@ public static class StripeClock
                         new GradientStop(Colors.Transparent, 1.0),
                     ],
                 };
-                _stripes = stripes;
                 // A setting change re-runs here, so a host already entered when
                 // the user turns animations off stops animating too - not just
                 // new ones.

@@ -125,8 +125,7 @@ internal sealed class AppRuntime
 
     private void OnClientDisconnected(IpcConnection connection)
     {
-        var bridge = _bridge;
-        bridge?.OnDisconnected(connection);
+        _bridge?.OnDisconnected(connection);
         _grab.Forget(connection.Id);
     }
 
@@ -396,9 +395,8 @@ internal sealed class AppRuntime
         }
         foreach (var download in commandLine.Downloads)
         {
-            var captured = download;
             _dispatcher.Post(() =>
-                _stopping ? Task.CompletedTask : AddCommandLineDownloadAsync(captured, forwarded),
+                _stopping ? Task.CompletedTask : AddCommandLineDownloadAsync(download, forwarded),
                 "Adding a command-line download");
         }
         if (forwarded && commandLine.IsEmpty)
@@ -547,8 +545,7 @@ internal sealed class AppRuntime
             await _background.DisposeAsync().ConfigureAwait(false);
         if (_schedulerEvents is not null)
         {
-            var backingEvents = _schedulerEvents;
-            try { (await backingEvents.ConfigureAwait(false)).Dispose(); }
+            try { (await _schedulerEvents.ConfigureAwait(false)).Dispose(); }
             catch (Exception ex) { Log.Warn("The scheduler's system events could not be released", ex); }
         }
         if (_ipc is not null)

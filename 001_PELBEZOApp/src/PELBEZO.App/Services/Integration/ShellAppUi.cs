@@ -62,8 +62,7 @@ internal sealed class ShellAppUi : IAppUi
 
     public Task<bool> ConfirmPowerActionAsync(CompletionAction action, string? queueName, TimeSpan countdown)
     {
-        var dispatcher = AppHost.UiDispatcher;
-        return dispatcher.InvokeAsync(() => PowerCountdownWindow.ShowAsync(MainWindow, action,
+        return AppHost.UiDispatcher.InvokeAsync(() => PowerCountdownWindow.ShowAsync(MainWindow, action,
             queueName ?? Loc.Get("S.Queue.Main"), countdown)).Task.Unwrap();
     }
 

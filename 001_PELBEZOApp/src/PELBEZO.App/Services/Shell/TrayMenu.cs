@@ -23,7 +23,7 @@ public sealed class TrayMenu
         ArgumentNullException.ThrowIfNull(showMainWindow);
 
         ShowItem = Item("S.Tray.Open", new RelayCommand(showMainWindow), "I.PanelTop");
-        ((Control)ShowItem).FontWeight = FontWeights.SemiBold;
+        ShowItem.FontWeight = FontWeights.SemiBold;
 
         AddUrlItem = Item("S.Tray.AddUrl", vm.AddUrlCommand, "I.AddUrl");
         StopAllItem = Item("S.Shell.Tray.StopAll", vm.StopAllCommand, "I.StopAll");

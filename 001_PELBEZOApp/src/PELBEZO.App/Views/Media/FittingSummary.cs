@@ -38,7 +38,7 @@ public sealed class FittingSummary : Decorator
         if (Child is not TextBlock text)
             return base.MeasureOverride(constraint);
 
-        var parts = (Parts as IEnumerable)?.OfType<SummaryPart>()
+        var parts = Parts?.OfType<SummaryPart>()
             .Where(p => !string.IsNullOrWhiteSpace(p.Text)).ToList() ?? [];
 
         // The whole line as asked for — kept for the tooltip when parts are dropped.

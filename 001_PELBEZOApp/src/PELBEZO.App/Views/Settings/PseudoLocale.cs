@@ -66,16 +66,16 @@ internal static class PseudoLocale
         var expanded = new StringBuilder(value.Length * 3 / 2);
         // Placeholders are parsed, not displayed: doubling their letters would change
         // the placeholder itself.
-        var markupDepth = false;
+        var inPlaceholder = false;
         var arabicScript = false;
         foreach (var c in value)
         {
             expanded.Append(c);
             if (c == '{')
-                markupDepth = true;
+                inPlaceholder = true;
             else if (c == '}')
-                markupDepth = false;
-            else if (!markupDepth && "aeiouAEIOU".Contains(c))
+                inPlaceholder = false;
+            else if (!inPlaceholder && "aeiouAEIOU".Contains(c))
                 expanded.Append(c);
             // Arabic (U+0600–U+06FF) is padded with tatweel: appending Latin letters
             // would reorder inline and still look untranslated.

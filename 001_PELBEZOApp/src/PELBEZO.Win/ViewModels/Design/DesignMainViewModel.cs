@@ -578,13 +578,12 @@ public sealed class DesignMainViewModel : DesignObservable, IMainViewModel, IDis
         {
             Predicate = _ => false
         };
-        var nodes = new List<DesignCategoryNode> { all, unfinished, finished, grabber, queues };
-        return nodes;
+        return new List<DesignCategoryNode> { all, unfinished, finished, grabber, queues };
     }
 
     /// <summary>Open and Open With are available for a selected download that is complete.</summary>
-    private bool CanOpen() { var d = _selectedDownload; return d?.Status == DownloadStatus.Complete; }
-    private bool CanOpenWith() { var d = _selectedDownload; return d?.Status == DownloadStatus.Complete; }
+    private bool CanOpen() => _selectedDownload?.Status == DownloadStatus.Complete;
+    private bool CanOpenWith() => _selectedDownload?.Status == DownloadStatus.Complete;
 
     private sealed class RowComparer(string column, bool descending) : IComparer
     {

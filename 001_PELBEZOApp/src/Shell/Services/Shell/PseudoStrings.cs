@@ -38,9 +38,9 @@ internal static class PseudoStrings
             if (escaped > 0 || !char.IsLetter(c)) continue;
             letters++;
             const string vowels = "aeiouAEIOU";
-            bool accent = vowels.Contains(c);
-            bool diacritic = !accent && c > '\u024f'; // beyond the Latin Extended-B block
-            if (accent || (diacritic && letters % 3 == 0)) result.Append(c);
+            bool isVowel = vowels.Contains(c);
+            bool isBeyondLatin = !isVowel && c > '\u024f'; // beyond the Latin Extended-B block
+            if (isVowel || (isBeyondLatin && letters % 3 == 0)) result.Append(c);
         }
         return result.ToString();
     }

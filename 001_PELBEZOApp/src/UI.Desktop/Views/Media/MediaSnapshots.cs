@@ -54,7 +54,7 @@ internal static class MediaSnapshots
         ("generic", "ERROR: [youtube] _cMxraX_5RE: Failed to extract any player response; please report this issue on https://github.com/yt-dlp/yt-dlp/issues"),
     ];
 
-    /// <summary>Registers every case in the media labelling ticket.</summary>
+    /// <summary>Registers every media snapshot case.</summary>
     [SnapshotProvider]
     internal static void Register()
     {

@@ -93,7 +93,7 @@ public static class DownloadsSamples
             Downloaded = 431_984_640,
         });
 
-        var item = new DownloadItem
+        return new DownloadItem
         {
             Kind = DownloadKind.Media,
             FileName = "Kyoto in 4K — Autumn Walk (HDR).mp4",
@@ -124,7 +124,6 @@ public static class DownloadsSamples
                 ],
             },
         };
-        return item;
     }
 
     public static DownloadItem Connecting() => new()

@@ -103,21 +103,21 @@ public sealed class CategoryEditorViewModel : ViewModelBase
     /// <summary>Checks everything and reports the first problem found, focusing nothing itself; the caller does that from <see cref="FirstInvalidField"/>.</summary>
     public bool Validate()
     {
-        string? name = null;
+        string? nameError = null;
         if (!IsBuiltIn)
         {
             var trimmed = Name.Trim();
             if (trimmed.Length == 0)
             {
-                name = Loc.Get("S.Options.Validation.CategoryName");
+                nameError = Loc.Get("S.Options.Validation.CategoryName");
             }
             else if (_otherNames.Contains(trimmed, StringComparer.CurrentCultureIgnoreCase))
             {
-                name = Loc.Get("S.Options.Validation.CategoryDuplicate");
+                nameError = Loc.Get("S.Options.Validation.CategoryDuplicate");
             }
         }
 
-        NameError = name;
+        NameError = nameError;
 
         SettingsValidation.ParseExtensions(ExtensionsText, out var invalid);
         TypesError = invalid.Count > 0

@@ -484,7 +484,7 @@ public sealed class ProgressViewModel : ViewModelBase
         }
 
         _ticks++;
-        var size = item.CurrentDownloaded;
+        var downloaded = item.CurrentDownloaded;
         var total = item.TotalBytes;
         var progress = item.Status == DownloadStatus.Completed ? 1 : item.Progress;
 
@@ -504,7 +504,7 @@ public sealed class ProgressViewModel : ViewModelBase
         };
 
         FileSizeText = DownloadText.Size(total);
-        DownloadedText = DownloadText.Downloaded(size, total, 2);
+        DownloadedText = DownloadText.Downloaded(downloaded, total, 2);
         TransferRateText = item.Status == DownloadStatus.Downloading && item.Speed > 0
             ? Format.Speed(item.Speed) : "—";
         TimeLeftText = item.Status == DownloadStatus.Downloading && item.EtaSeconds >= 0
@@ -519,7 +519,7 @@ public sealed class ProgressViewModel : ViewModelBase
         {
             case DownloadStatus.Starting:
                 ProgressState = ProgressVisualState.Connecting;
-                IsIndeterminate = size <= 0;
+                IsIndeterminate = downloaded <= 0;
                 Progress = progress;
                 break;
             case DownloadStatus.IsProcessing:

@@ -162,7 +162,7 @@ internal sealed class IntegrationHandler
         var links = IntegrationRequests.GetBatch(request.Data, out var error);
         if (links.Count == 0) return IpcResponse.Failure(request.Id, error ?? "no_links");
         var shared = links[0];
-        var first = new GrabberRequest
+        var grabberRequest = new GrabberRequest
         {
             PageUrl = WebUrl(Str(request.Data, "pageUrl")),
             PageTitle = Str(request.Data, "pageTitle"),
@@ -171,7 +171,7 @@ internal sealed class IntegrationHandler
             Cookies = shared.Cookies,
             UserAgent = shared.UserAgent,
         };
-        PostUi(() => { _ui.ShowGrabber(first); return Task.CompletedTask; }, "Opening the link grabber");
+        PostUi(() => { _ui.ShowGrabber(grabberRequest); return Task.CompletedTask; }, "Opening the link grabber");
         return Accepted(request.Id, added: true);
     }
 
@@ -184,14 +184,14 @@ internal sealed class IntegrationHandler
         if (done.Links.Count == 0) return IpcResponse.Failure(request.Id, "no_links");
         if (done.Truncated)
             Log.Warn($"Link Grabber list capped at {done.Links.Count} links");
-        var first = new GrabberRequest
+        var grabberRequest = new GrabberRequest
         {
             PageUrl = done.PageUrl,
             PageTitle = done.PageTitle,
             Links = done.Links.Select(l => l.Url).ToList(),
             Referrer = done.PageUrl,
         };
-        PostUi(() => { _ui.ShowGrabber(first); return Task.CompletedTask; }, "Opening the link grabber");
+        PostUi(() => { _ui.ShowGrabber(grabberRequest); return Task.CompletedTask; }, "Opening the link grabber");
         return Accepted(request.Id, added: true);
     }
 

@@ -411,7 +411,7 @@ internal static class DownloadsSnapshots
 
     private static PowerCountdownWindow PowerCountdown()
     {
-        PowerCountdownViewModel model = new(CompletionAction.Shutdown, 30, startTimer: false);
+        PowerCountdownViewModel model = new(CompletionAction.Shutdown, PowerCountdownViewModel.DefaultSeconds, startTimer: false);
         for (int i = 0; i < 3; i++)
             model.Step();
         return new PowerCountdownWindow(model);

@@ -63,24 +63,24 @@ public static class SampleMedia
         });
 
         // video-only ladder: AVC, VP9, AV1, including HDR10
-        V(info, "134", "avc1.4d401e", 640,  360,  30, 610);
-        V(info, "135", "avc1.4d401f", 854,  480,  30, 1100);
-        V(info, "244", "vp9",         854,  480,  30, 780);
-        V(info, "298", "avc1.4d4020", 1280, 720,  60, 3400);
-        V(info, "302", "vp9",         1280, 720,  60, 2600);
-        V(info, "398", "av01.0.08M.08", 1280, 720,  60, 2300);
-        V(info, "299", "avc1.64002a", 1920, 1080, 60, 5900);
-        V(info, "303", "vp9",         1920, 1080, 60, 4300);
-        V(info, "399", "av01.0.09M.08", 1920, 1080, 60, 4000);
-        V(info, "335", "vp09.02.51.10.01.09.16.09.00", 1920, 1080, 60, 5800, "HDR10");          // VP9 HDR
-        V(info, "699", "av01.0.09M.10.0.110.09.16.09.0", 1920, 1080, 60, 5400, "HDR10");         // AV1 HDR10
-        V(info, "308", "vp9",         2560, 1440, 60, 13000);
-        V(info, "400", "av01.0.12M.08", 2560, 1440, 60, 11500);
-        V(info, "336", "vp09.02.51.10.01.09.16.09.00", 2560, 1440, 60, 16500, "HDR10");
-        V(info, "315", "vp9",         3840, 2160, 60, 26000);
-        V(info, "401", "av01.0.13M.08", 3840, 2160, 60, 23000);
-        V(info, "337", "vp09.02.51.10.01.09.16.09.00", 3840, 2160, 60, 32000, "HDR10");
-        V(info, "701", "av01.0.13M.10.0.110.09.16.09.0", 3840, 2160, 60, 29000, "HDR10");
+        VideoOnly(info, "134", "avc1.4d401e", 640,  360,  30, 610);
+        VideoOnly(info, "135", "avc1.4d401f", 854,  480,  30, 1100);
+        VideoOnly(info, "244", "vp9",         854,  480,  30, 780);
+        VideoOnly(info, "298", "avc1.4d4020", 1280, 720,  60, 3400);
+        VideoOnly(info, "302", "vp9",         1280, 720,  60, 2600);
+        VideoOnly(info, "398", "av01.0.08M.08", 1280, 720,  60, 2300);
+        VideoOnly(info, "299", "avc1.64002a", 1920, 1080, 60, 5900);
+        VideoOnly(info, "303", "vp9",         1920, 1080, 60, 4300);
+        VideoOnly(info, "399", "av01.0.09M.08", 1920, 1080, 60, 4000);
+        VideoOnly(info, "335", "vp09.02.51.10.01.09.16.09.00", 1920, 1080, 60, 5800, "HDR10");          // VP9 HDR
+        VideoOnly(info, "699", "av01.0.09M.10.0.110.09.16.09.0", 1920, 1080, 60, 5400, "HDR10");         // AV1 HDR10
+        VideoOnly(info, "308", "vp9",         2560, 1440, 60, 13000);
+        VideoOnly(info, "400", "av01.0.12M.08", 2560, 1440, 60, 11500);
+        VideoOnly(info, "336", "vp09.02.51.10.01.09.16.09.00", 2560, 1440, 60, 16500, "HDR10");
+        VideoOnly(info, "315", "vp9",         3840, 2160, 60, 26000);
+        VideoOnly(info, "401", "av01.0.13M.08", 3840, 2160, 60, 23000);
+        VideoOnly(info, "337", "vp09.02.51.10.01.09.16.09.00", 3840, 2160, 60, 32000, "HDR10");
+        VideoOnly(info, "701", "av01.0.13M.10.0.110.09.16.09.0", 3840, 2160, 60, 29000, "HDR10");
 
         // subtitles — manual (CC) and automatic
         var manual = new[]
@@ -232,7 +232,7 @@ public static class SampleMedia
     private static string StreamUrl(string id)
         => $"https://rr3---sn-example.googlevideo.com/videoplayback?itag={System.Uri.EscapeDataString(id)}&expire=1792000000";
 
-    private static void V(MediaInfo info, string id, string codec, int w, int h, double fps, double tbr, string range = "SDR", string note = "")
+    private static void VideoOnly(MediaInfo info, string id, string codec, int w, int h, double fps, double tbr, string range = "SDR", string note = "")
         => info.Formats.Add(Format(id, codec.StartsWith("vp", System.StringComparison.Ordinal) ? "webm" : "mp4", codec, "none", w, h, fps, tbr, 629, range, note));
 
     private static void Audio(MediaInfo info, string id, string ext, string codec, double abr, string language, int preference, string note)
