@@ -96,7 +96,7 @@ public static class DownloadOptions
         {
             if (string.IsNullOrWhiteSpace(folder) || result.Count >= max)
                 return;
-            var key = Path.TrimEndingDirectorySeparator(folder.Trim());
+            var key = Key(folder);
             if (key.Length == 0 || !seen.Add(key))
                 return;
             // a network folder may be unreachable right now and live again in a minute or
@@ -105,11 +105,11 @@ public static class DownloadOptions
                 result.Add(key);
         }
 
-        var fixedKeys = fixedFolders.Where(f => !string.IsNullOrWhiteSpace(f))
-                                    .Select(f => Path.TrimEndingDirectorySeparator(f.Trim()))
-                                    .Where(k => k.Length > 0)
-                                    .Distinct(StringComparer.OrdinalIgnoreCase)
-                                    .ToList();
+        static string Key(string folder) => Path.TrimEndingDirectorySeparator(folder.Trim());
+
+        // the settings folders' keys: the recent folders stop while those not listed yet still fit
+        var fixedKeys = fixedFolders.Where(f => !string.IsNullOrWhiteSpace(f)).Select(Key)
+                                    .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         foreach (var folder in recent)
         {
             if (result.Count + fixedKeys.Count(k => !seen.Contains(k)) >= max)
