@@ -9,8 +9,8 @@ namespace Pelbezo.App.Services.Integration;
 
 /// <summary>
 /// The --register-host / --unregister-host command: the app is its own native
-/// registration helper, so the installer (or a source-built install) can register the native messaging host without compiling a
-/// second binary.
+/// registration helper, so the installer (or a source-built install) can register the
+/// native messaging host without compiling a second binary.
 /// </summary>
 internal static class HostRegistrationCommand {
     public static int Run(bool register, AppPaths paths, string? exeDir = null) {
