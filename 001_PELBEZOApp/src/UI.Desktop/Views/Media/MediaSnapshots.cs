@@ -545,7 +545,7 @@ internal static class MediaSnapshots
                 if (kind is ComponentKind.FfMpeg)
                 {
                     return Task.FromException<string>(new DownloadException(
-                        DownloadErrorKind.NoDiskSpace,
+                        DownloadErrorKind.Network,
                         "FFmpeg could not be installed: Unable to read data from the transport connection: An existing connection was forcibly closed by the remote host.",
                         InnerException: new IOException("Unable to read data from the transport connection: An existing connection was forcibly closed by the remote host.", new System.Net.Sockets.SocketException(10054))));
                 }
