@@ -72,7 +72,7 @@ public sealed partial class HttpEngine
     private async Task RunAsync(DownloadItem item, bool preallocate, Action<DownloadItem>? changed, CancellationToken ct)
     {
         Uri url = HttpAddress(item.Url);
-        var info = new RequestInfo(item.UserAgent, item.Referrer, item.Cookies, item.Headers);
+        var info = new RequestInfo(item.UserAgent, item.Referrer, item.Cookies, item.Headers, url);
         item.Status = DownloadStatus.Connecting;
         item.StatusDetail = "Connecting…";
         changed?.Invoke(item);

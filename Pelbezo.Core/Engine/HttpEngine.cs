@@ -34,8 +34,10 @@ public sealed partial class HttpEngine : IHttpEngine, IDisposable
 
     private TimeSpan Timeout => TimeSpan.FromSeconds(Math.Clamp(Connection.TimeoutSeconds, 5, 600));
 
-    /// <summary>What a request sends besides its address.</summary>
-    private sealed record RequestInfo(string? UserAgent, string? Referrer, string? Cookies, IReadOnlyDictionary<string, string>? Headers);
+    /// <summary>What a request sends besides its address; <paramref name="Origin"/> is the address its cookies and sign-in
+    /// came with, when the request goes elsewhere (a transfer sent straight to where the probe was redirected).</summary>
+    private sealed record RequestInfo(string? UserAgent, string? Referrer, string? Cookies, IReadOnlyDictionary<string, string>? Headers,
+        Uri? Origin = null);
 
     public async Task<ProbeResult> ProbeAsync(NewDownloadRequest request, CancellationToken ct)
     {
@@ -111,7 +113,7 @@ public sealed partial class HttpEngine : IHttpEngine, IDisposable
         for (int hop = 0; ; hop++)
         {
             using var request = new HttpRequestMessage(method, current);
-            AddHeaders(request, info, sameHost: string.Equals(current.Host, url.Host, StringComparison.OrdinalIgnoreCase));
+            AddHeaders(request, info, sameHost: string.Equals(current.Host, (info.Origin ?? url).Host, StringComparison.OrdinalIgnoreCase));
             if (range is { } r)
                 request.Headers.Range = new RangeHeaderValue(r.From, r.To);
             HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
@@ -131,7 +133,7 @@ public sealed partial class HttpEngine : IHttpEngine, IDisposable
         }
     }
 
-    /// <summary>The request's user agent, referrer and headers; its cookies only go to the host they came with.</summary>
+    /// <summary>The request's user agent, referrer and headers; its cookies and sign-in only go to the host they came with.</summary>
     private void AddHeaders(HttpRequestMessage request, RequestInfo info, bool sameHost)
     {
         string agent = string.IsNullOrWhiteSpace(info.UserAgent) ? Connection.UserAgent : info.UserAgent;
@@ -145,7 +147,8 @@ public sealed partial class HttpEngine : IHttpEngine, IDisposable
         {
             foreach ((string name, string value) in info.Headers)
             {
-                if (name.Equals("Range", StringComparison.OrdinalIgnoreCase) || (!sameHost && name.Equals("Cookie", StringComparison.OrdinalIgnoreCase)))
+                if (name.Equals("Range", StringComparison.OrdinalIgnoreCase) || (!sameHost && (name.Equals("Cookie", StringComparison.OrdinalIgnoreCase)
+                    || name.Equals("Authorization", StringComparison.OrdinalIgnoreCase))))
                     continue;
                 request.Headers.Remove(name);
                 request.Headers.TryAddWithoutValidation(name, value);

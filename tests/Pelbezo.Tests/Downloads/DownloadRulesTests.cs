@@ -51,6 +51,24 @@ public sealed class DownloadRulesTests : DownloadTestBase
         Assert.Equal(("PelbezoTest/1", Server.Url("page"), "session=abc", "t1"), (sent["User-Agent"], sent["Referer"], sent["Cookie"], sent["X-Token"]));
     }
 
+    [Fact]
+    public async Task A_redirect_to_another_host_takes_neither_the_cookies_nor_the_sign_in_along()
+    {
+        Server.Serve("files/other.zip", RangeFileServer.RandomBytes(1024, seed: 8))
+              .Redirect("get", Server.Url("files/other.zip").Replace("127.0.0.1", "localhost"));
+        var request = new NewDownloadRequest
+        {
+            Url = Server.Url("get"), Cookies = "session=abc",
+            Headers = new() { ["Authorization"] = "Basic dXNlcjpwYXNz", ["X-Token"] = "t1" },
+        };
+
+        var item = await WaitForEndAsync(Core, Core.Downloads.Add(request, start: true).Id);
+
+        Assert.Equal(DownloadStatus.Completed, item.Status);
+        var sent = Server.LastHeaders("files/other.zip")!;
+        Assert.Equal((null, null, "t1"), (sent["Cookie"], sent["Authorization"], sent["X-Token"]));
+    }
+
     [Theory]
     [InlineData(1, true)]
     [InlineData(int.MaxValue, false)]

@@ -33,6 +33,7 @@ public sealed class RangeFileServer : IDisposable
         probe.Stop();
         BaseUrl = $"http://127.0.0.1:{port}/";
         _listener.Prefixes.Add(BaseUrl);
+        _listener.Prefixes.Add($"http://localhost:{port}/");   // a second host name, for redirects to another host
         _listener.Start();
         _ = Task.Run(AcceptAsync);
     }
