@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Pelbezo.Core.Engine;
 using Pelbezo.Core.Models;
+using Pelbezo.Core.Storage;
 using Pelbezo.Tests.Support;
 
 namespace Pelbezo.Tests.Downloads;
@@ -95,6 +96,31 @@ public sealed class DownloadManagerTests : DownloadTestBase
         Assert.Equal(DownloadStatus.Completed, one.Status);
         Assert.Equal(DownloadStatus.Completed, two.Status);
         Assert.True(two.LastTryAt >= one.CompletedAt);
+    }
+
+    [Fact]
+    public async Task Downloads_still_waiting_when_the_app_was_killed_come_back_paused_and_start_all_runs_them()
+    {
+        Core.Settings.Current.Connection.MaxConcurrentDownloads = 1;
+        byte[] body = RangeFileServer.RandomBytes(1024 * 1024, seed: 5);
+        Server.Serve("one.bin", body, bytesPerSecond: 128 * 1024).Serve("two.bin", body);
+        var one = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("one.bin") }, start: true);
+        var two = Core.Downloads.Add(new NewDownloadRequest { Url = Server.Url("two.bin") }, start: true);
+        Assert.Equal(DownloadStatus.Queued, two.Status);
+
+        // The list as last saved before the kill: a clean stop would have saved it once more.
+        string list = new DownloadListStore(new AppPaths(DataDir)).FilePath;
+        await Core.Downloads.FlushAsync();
+        byte[] saved = await File.ReadAllBytesAsync(list);
+        await Core.DisposeAsync();
+        await File.WriteAllBytesAsync(list, saved);
+        Server.Serve("one.bin", body);
+        await using var again = await NewCoreAsync();
+        Assert.Equal(DownloadStatus.Paused, again.Downloads.Find(two.Id)!.Status);
+        again.Downloads.StartAll();
+
+        Assert.Equal(DownloadStatus.Completed, (await WaitForEndAsync(again, two.Id)).Status);
+        Assert.Equal(DownloadStatus.Completed, (await WaitForEndAsync(again, one.Id)).Status);
     }
 
     [Fact]
